@@ -89,7 +89,7 @@ namespace Quaneren.Plotting.Ethernet {
         }
         private Func<bool, bool> Wrap(int p, Func<bool, bool> f)
         {
-            return Transactions.Guard<bool>(
+            return Transactions.Guard(
                 b => !b || !_worker.CancellationPending,
                 Transactions.Wrap(f, _ => {
                     if (IsBusy) {
