@@ -192,6 +192,8 @@ namespace WpfPlotUI
 			{
 				this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action<string, string>(LogError), id, message);
 			}
+			else
+				AddData("message", id + ": " + message);
 		}
 
 		public void SafeShow()
