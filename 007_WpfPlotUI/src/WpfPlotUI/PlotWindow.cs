@@ -258,7 +258,7 @@ namespace WpfPlotUI
 		protected void EnableWindowsCloseButton(bool enabled)
 		{
 			_bCloseEnabled = enabled;
-			IntPtr wpfWindowHandle = ((HwndSource)PresentationSource.FromVisual(this)).Handle;
+			IntPtr wpfWindowHandle = new WindowInteropHelper(this).Handle;
 			if (wpfWindowHandle != IntPtr.Zero)
 			{
 				IntPtr hMenu = GetSystemMenu(wpfWindowHandle, false);
