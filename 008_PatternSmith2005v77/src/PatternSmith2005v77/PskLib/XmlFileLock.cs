@@ -72,6 +72,7 @@ namespace Quaneren.Security.Unlock
 				throw new Exception( "No File Locked!" );
 			}
 			dom.Save( _fs );
+			_fs.SetLength( _fs.Position );
 			Release();
 		}
 	}
