@@ -367,6 +367,9 @@ namespace Quaneren.UI.State
                             if (tCurrent.Indent == 0)
                                 if (tCurrent.Name == "class" || tCurrent.Name == "automaton")
                                 {
+                                    ac = ac.WithState(tLastToken.Name.WithAnnotation(tAnnotation.Unquoted));
+                                    tAnnotation = tBlank;
+                                    HighlightPop(TokenType.State);
                                     s = State.None;
                                     backup = true;
                                     break;
@@ -494,6 +497,11 @@ namespace Quaneren.UI.State
 
                 if (!backup)
                     tLastToken = tCurrent;
+            }
+            if (s == State.InClassState)
+            {
+                ac = ac.WithState(tLastToken.Name.WithAnnotation(tAnnotation.Unquoted));
+                HighlightPop(TokenType.State);
             }
             _run = _run.WithClass(ac);
 
