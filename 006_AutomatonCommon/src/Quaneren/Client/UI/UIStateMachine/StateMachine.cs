@@ -38,9 +38,9 @@ namespace Quaneren.UI.State
         {
             if (_dispatcher != null && !_dispatcher.CheckAccess())
             {
-                _dispatcher.BeginInvoke(
+                _dispatcher.BeginInvoke(DispatcherPriority.Normal,
                     new Action<string, object[]>(HandleEvent),
-                    new object[] { name, data });
+                    name, new object[] { data });
                 return;
             }
 
