@@ -313,6 +313,8 @@ namespace Quaneren.UI.State {
 			if(!_states.Contains(state)) {
 				_states.Add(state);
 			}
+			else if(!string.IsNullOrEmpty(state.Annotation))
+				_states[_states.IndexOf(state)] = state;
 		}
 
 		/// <summary>
@@ -486,7 +488,7 @@ namespace Quaneren.UI.State {
 		/// </summary>
 		/// <param name="eventName"></param>
 		public void ActOnEvent(string eventName) {
-			SetState(CurrentEvents.First((e) => e.Name == eventName).Destination);
+			SetState(GetState(CurrentEvents.First((e) => e.Name == eventName).Destination.Name));
 		}
 		private void SetState(State state) {
 			Current = state;
