@@ -34,7 +34,7 @@ namespace Quaneren.IO.PostScript
 			 
 			String strLocalPath = 
 				Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles);
-			strLocalPath = Path.Combine(strLocalPath, "Quaneren\\PS2Psxml");
+			strLocalPath = Path.Combine(strLocalPath, "Quaneren" + Path.DirectorySeparatorChar + "PS2Psxml");
 			String exeDir = (RunLocal) ? Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) : strLocalPath;
 			
 			_strScriptPaths = new string[] {
