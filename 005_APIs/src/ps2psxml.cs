@@ -401,7 +401,7 @@ namespace Quaneren.IO.PostScript
             }
             double da = context.PopD();
 
-            da = (da * 180.0) / Math.PI;
+            da = (da * Math.PI) / 180.0;
             psm.Transform.Rotate(da);
             if (b_push)
             {
@@ -418,7 +418,7 @@ namespace Quaneren.IO.PostScript
             PSMatrix psm = context.PopMatrix();
             PSMatrix cur = context.CurrentGraphics.CurrentMatrix;
             cur.Transform.PushMatrix(psm.Transform.Data);
-            cur.Transform.PreMultiply();
+            cur.Transform.PostMultiply();
         }
     }
 
@@ -433,7 +433,7 @@ namespace Quaneren.IO.PostScript
 
             m3.Transform.PushMatrix(m2.Transform.Data);
             m3.Transform.PushMatrix(m1.Transform.Data);
-            m3.Transform.PreMultiply();
+            m3.Transform.PostMultiply();
             context.Push(m3);
         }
     }
@@ -764,17 +764,18 @@ namespace Quaneren.IO.PostScript
 
         public virtual void RMoveTo(Point2d pt)
         {
-            MoveToD(Transform(pt) + CurrentPoint);
+            MoveToD(Transform(pt) - Transform(Point2d.Zero) + CurrentPoint);
         }
 
         public virtual void RLineTo(Point2d pt)
         {
-            LineToD(Transform(pt) + CurrentPoint);
+            LineToD(Transform(pt) - Transform(Point2d.Zero) + CurrentPoint);
         }
 
         public virtual void RCurveTo(Point2d pt1, Point2d pt2, Point2d pt3)
         {
-            CurveToD(Transform(pt1) + CurrentPoint, Transform(pt2) + CurrentPoint, Transform(pt3) + CurrentPoint);
+            Point2d d0 = CurrentPoint - Transform(Point2d.Zero);
+            CurveToD(Transform(pt1) + d0, Transform(pt2) + d0, Transform(pt3) + d0);
         }
 
         public virtual void Rect(Point2d pt, double w, double h)

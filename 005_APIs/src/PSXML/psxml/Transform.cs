@@ -62,11 +62,11 @@ namespace Quaneren.IO.PostScript {
 		}
 		public void Translate(Point2d v) {
 			PushTranslate(v);
-			PreMultiply();
+			PostMultiply();
 		}
 		public void Rotate(double a) {
 			PushRotate(a);
-			PreMultiply();
+			PostMultiply();
 		}
 
 		public void Scale(double x, double y) {
@@ -74,12 +74,12 @@ namespace Quaneren.IO.PostScript {
 		}
 		public void Scale(Point2d sz) {
 			PushScale(sz);
-			PreMultiply();
+			PostMultiply();
 		}
 
 		public void Scale(double s) {
 			PushScale(s);
-			PreMultiply();
+			PostMultiply();
 		}
 
 		public void PreMultiply() {

@@ -80,17 +80,19 @@ namespace Quaneren.IO.PostScript
 		/// column and a row.
 		/// </summary>
 		/// <param name="d">
-		/// An array of <b>six(6) doubles</b> where d[0] == m[0,0], d[1] == m[0,1], d[2] == m[1,0].
-		/// d[3] == m[1,1], d[4] == m[2,0], d[5] == m[2,1].
+		/// An array of <b>six(6) doubles</b> where d[0] == m[0,0], d[1] == m[1,0], d[2] == m[0,1].
+		/// d[3] == m[1,1], d[4] == m[0,2], d[5] == m[1,2].
 		/// </param>
 		public PSMatrix(double[] d)
 		{
-			Transform.Data[0,0] = d[0];
-			Transform.Data[0,1] = d[1];
-			Transform.Data[1,0] = d[2];
-			Transform.Data[1,1] = d[3];
-			Transform.Data[2,0] = d[4];
-			Transform.Data[2,1] = d[5];
+			double[,] m = Transform.Data;
+			m[0,0] = d[0];
+			m[1,0] = d[1];
+			m[0,1] = d[2];
+			m[1,1] = d[3];
+			m[0,2] = d[4];
+			m[1,2] = d[5];
+			Transform.Data = m;
 		}
 		/// <summary>
 		/// Implements abstract member of <see cref="PSObject"/> to return the
@@ -178,11 +180,11 @@ namespace Quaneren.IO.PostScript
 				switch (i)
 				{
 					case 0: return PSNumber.FromValue(Transform.Data[0, 0]);
-					case 1: return PSNumber.FromValue(Transform.Data[0, 1]);
-					case 2: return PSNumber.FromValue(Transform.Data[1, 0]);
+					case 1: return PSNumber.FromValue(Transform.Data[1, 0]);
+					case 2: return PSNumber.FromValue(Transform.Data[0, 1]);
 					case 3: return PSNumber.FromValue(Transform.Data[1, 1]);
-					case 4: return PSNumber.FromValue(Transform.Data[2, 0]);
-					case 5: return PSNumber.FromValue(Transform.Data[2, 1]);
+					case 4: return PSNumber.FromValue(Transform.Data[0, 2]);
+					case 5: return PSNumber.FromValue(Transform.Data[1, 2]);
 					default: throw new PsxmlException(string.Format("Matrix index {0} out of range.", i));
 				}
 			}
@@ -193,16 +195,18 @@ namespace Quaneren.IO.PostScript
 				{
 					throw new PsxmlException(string.Format("Number expected in matrix asignment\n\tGot {0}.", value));
 				}
+				double[,] m = Transform.Data;
 				switch (i)
 				{
-					case 0: Transform.Data[0, 0] = n.DoubleValue; break;
-					case 1: Transform.Data[0, 1] = n.DoubleValue; break;
-					case 2: Transform.Data[1, 0] = n.DoubleValue; break;
-					case 3: Transform.Data[1, 1] = n.DoubleValue; break;
-					case 4: Transform.Data[2, 0] = n.DoubleValue; break;
-					case 5: Transform.Data[2, 1] = n.DoubleValue; break;
+					case 0: m[0, 0] = n.DoubleValue; break;
+					case 1: m[1, 0] = n.DoubleValue; break;
+					case 2: m[0, 1] = n.DoubleValue; break;
+					case 3: m[1, 1] = n.DoubleValue; break;
+					case 4: m[0, 2] = n.DoubleValue; break;
+					case 5: m[1, 2] = n.DoubleValue; break;
 					default: throw new PsxmlException(string.Format("Matrix index {0} out of range.", i));
 				}
+				Transform.Data = m;
 			}
 		}
 
