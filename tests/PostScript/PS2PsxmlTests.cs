@@ -1,0 +1,127 @@
+using System;
+using System.IO;
+using System.Linq;
+using Quaneren.IO.PostScript;
+using Xunit;
+
+namespace Quaneren.Tests.PostScript
+{
+	[Collection("PostScript")]
+	public class PS2PsxmlTests
+	{
+		[Fact]
+		public void PsFileBecomesPsxmlThroughFileAndStream()
+		{
+			PS2Psxml conv = new PS2Psxml(false, true, true, true, 1000, true);
+			Assert.True(conv.LoadFile(PSFiles.Data("square.ps")));
+			Assert.Equal(4, conv.Entities.Count);
+			string path = Path.GetTempFileName();
+			conv.WriteXmlToFile(path);
+			string fromFile = File.ReadAllText(path);
+			File.Delete(path);
+			Assert.Equal(new[] { "1,1 2,1 2,2 1,2", "1,2 1,1", "3,1 4,1 3.5,2", "3.5,2 3,1" }, PSFiles.Points(fromFile));
+
+			PS2Psxml again = new PS2Psxml(false, true, true, true, 1000, true);
+			using(FileStream fs = File.OpenRead(PSFiles.Data("square.ps"))) {
+				Assert.True(again.Load(fs));
+			}
+			Assert.Equal(PSFiles.Points(fromFile), PSFiles.Points(PSFiles.Xml(again)));
+		}
+
+		const string FourPaths =
+			"%!PS\n" +
+			"newpath 0 0 moveto 72 0 lineto stroke\n" +
+			"newpath 0 72 moveto 72 72 lineto fill\n" +
+			"newpath 0 216 moveto 72 216 lineto clip newpath\n" +
+			"newpath 0 288 moveto 72 288 lineto newpath\n";
+
+		[Theory]
+		[InlineData(true, false, false, false, "0 1 3 4")]
+		[InlineData(false, true, false, false, "3")]
+		[InlineData(false, false, true, false, "0")]
+		[InlineData(false, false, false, true, "1")]
+		public void IncludeOptionsChooseWhichPathsAreKept(bool all, bool clip, bool stroke, bool fill, string ys)
+		{
+			bool ok;
+			PS2Psxml conv = PSFiles.Load(FourPaths, out ok, all, clip, stroke, fill);
+			Assert.True(ok);
+			Assert.Equal(ys, string.Join(" ", PSFiles.Points(PSFiles.Xml(conv)).Select(p => p.Split(' ')[0].Split(',')[1])));
+		}
+
+		[Fact]
+		public void ClipPathsArePlottedAsReference()
+		{
+			bool ok;
+			string xml = PSFiles.Xml(PSFiles.Load(FourPaths, out ok, false, true, false, false));
+			Assert.Contains("pt=\"2\"", xml);
+		}
+
+		[Fact]
+		public void DeviceResolutionIsTheDeviceThePostScriptSees()
+		{
+			// one device unit to the right: 1/dpi inch
+			bool ok;
+			PS2Psxml conv = PSFiles.Load("%!PS\nnewpath 0 0 moveto 1 0 idtransform rlineto stroke\n", out ok, dpi: 500);
+			Assert.True(ok);
+			Assert.Equal("0,0 0.002,0", PSFiles.Points(PSFiles.Xml(conv)).Single());
+		}
+
+		[Theory]
+		[InlineData("300 300 translate 0 0 moveto 10 0 lineto stroke", "4.1667,4.1667 4.3056,4.1667")]
+		[InlineData("300 300 translate 0 0 moveto 50 0 rlineto stroke", "4.1667,4.1667 4.8611,4.1667")]
+		[InlineData("72 72 translate 0 0 moveto 72 0 rmoveto 0 72 rlineto stroke", "2,1 2,2")]
+		[InlineData("72 72 translate 0 0 moveto 0 72 72 72 72 0 rcurveto stroke", "1,1 1,2 2,2 2,1")]
+		[InlineData("72 72 translate 2 2 scale 0 0 moveto 36 0 lineto stroke", "1,1 2,1")]
+		[InlineData("72 72 translate 90 rotate 0 0 moveto 72 0 lineto stroke", "1,1 1,2")]
+		[InlineData("[2 0 0 2 72 0] concat 0 0 moveto 36 0 lineto stroke", "1,0 2,0")]
+		public void CoordinateOperatorsWorkInUserSpace(string ps, string points)
+		{
+			bool ok;
+			PS2Psxml conv = PSFiles.Load("%!PS\nnewpath " + ps + "\n", out ok);
+			Assert.True(ok);
+			Assert.Equal(points, PSFiles.Points(PSFiles.Xml(conv)).Single());
+		}
+
+		[Fact]
+		public void ErrorKeepsEarlierPathsAndLogsTheHalt()
+		{
+			string log = Path.GetTempFileName();
+			PS2Psxml conv = new PS2Psxml(false, true, true, true, 1000, true);
+			conv.SetLogFile(log);
+			Assert.False(conv.LoadFile(PSFiles.Data("broken.ps")));
+			Assert.Equal(new[] { "1,1 2,1", "1,2 2,2" }, PSFiles.Points(PSFiles.Xml(conv)));
+			string text = File.ReadAllText(log);
+			Assert.Contains("HALT: Unknown command: nosuchop", text);
+			Assert.Contains("Line: ", text);
+			Assert.Contains("Recent Tokens:  144 moveto 144 144 lineto stroke 72 216 moveto nosuchop", text);
+		}
+
+		[Fact]
+		public void QuitEndsTheFileEarly()
+		{
+			bool ok;
+			PS2Psxml conv = PSFiles.Load("%!PS\nnewpath 0 0 moveto 72 0 lineto stroke quit\nnewpath 0 72 moveto 72 72 lineto stroke\n", out ok);
+			Assert.True(ok);
+			Assert.Equal("0,0 1,0", PSFiles.Points(PSFiles.Xml(conv)).Single());
+		}
+
+		// The scripts are found in Quaneren/PS2Psxml below the current directory (the common program files folder is "" under Mono).
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void CommonFilesScriptsGiveArrays(bool inInstallFolder)
+		{
+			string cwd = Environment.CurrentDirectory;
+			Environment.CurrentDirectory = inInstallFolder ? AppDomain.CurrentDomain.BaseDirectory : Path.GetTempPath();
+			try {
+				PS2Psxml conv = new PS2Psxml(false, true, true, true, 1000);
+				string log = Path.GetTempFileName();
+				conv.SetLogFile(log);
+				Assert.Equal(inInstallFolder, conv.Load(new MemoryStream(System.Text.Encoding.ASCII.GetBytes("%!PS\n[1 2] pop\n"))));
+				Assert.Equal(!inInstallFolder, File.ReadAllText(log).Contains("Script File Not Found"));
+			} finally {
+				Environment.CurrentDirectory = cwd;
+			}
+		}
+	}
+}
