@@ -74,6 +74,7 @@ namespace Quaneren.Tests.PostScript
 		[InlineData("72 72 translate 2 2 scale 0 0 moveto 36 0 lineto stroke", "1,1 2,1")]
 		[InlineData("72 72 translate 90 rotate 0 0 moveto 72 0 lineto stroke", "1,1 1,2")]
 		[InlineData("[2 0 0 2 72 0] concat 0 0 moveto 36 0 lineto stroke", "1,0 2,0")]
+		[InlineData("[1 0 0 1 72 0] [2 0 0 2 0 0] matrix concatmatrix concat 0 0 moveto 36 0 lineto stroke", "2,0 3,0")]
 		public void CoordinateOperatorsWorkInUserSpace(string ps, string points)
 		{
 			bool ok;
