@@ -125,7 +125,7 @@ namespace Quaneren.Plotting.Ethernet {
                         byte[] resp = listener.Receive(ref froms);
                         ConnectionEndPoint conn =
                             DataHelpers.ParseAckrOnceResponse(resp);
-                        if (conn != null && conn.IPAddress == address &&
+                        if (conn != null && froms.Address.Equals(address) &&
                             conn.Name == Name) {
                             e.Result = WithIP(address);
                             break;

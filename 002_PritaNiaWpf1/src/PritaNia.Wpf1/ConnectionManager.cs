@@ -79,7 +79,7 @@ namespace Quaneren.Plotting.Ethernet
         {
             lock (_queueLock)
             {
-                if (_resultProgressQueue == null) return;
+                if (_resultProgressQueue == null || data == null) return;
                 _resultProgressQueue.Enqueue(data);
             }
         }
