@@ -203,10 +203,10 @@ namespace Quaneren.Plotting.Ethernet {
                 try {
                     IPEndPoint endPoint = new IPEndPoint(e.Parameter, port);
                     client.Connect(endPoint);
-                    e.Success = true;
-                    e.StartHandle.Set();
                     using (NetworkStream stream = client.GetStream()) {
                         SetStream(stream, cancel, finished);
+                        e.Success = true;
+                        e.StartHandle.Set();
                         TcpReadLoop(stream, action, cancel);
                     }
                 } catch (SocketException) {
