@@ -154,7 +154,7 @@ namespace Quaneren.Plotting.Ethernet {
             var handler = SetIPCompleted;
             if (handler != null) {
                 handler(this, new SetIPCompletedEventArgs(e.Error, e.Cancelled,
-                    null, e.Result as ConnectionEndPoint));
+                    null, e.Error == null && !e.Cancelled ? e.Result as ConnectionEndPoint : null));
             }
             _worker.ProgressChanged -= _worker_ProgressChanged;
             _worker.RunWorkerCompleted -= _worker_RunWorkerCompleted;
