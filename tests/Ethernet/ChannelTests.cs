@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Quaneren.Plotting.Ethernet;
+using Xunit;
+
+namespace Quaneren.Tests.Ethernet
+{
+    // PlotterCommunicator always uses TCP 23 (main) and 29 (alt): each test takes its own loopback address.
+    public class ChannelTests
+    {
+        static readonly TimeSpan Bound = TimeSpan.FromSeconds(15);
+
+        static TcpListener Listen(string address, int port)
+        {
+            var l = new TcpListener(IPAddress.Parse(address), port);
+            l.Start();
+            return l;
+        }
+
+        static TcpClient Accept(TcpListener listener)
+        {
+            var c = listener.AcceptTcpClient();
+            c.ReceiveTimeout = 5000;
+            return c;
+        }
+
+        static ConnectCompletedEventArgs Connect(PlotterCommunicator com, string address, List<int> progress)
+        {
+            var done = new ManualResetEvent(false);
+            ConnectCompletedEventArgs result = null;
+            com.ConnectProgressChanged += (s, e) => { lock (progress) progress.Add(e.ProgressPercentage); };
+            com.ConnectCompleted += (s, e) => { result = e; done.Set(); };
+            var ep = new ConnectionEndPoint("M8", IPAddress.Parse(address), null, null);
+            Task.Run(() => com.ConnectAsync(ep)).Wait();
+            Assert.True(done.WaitOne(Bound));
+            return result;
+        }
+
+        [Fact]
+        public void ConnectOpensMainAndAltThatCarryCommandsAndIacUntilDisposed()
+        {
+            TcpListener main = Listen("127.0.2.1", 23), alt = Listen("127.0.2.1", 29);
+            try
+            {
+                var com = new PlotterCommunicator();
+                var progress = new List<int>();
+
+                Assert.True(Connect(com, "127.0.2.1", progress).Success);
+                com.SendMessage("PD\n");
+                com.SendIAC(7);
+
+                using (var m = Accept(main))
+                using (var a = Accept(alt))
+                {
+                    Assert.Equal("PD", new StreamReader(m.GetStream()).ReadLine());
+                    var iac = new byte[3];
+                    Assert.Equal(3, a.GetStream().Read(iac, 0, 3));
+                    Assert.Equal(new byte[] { 255, 7, 0 }, iac);
+                    Assert.True(SpinWait.SpinUntil(() => { lock (progress) return progress.Count == 2; }, 5000));
+                    Assert.Equal(new[] { 25, 75 }, progress);
+
+                    com.Dispose();
+
+                    Assert.Equal(-1, m.GetStream().ReadByte());
+                    Assert.Equal(-1, a.GetStream().ReadByte());
+                }
+            }
+            finally
+            {
+                main.Stop();
+                alt.Stop();
+            }
+        }
+
+        [Fact]
+        public void EachDeviceLineRaisesOneMessage()
+        {
+            TcpListener main = Listen("127.0.2.2", 23), alt = Listen("127.0.2.2", 29);
+            var com = new PlotterCommunicator();
+            try
+            {
+                var lines = new List<string>();
+                com.Message += (s, e) => { lock (lines) lines.Add(e.Message); };
+                Assert.True(Connect(com, "127.0.2.2", new List<int>()).Success);
+                using (var m = Accept(main))
+                {
+                    m.GetStream().Write(new byte[] { 83, 13, 10, 13, 10, 79, 75, 13, 112, 97 }, 0, 10);   // S CR LF CR LF O K CR p a
+                    Thread.Sleep(100);
+                    m.GetStream().Write(new byte[] { 114, 116, 10, 10 }, 0, 4);                         // r t LF LF
+
+                    Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Count >= 3; }, 5000));
+                    Thread.Sleep(100);
+                    Assert.Equal(new[] { "S", "OK", "part" }, lines);
+                }
+            }
+            finally
+            {
+                com.Shutdown();
+                main.Stop();
+                alt.Stop();
+            }
+        }
+
+        // main refused, or main open and alt refused: the open main channel is closed again
+        [Theory]
+        [InlineData("127.0.2.3", false)]
+        [InlineData("127.0.2.4", true)]
+        public void ARefusedChannelFailsTheConnectAndLeavesNoneOpen(string address, bool mainListens)
+        {
+            TcpListener main = mainListens ? Listen(address, 23) : null;
+            try
+            {
+                var com = new PlotterCommunicator();
+
+                Assert.False(Connect(com, address, new List<int>()).Success);
+
+                if (main != null)
+                    using (var m = Accept(main))
+                        Assert.Equal(-1, m.GetStream().ReadByte());
+                com.SendMessage("PD\n");
+            }
+            finally
+            {
+                if (main != null)
+                    main.Stop();
+            }
+        }
+    }
+}
