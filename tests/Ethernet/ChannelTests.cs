@@ -10,8 +10,9 @@ using Xunit;
 
 namespace Quaneren.Tests.Ethernet
 {
-    // PlotterCommunicator always uses TCP 23 (main) and 29 (alt): each test takes its own loopback address.
-    public class ChannelTests
+    // PlotterCommunicator always uses TCP 23 (main) and 29 (alt): each test takes its own loopback address
+    // (and MachineLock keeps another test run on this machine off them).
+    public class ChannelTests : MachineLock
     {
         static readonly TimeSpan Bound = TimeSpan.FromSeconds(15);
 

@@ -11,9 +11,9 @@ using Xunit;
 
 namespace Quaneren.Tests.Ethernet
 {
-    // Every UDP job binds port 6202 of this machine, so they all stand in this one class and run one at a time.
+    // Every UDP job binds port 6202 of this machine: MachineLock runs them one at a time.
     // Their background work is started off xunit's context, so that its events do not wait for a free test thread.
-    public class DiscoveryTests
+    public class DiscoveryTests : MachineLock
     {
         static readonly TimeSpan Bound = TimeSpan.FromSeconds(20);
 
