@@ -1,5 +1,5 @@
 using System.Runtime.InteropServices;
-using Quaneren.Plotting.UI;
+using WpfPlotUI;
 
 namespace Quaneren.Plotting
 {
@@ -15,6 +15,15 @@ namespace Quaneren.Plotting
 		/// </summary>
 		public PlotterServer() : base("M8")
 		{ }
+
+		/// <summary>
+		/// Loads the named plotter and asks the client for plot data when the automaton does.
+		/// </summary>
+		protected override void LoadPlotter(string name)
+		{
+			base.LoadPlotter(name);
+			Plotter.AddStateMagic("DataRequest", () => OnDataRequest("plot", ""));
+		}
 
 		/// <summary>
 		/// Begins a command list.

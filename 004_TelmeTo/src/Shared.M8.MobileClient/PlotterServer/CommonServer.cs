@@ -1,5 +1,5 @@
 using Quaneren.Plotting.Ethernet;
-using Quaneren.Plotting.UI;
+using WpfPlotUI;
 
 using System;
 using System.ComponentModel;

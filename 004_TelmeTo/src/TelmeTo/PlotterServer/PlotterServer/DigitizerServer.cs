@@ -46,6 +46,14 @@ namespace Quaneren.Plotting
             Plotter.AddEventMagic("EnterPoint", () => { OnEnterPoint(Plotter.X, Plotter.Y); return true; });
             Plotter.AddStateMagic("SendStatus", () => Plotter.UIEvent("run-digitize", ""));
             Plotter.AddStateMagic("Digitizing", () => OnDigitizing(EventArgs.Empty));
+            Plotter.AddEventMagic("Exit", () => { OnExit(); return true; });
+            Plotter.AddEventMagic("NextTool", () => { OnNextTool(); return true; });
+            Plotter.AddEventMagic("PreviousTool", () => { OnPreviousTool(); return true; });
+            for (int i = 0; i < 10; i++)
+            {
+                int plotType = i;
+                Plotter.AddEventMagic("PlotType" + plotType, () => { OnPlotType(plotType); return true; });
+            }
         }
 
         #region IDigitizerServer Members

@@ -225,10 +225,14 @@ namespace Quaneren.Plotting
 
         public void EndCommandList(string id)
         {
+            CommandQueue queue;
             lock (_queueLock)
             {
+                _queues.TryGetValue(id, out queue);
                 _queues.Remove(id);
             }
+            while (queue != null && queue.CommandReady.WaitOne(0))
+                SendCommand(queue.Dequeue());
         }
 
         #endregion
