@@ -140,13 +140,14 @@ namespace Quaneren.Tests.M8
 				p.Send("KEY TYPE 3");
 				p.Send("POS 3,4");
 				p.Send("KEY ENTER");
-				Assert.Equal("", p.Expect(p.Magic, "PlotType3"));
-				Assert.Equal("", p.Expect(p.Magic, "EnterPoint 3,4"));
+				var before = p.Expect(p.Magic, "PlotType3") + p.Expect(p.Magic, "EnterPoint 3,4");
+				Assert.DoesNotContain("EnterPoint", before);
 
-				p.Plotter.UIEvent("SetPrompt", "Enter the next point");
-				p.Expect(p.Magic, "Digitizing");
 				p.Send("KEY EXIT");
 				p.Expect(p.Magic, "Exit");
+				p.Send("KEY ENTER");
+				p.Sync();
+				Assert.DoesNotContain("EnterPoint", string.Join(",", p.Magic));
 			}
 		}
 
