@@ -192,6 +192,8 @@ namespace WpfPlotUI
 			{
 				this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action<string, string>(LogError), id, message);
 			}
+			else
+				AddData("message", id + ": " + message);
 		}
 
 		public void SafeShow()
@@ -256,7 +258,7 @@ namespace WpfPlotUI
 		protected void EnableWindowsCloseButton(bool enabled)
 		{
 			_bCloseEnabled = enabled;
-			IntPtr wpfWindowHandle = ((HwndSource)PresentationSource.FromVisual(this)).Handle;
+			IntPtr wpfWindowHandle = new WindowInteropHelper(this).Handle;
 			if (wpfWindowHandle != IntPtr.Zero)
 			{
 				IntPtr hMenu = GetSystemMenu(wpfWindowHandle, false);
