@@ -1,7 +1,9 @@
 // Stand-in for the M8 plotter, which is not here: the state of the device and the lines it answers
-// on its main channel (TCP 23). Network side: Program.cs.
+// on its main channel (TCP 23), those M8Messages (004) reads among them: READY/BUSY to ID, POS x,y
+// after a move (PA x,y, HM, the operator's AT x,y) and KEY ENTER for an entered point. Network side: Program.cs.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 
@@ -12,6 +14,11 @@ namespace Quaneren.Stubs
         public string Name { get; set; }
         public IPAddress Address { get; set; }
         public IPAddress Mask { get; set; }
+
+        // hosts on the main channel (kept by Program.cs); the pen or cursor position in inches
+        public int Hosts { get; set; }
+        public double X { get; private set; }
+        public double Y { get; private set; }
 
         // settings set by "KEY = VALUE" and how often each bare command ran
         readonly SortedDictionary<string, string> _values = new SortedDictionary<string, string>();
@@ -41,6 +48,13 @@ namespace Quaneren.Stubs
             if (cmd == "?")
                 return new[] { Status() };
 
+            if (cmd == "ID")                    // the M8 handshake: READY for one host, BUSY with more
+                return new[] { (Hosts > 1 ? "BUSY " : "READY ") + Name };
+            if (cmd == "HM")
+                return MoveTo(0, 0);
+            if (cmd.StartsWith("PA "))          // plot absolute: PA x,y
+                return MoveTo(cmd.Substring(3));
+
             int eq = cmd.IndexOf('=');
             if (eq < 0)
             {
@@ -59,6 +73,41 @@ namespace Quaneren.Stubs
                 return new[] { "OK " + key + "=" + value + " unchanged" };
             _values[key] = value;
             return new[] { "OK " + key + "=" + value + (old == null ? "" : " was " + old) };
+        }
+
+        // turns a line the operator types at the table into the lines the device sends:
+        // "AT x,y" moves the cursor, "ENTER" enters the point under it, anything else goes as it is
+        public IEnumerable<string> Operator(string line)
+        {
+            string cmd = line.Trim().ToUpperInvariant();
+            if (cmd.StartsWith("AT "))
+                return MoveTo(cmd.Substring(3));
+            if (cmd == "ENTER")
+                return new[] { Position(), "KEY ENTER" };
+            return new[] { line };
+        }
+
+        IEnumerable<string> MoveTo(string xy)
+        {
+            string[] parts = xy.Split(',');
+            double x, y;
+            if (parts.Length != 2 || !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x) ||
+                !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y))
+                return new[] { "ERROR not a point x,y: " + xy };
+            return MoveTo(x, y);
+        }
+
+        IEnumerable<string> MoveTo(double x, double y)
+        {
+            X = x;
+            Y = y;
+            return new[] { Position() };
+        }
+
+        // the position report
+        public string Position()
+        {
+            return "POS " + X.ToString(CultureInfo.InvariantCulture) + "," + Y.ToString(CultureInfo.InvariantCulture);
         }
     }
 }

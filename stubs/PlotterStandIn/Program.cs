@@ -2,7 +2,8 @@
 // UDP 6201 (any address): answers ACKRONCE (with or without its NUL) to port 6202 of the asker, from the
 // device's address; takes STNM/STIP addressed to its name. TCP 23 on its address: main channel, text lines;
 // TCP 29: alt channel, IAC bytes 255 cmd 0.
-// Lines typed on standard input go to every host on the main channel as they are (an operator at the table).
+// Lines typed on standard input go to every host on the main channel (an operator at the table): AT x,y
+// moves the cursor, ENTER enters the point under it (Device.Operator), anything else goes as it is.
 //   mono PlotterStandIn.exe [ADDRESS [NAME]]        defaults: 127.0.0.1 M8
 using System;
 using System.Collections.Generic;
@@ -55,9 +56,11 @@ namespace Quaneren.Stubs
             string line;
             while ((line = Console.ReadLine()) != null)
             {
-                lock (_links)
-                    foreach (var link in _links.Where(l => l.Port == 23))
-                        Send(link, line);
+                lock (_device)
+                    lock (_links)
+                        foreach (var link in _links.Where(l => l.Port == 23))
+                            foreach (var l in _device.Operator(line))
+                                Send(link, l);
             }
             Thread.Sleep(Timeout.Infinite);
             return 0;
@@ -118,7 +121,11 @@ namespace Quaneren.Stubs
                         Console.WriteLine("23< " + line);
                         List<string> replies;
                         lock (_device)
+                        {
+                            lock (_links)
+                                _device.Hosts = _links.Count(l => l.Port == 23);
                             replies = _device.Reply(line).ToList();
+                        }
                         foreach (var r in replies)
                             Send(link, r);
                     }

@@ -53,10 +53,6 @@ namespace Quaneren.Tests.M8
 			_device.ReceiveTimeout = Timeout;
 			_reader = new StreamReader(_device.GetStream());
 			_writer = new StreamWriter(_device.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
-			// ConnectCompleted may come before the main channel's stream is kept for sending:
-			// once a line from the device is read, it is.
-			Send("OK");
-			Expect("add-message OK");
 		}
 
 		/// <summary>The device sends a line.</summary>
@@ -100,7 +96,7 @@ namespace Quaneren.Tests.M8
 			Plotter.UILoaded();
 			Plotter.UIEvent("run-Connected", "Connected to M8 at " + Address);
 			Assert.Equal("ID", Command());
-			Send("M8 READY");
+			Send("READY M8");
 			Sync();
 		}
 

@@ -21,7 +21,7 @@ namespace Quaneren.Tests.M8
 				Assert.Equal("ID", p.Command());
 				p.Expect(p.Magic, "StartTimeout");
 
-				p.Send("M8 READY");
+				p.Send("READY M8");
 				p.Expect(p.Magic, "CancelTimeout");
 				var before = p.Expect(p.UI, "enable-start True");
 				p.Expect("enable-home True");
@@ -82,7 +82,7 @@ namespace Quaneren.Tests.M8
 				p.Plotter.AddEventMagic("CancelTimeout", () => false);
 				p.Plotter.UIEvent("run-Connected", "");
 				Assert.Equal("ID", p.Command());
-				p.Send("M8 READY");
+				p.Send("READY M8");
 				p.Sync();
 				p.Plotter.UIEvent("run-timeout", "");
 				var before = p.Expect(p.UI, "enable-connect True");
@@ -97,7 +97,7 @@ namespace Quaneren.Tests.M8
 			{
 				p.Plotter.UIEvent("run-Connected", "");
 				Assert.Equal("ID", p.Command());
-				p.Send("M8 BUSY");
+				p.Send("BUSY M8");
 				p.Expect("set-connection Failed.");
 				p.Expect("enable-connect True");
 			}
