@@ -10,11 +10,15 @@ namespace Quaneren.Tests.M8
 	/// </summary>
 	public class PlotterSetupTests
 	{
-		const string Root = @"Software\Quaneren\PatternSmith 2000\Plotter";
+		const string Product = @"Software\Quaneren\PatternSmith 2000";
+		const string Root = Product + @"\Plotter";
 
 		[Fact]
 		public void TheHostTypePicksTheKeyAndEachValueIsReadOnlyInItsKind()
 		{
+			bool hadProduct;
+			using (var key = Registry.CurrentUser.OpenSubKey(Product))
+				hadProduct = key != null;
 			Registry.CurrentUser.DeleteSubKeyTree(Root, false);
 			try
 			{
@@ -47,7 +51,8 @@ namespace Quaneren.Tests.M8
 			}
 			finally
 			{
-				Registry.CurrentUser.DeleteSubKeyTree(Root, false);
+				// an empty product key would make PlotterRegistryInformation() pick PatternSmith 2000
+				Registry.CurrentUser.DeleteSubKeyTree(hadProduct ? Root : Product, false);
 			}
 		}
 	}
