@@ -131,12 +131,14 @@ namespace Quaneren.Tests.M8
 				p.Plotter.AddStateMagic("Digitizing", () => p.Magic.Add("Digitizing"));
 				p.Plotter.AddEventMagic("PlotType3", () => { p.Magic.Add("PlotType3"); return true; });
 				p.Plotter.AddEventMagic("Exit", () => { p.Magic.Add("Exit"); return true; });
-				p.Handshake();
-
+				// the digitizer program prompts as soon as it hears Connected, before the device's READY
+				p.Plotter.UIEvent("run-Connected", "");
+				Assert.Equal("ID", p.Command());
+				p.Plotter.UIEvent("SetPrompt", "Enter the first point");
 				p.Send("KEY ENTER");
 				p.Sync();
-				p.Plotter.UIEvent("SetPrompt", "Enter the first point");
-				p.Expect(p.Magic, "Digitizing");
+				p.Send("READY M8");
+				Assert.DoesNotContain("EnterPoint", p.Expect(p.Magic, "Digitizing"));
 				p.Send("KEY TYPE 3");
 				p.Send("POS 3,4");
 				p.Send("KEY ENTER");
