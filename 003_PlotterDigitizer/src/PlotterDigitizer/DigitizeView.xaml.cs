@@ -149,6 +149,7 @@ namespace PlotterDigitizer
 		}
 
 		public void SetTool(string name) {
+			_state.HandleEvent(name);
 		}
 
 		public void NextTool()  {

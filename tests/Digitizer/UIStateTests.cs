@@ -1,0 +1,70 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Resources;
+using Quaneren.UI.State;
+using Xunit;
+
+namespace Quaneren.Tests.Digitizer
+{
+    // The digitizer's UIState automaton, read from 003's own Resources.resx, run through the
+    // StateMachine with the events that DigitizeView sends. The host records each state entered,
+    // as DigitizeView's EnterStateAnnotation and [EnterLink] methods see them.
+    public class UIStateTests : IStateAnnotationHandler
+    {
+        readonly List<string> entered = new List<string>();
+        readonly StateMachine state;
+
+        public UIStateTests()
+        {
+            var text = new ResourceManager("Quaneren.Tests.Digitizer.Resources", typeof(UIStateTests).Assembly).GetString("UIState");
+            var parser = new PersistentAutomatonParser();
+            parser.Parse(new StringReader(text));
+            state = new StateMachine(parser.Run, this);
+        }
+
+        bool IStateAnnotationHandler.PreEventAnnotation(string s, string annotation) { return true; }
+
+        void IStateAnnotationHandler.EnterStateAnnotation(string s, string annotation)
+        {
+            entered.Add(annotation == "" ? s : s + ":" + annotation);
+        }
+
+        string Send(params string[] events)
+        {
+            entered.Clear();
+            foreach (var e in events)
+                state.HandleEvent(e);
+            return string.Join(" ", entered);
+        }
+
+        [Fact]
+        public void RepeatedPointEndsPolyAndReentersTool()
+        {
+            Assert.Equal("Connected Poly:Tool", Send("Connected", "Digitizing"));
+            Assert.Equal("First IsDup Sub IsDup Sub", Send("P", "P", "No", "P", "No"));
+            Assert.Equal("IsDup Done Poly:Tool", Send("P", "Yes", "Ready"));
+        }
+
+        [Theory]
+        [InlineData("Next", "Spline:Tool")]
+        [InlineData("Prev", "Point:Tool")]
+        [InlineData("Arc", "Arc:Tool")]
+        [InlineData("Poly", "Poly:Tool")]
+        [InlineData("Spline P P Yes Ready", "Spline:Tool First IsDup Done Spline:Tool")]
+        [InlineData("Arc P P P Ready", "Arc:Tool First Second Done Arc:Tool")]
+        [InlineData("Prev P Ready Next", "Point:Tool Done Point:Tool Poly:Tool")]
+        public void ToolsFromToolbarAndTable(string events, string expected)
+        {
+            Send("Connected", "Digitizing");
+            Assert.Equal(expected, Send(events.Split(' ')));
+        }
+
+        [Fact]
+        public void ToolsAndPointsWaitForDigitizingAndStopOnDisconnect()
+        {
+            Assert.Equal("Connected", Send("Arc", "P", "Connected", "P"));
+            Assert.Equal("Poly:Tool Idle", Send("Digitizing", "Disconnected"));
+            Assert.Equal("", Send("Next", "Digitizing"));
+        }
+    }
+}
