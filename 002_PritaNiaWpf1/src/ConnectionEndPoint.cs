@@ -125,7 +125,7 @@ namespace Quaneren.Plotting.Ethernet {
                         byte[] resp = listener.Receive(ref froms);
                         ConnectionEndPoint conn =
                             DataHelpers.ParseAckrOnceResponse(resp);
-                        if (conn != null && conn.IPAddress == address &&
+                        if (conn != null && froms.Address.Equals(address) &&
                             conn.Name == Name) {
                             e.Result = WithIP(address);
                             break;
@@ -154,7 +154,7 @@ namespace Quaneren.Plotting.Ethernet {
             var handler = SetIPCompleted;
             if (handler != null) {
                 handler(this, new SetIPCompletedEventArgs(e.Error, e.Cancelled,
-                    null, e.Result as ConnectionEndPoint));
+                    null, e.Error == null && !e.Cancelled ? e.Result as ConnectionEndPoint : null));
             }
             _worker.ProgressChanged -= _worker_ProgressChanged;
             _worker.RunWorkerCompleted -= _worker_RunWorkerCompleted;
