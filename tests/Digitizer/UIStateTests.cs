@@ -40,7 +40,7 @@ namespace Quaneren.Tests.Digitizer
         [Fact]
         public void RepeatedPointEndsPolyAndReentersTool()
         {
-            Assert.Equal("Connected Poly:Tool", Send("Connected", "Digitizing"));
+            Assert.Equal("Poly:Tool", Send("Connected"));
             Assert.Equal("First IsDup Sub IsDup Sub", Send("P", "P", "No", "P", "No"));
             Assert.Equal("IsDup Done Poly:Tool", Send("P", "Yes", "Ready"));
         }
@@ -55,16 +55,17 @@ namespace Quaneren.Tests.Digitizer
         [InlineData("Prev P Ready Next", "Point:Tool Done Point:Tool Poly:Tool")]
         public void ToolsFromToolbarAndTable(string events, string expected)
         {
-            Send("Connected", "Digitizing");
+            Send("Connected");
             Assert.Equal(expected, Send(events.Split(' ')));
         }
 
+        // Digitizing comes back nested in every prompt that a state sends the plotter: taking it would loop.
         [Fact]
-        public void ToolsAndPointsWaitForDigitizingAndStopOnDisconnect()
+        public void ToolsWaitForConnectionDigitizingIsIgnoredDisconnectEndsFigure()
         {
-            Assert.Equal("Connected", Send("Arc", "P", "Connected", "P"));
-            Assert.Equal("Poly:Tool Idle", Send("Digitizing", "Disconnected"));
-            Assert.Equal("", Send("Next", "Digitizing"));
+            Assert.Equal("", Send("Arc", "P", "Digitizing", "Next", "Disconnected"));
+            Assert.Equal("Poly:Tool First", Send("Connected", "Digitizing", "P", "Digitizing"));
+            Assert.Equal("Idle Poly:Tool", Send("Disconnected", "Connected"));
         }
     }
 }
