@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Resources;
+using Quaneren.Plotting;
+using Quaneren.Tests.M8;
 using Quaneren.UI.State;
 using Xunit;
 
@@ -9,10 +11,12 @@ namespace Quaneren.Tests.Digitizer
     // The digitizer's UIState automaton, read from 003's own Resources.resx, run through the
     // StateMachine with the events that DigitizeView sends. The host records each state entered,
     // as DigitizeView's EnterStateAnnotation and [EnterLink] methods see them.
+    [Collection(LoopbackPlotter.Collection)]
     public class UIStateTests : IStateAnnotationHandler
     {
         readonly List<string> entered = new List<string>();
         readonly StateMachine state;
+        Plotter table;
 
         public UIStateTests()
         {
@@ -27,6 +31,30 @@ namespace Quaneren.Tests.Digitizer
         void IStateAnnotationHandler.EnterStateAnnotation(string s, string annotation)
         {
             entered.Add(annotation == "" ? s : s + ":" + annotation);
+            if (annotation == "Tool" && table != null)
+                table.UIEvent("SetPrompt", "Enter first point.");  // DigitizeView.SetPrompt, DigitizerServer.SetPrompt
+        }
+
+        // 004's plotter on a device on loopback, joined as DigitizerServer.LoadPlotter and DigitizeView join it:
+        // the first tool's prompt puts the table into digitizing, and an entered point reaches UIState as P.
+        [Fact]
+        public void ConnectedPromptsTheTableAndAnEnteredPointIsP()
+        {
+            using (var p = new LoopbackPlotter())
+            {
+                table = p.Plotter;
+                table.AddStateMagic("SendStatus", () => table.UIEvent("run-digitize", ""));
+                table.AddStateMagic("Digitizing", () => { state.HandleEvent("Digitizing"); p.Magic.Add("Digitizing"); });
+                table.AddEventMagic("EnterPoint", () => { state.HandleEvent("P"); p.Magic.Add("P " + table.X + "," + table.Y); return true; });
+                p.Handshake();
+
+                Assert.Equal("Poly:Tool", Send("Connected"));
+                p.Expect(p.Magic, "Digitizing");
+                p.Send("POS 2,3");
+                p.Send("KEY ENTER");
+                p.Expect(p.Magic, "P 2,3");
+                Assert.Equal("Poly:Tool First", string.Join(" ", entered));
+            }
         }
 
         string Send(params string[] events)

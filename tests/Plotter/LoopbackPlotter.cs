@@ -17,6 +17,9 @@ namespace Quaneren.Tests.M8
 	/// </summary>
 	sealed class LoopbackPlotter : IDisposable
 	{
+		/// <summary>The tests that use it run one at a time (one device address).</summary>
+		public const string Collection = "M8 device on loopback";
+
 		static readonly IPAddress Address = IPAddress.Parse("127.0.4.7");
 		const int Timeout = 5000;
 

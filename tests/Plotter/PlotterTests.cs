@@ -7,6 +7,7 @@ namespace Quaneren.Tests.M8
 	/// The M8 plotter as CommonServer, PlotterServer and DigitizerServer join it, loaded from the
 	/// real resources and talking to a device on loopback.
 	/// </summary>
+	[Collection(LoopbackPlotter.Collection)]
 	public class PlotterTests
 	{
 		[Fact]
