@@ -46,9 +46,11 @@ namespace Quaneren.Tests.Digitizer
                 table.AddStateMagic("SendStatus", () => table.UIEvent("run-digitize", ""));
                 table.AddStateMagic("Digitizing", () => { state.HandleEvent("Digitizing"); p.Magic.Add("Digitizing"); });
                 table.AddEventMagic("EnterPoint", () => { state.HandleEvent("P"); p.Magic.Add("P " + table.X + "," + table.Y); return true; });
-                p.Handshake();
-
+                p.Plotter.UILoaded();
+                p.Plotter.UIEvent("run-Connected", "");  // CommonServer: run-Connected, then Connected (DigitizeView)
                 Assert.Equal("Poly:Tool", Send("Connected"));
+                Assert.Equal("ID", p.Command());
+                p.Send("READY M8");
                 p.Expect(p.Magic, "Digitizing");
                 p.Send("POS 2,3");
                 p.Send("KEY ENTER");
