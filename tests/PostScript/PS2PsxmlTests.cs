@@ -84,6 +84,16 @@ namespace Quaneren.Tests.PostScript
 		}
 
 		[Fact]
+		public void EqAndNeCompareNumbersAndBooleansByValue()
+		{
+			bool ok;
+			PS2Psxml conv = PSFiles.Load("%!PS\n72 72 scale\n3 3 eq { 1 0 translate } if\n3 4 ne { 0 1 translate } if\n"
+				+ "3 3 ne { 10 10 translate } if\ntrue true eq { 1 1 translate } if\nnewpath 0 0 moveto 1 0 lineto stroke\nshowpage\n", out ok);
+			Assert.True(ok);
+			Assert.Equal("2,2 3,2", PSFiles.Points(PSFiles.Xml(conv)).Single());
+		}
+
+		[Fact]
 		public void ErrorKeepsEarlierPathsAndLogsTheHalt()
 		{
 			string log = Path.GetTempFileName();

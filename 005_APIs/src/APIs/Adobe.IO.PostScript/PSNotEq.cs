@@ -20,6 +20,10 @@ namespace Quaneren.IO.PostScript
 
                 context.Push(namB.Value != namA.Value);
             }
+            else if (A is PSNumber && B is PSNumber)
+                context.Push(((PSNumber)B).DoubleValue != ((PSNumber)A).DoubleValue);
+            else if (A is PSBool && B is PSBool)
+                context.Push(((PSBool)B).Value != ((PSBool)A).Value);
             else
                 context.Push(new PSBool(!Object.Equals(B, A)));
         }
