@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -63,7 +64,8 @@ namespace Quaneren.Tests.Ethernet
                     Assert.Equal(3, a.GetStream().Read(iac, 0, 3));
                     Assert.Equal(new byte[] { 255, 7, 0 }, iac);
                     Assert.True(SpinWait.SpinUntil(() => { lock (progress) return progress.Count == 2; }, 5000));
-                    Assert.Equal(new[] { 25, 75 }, progress);
+                    // with no synchronization context, BackgroundWorker raises its ticks on the pool, in any order
+                    Assert.Equal(new[] { 25, 75 }, progress.OrderBy(p => p));
 
                     com.Dispose();
 
