@@ -110,6 +110,17 @@ namespace Quaneren.Tests.Automaton
             Step(run, "Go", "T", "end");
         }
 
+        // An automaton of one state without events starts in that state, ended by the text's end or by a class.
+        [Theory]
+        [InlineData("")]
+        [InlineData("class C(x)\n    x\n        Go -> x\n")]
+        public void AutomatonOfOneStateStartsInIt(string next)
+        {
+            var run = Parse("automaton A\n    S \"s\"\n" + next);
+            Assert.Equal("S", run.Current.Value);
+            Assert.Equal("s", run.Current.Annotation);
+        }
+
         [Theory]
         [InlineData("state A\n", "Expected \"class\" or \"automaton\", got state.")]
         [InlineData("automaton 9\n", "Expected Identifier, got 9.")]

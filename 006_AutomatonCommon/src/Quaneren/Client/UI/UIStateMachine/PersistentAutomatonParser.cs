@@ -368,6 +368,8 @@ namespace Quaneren.UI.State
                                 if (tCurrent.Name == "class" || tCurrent.Name == "automaton")
                                 {
                                     ac = ac.WithState(tLastToken.Name.WithAnnotation(tAnnotation.Unquoted));
+                                    if (ct == "")
+                                        initialStates = initialStates.Cons(ac.Name, tLastToken.Name);
                                     tAnnotation = tBlank;
                                     HighlightPop(TokenType.State);
                                     s = State.None;
@@ -501,6 +503,8 @@ namespace Quaneren.UI.State
             if (s == State.InClassState)
             {
                 ac = ac.WithState(tLastToken.Name.WithAnnotation(tAnnotation.Unquoted));
+                if (ct == "")
+                    initialStates = initialStates.Cons(ac.Name, tLastToken.Name);
                 HighlightPop(TokenType.State);
             }
             _run = _run.WithClass(ac);
