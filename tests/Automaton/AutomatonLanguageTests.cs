@@ -121,6 +121,15 @@ namespace Quaneren.Tests.Automaton
             Assert.Equal("s", run.Current.Annotation);
         }
 
+        // Pick(Start, End, End) unifies a and b, which have no events of their own.
+        [Fact]
+        public void InstanceUnifiesVariablesWithoutEvents()
+        {
+            var run = Parse("class Pick(from, a, b)\n    from\n        Left -> a\n        Right -> b\n" +
+                "automaton Hall\n    Start\n        Walk -> End\n    End \"end\"\n    Pick(Start, End, End)\n");
+            Step(run, "Left", "End", "end");
+        }
+
         [Theory]
         [InlineData("state A\n", "Expected \"class\" or \"automaton\", got state.")]
         [InlineData("automaton 9\n", "Expected Identifier, got 9.")]

@@ -250,7 +250,7 @@ namespace Quaneren.UI.State
 
         private Annotated<IPersistentMap<E,Annotated<S>>> Unify(Id<Annotated<IPersistentMap<E,Annotated<S>>>>? a, Id<Annotated<IPersistentMap<E,Annotated<S>>>>? b)
         {
-            if (a == null) return b.Value.Value;
+            if (a == null) return (b ?? NewEmptyState("").Id()).Value;
             if (b == null) return a.Value.Value;
 
             return new Annotated<IPersistentMap<E,Annotated<S>>>(ListMap<E,Annotated<S>>.Prepend(a.Value.Value.Value, b.Value.Value.Value), a.Value.Value.Annotation);
