@@ -30,6 +30,12 @@ namespace Quaneren.Tests.Automaton
                 Calls.Add("exit Closed");
             }
 
+            [ExitLink("Opened")]
+            public void LeaveOpened()
+            {
+                Calls.Add("exit Opened");
+            }
+
             [EnterLink("Opened")]
             public void EnterOpened(double width)
             {
@@ -87,6 +93,19 @@ namespace Quaneren.Tests.Automaton
             machine.HandleEvent("Close");
             Assert.Empty(host.Calls);
             Assert.True(machine.Events.ContainsKey("Open"));
+        }
+
+        // Open has a link, so it passes the pre-event check where the automaton does not take it.
+        [Fact]
+        public void EventTheStateDoesNotTakeLeavesItsExitLinksAlone()
+        {
+            var host = new Host();
+            var machine = Machine(host);
+            machine.HandleEvent("Open", new object[] { "3", "2" });
+            host.Calls.Clear();
+            machine.HandleEvent("Open", new object[] { "3", "2" });
+            Assert.Equal(new[] { "link Open 3 2" }, host.Calls);
+            Assert.True(machine.Events.ContainsKey("Close"));
         }
 
         // Under Mono's WindowsBase: an event from another thread runs on the machine's dispatcher.

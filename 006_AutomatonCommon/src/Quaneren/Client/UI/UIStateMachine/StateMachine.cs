@@ -47,10 +47,10 @@ namespace Quaneren.UI.State
             if (!PreEvent(name, data))
                 return;
 
-            Exit(_automaton.Current.Value);
             var tryRun = _automaton.Run(name);
             if (tryRun.IsRight)
             {
+                Exit(_automaton.Current.Value);
                 _automaton = tryRun.Right;
                 Enter(_automaton.Current.Value, data);
             }
