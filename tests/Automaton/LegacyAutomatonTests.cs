@@ -70,6 +70,30 @@ namespace Quaneren.Tests.Automaton
                 "Locked ", "Confirm.Asking \"Are you sure?\"", "Closed \"shut\"" }, seen);
         }
 
+        // A state without events, last in its block: kept with its annotation.
+        [Theory]
+        [InlineData("")]
+        [InlineData("class C(x)\n    x\n        E -> x\n")]
+        public void StateWithoutEventsEndsItsBlock(string next)
+        {
+            var a = Parse("automaton A\n    S\n        Go -> T\n    T \"end\"\n" + next).Automatons.Single();
+            Assert.Equal("\"end\"", a.GetState("T").Annotation);
+        }
+
+        [Theory]
+        [InlineData("")]
+        [InlineData("    yes\n        Again -> Asking\n")]
+        public void PartialApplicationKeepsUnboundVariables(string yes)
+        {
+            var door = Parse("class Confirm(from, yes)\n    from\n        Delete -> Asking\n" + yes +
+                "    Asking\n        Yes -> yes\nautomaton Door\n    Locked\n        Unlock -> Locked\n    Confirm(Locked)\n")
+                .Automatons.Single();
+            Assert.Equal(new[] { "Confirm.yes" }, ((AutomatonClass)door).VariableStates.Select(s => s.Name));
+            door.Reset();
+            door.ActOnEvent("Confirm.Delete");
+            Assert.Equal("Confirm.Asking", door.Current.Name);
+        }
+
         [Theory]
         [InlineData("automaton A\n    S\n        E -> S\nautomaton A\n    S\n        E -> S\n", "Automaton A was already defined")]
         [InlineData("class C(a)\n    a\n        E -> a\nclass C(b)\n    b\n        E -> b\n", "Class C was already defined")]

@@ -517,6 +517,9 @@ namespace Quaneren.UI.State
 								{
 									if (cur.Name == "class" || cur.Name == "automaton")
 									{
+										ab.AddState(last.Name, annotation.Name);
+										annotation = noAnnotation;
+										HighlightPop(variables.Contains(last.Name) ? TokenType.Variable : TokenType.State);
 										state = State.None;
 										retry = true;
 										break;
@@ -689,6 +692,12 @@ namespace Quaneren.UI.State
 						last = cur;
 					}
 				}
+			}
+
+			if (state == State.InClassState)
+			{
+				ab.AddState(last.Name, annotation.Name);
+				HighlightPop(variables.Contains(last.Name) ? TokenType.Variable : TokenType.State);
 			}
 
 			AddAutomaton(ab);
