@@ -80,6 +80,7 @@ namespace Quaneren.Tests.Automaton
             Assert.Equal("\"end\"", a.GetState("T").Annotation);
         }
 
+        // Confirm(Locked) leaves yes unbound; in the second class yes also leads into Asking.
         [Theory]
         [InlineData("")]
         [InlineData("    yes\n        Again -> Asking\n")]

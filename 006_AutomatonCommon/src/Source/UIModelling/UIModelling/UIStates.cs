@@ -676,7 +676,7 @@ namespace Quaneren.UI.State {
 			foreach(var x in FindParents(s, (x) => !history.Contains(x))) {
 				history.Add(x);
 				if(VariableStates.Contains(x)) {
-					ls.Add(GetOriginalName(varMap[x]));
+					ls.Add(GetOriginalName(varMap.ContainsKey(x) ? varMap[x] : x));
 				}
 				else {
 					var ssa = GetNameTree(x, history, varMap);
@@ -724,7 +724,7 @@ namespace Quaneren.UI.State {
 			var abuilder = new AutomatonBuilder(owner);
 			abuilder.AddAutomaton(this, (s) =>
 				(varMap.ContainsKey(s) ? varMap[s] :
-					RememberFirst(s, new ImplementationState(Name, sourceNames[s], s))), (e, m) => new ImplementationEvent(Name, e, m));
+					RememberFirst(s, new ImplementationState(Name, sourceNames.ContainsKey(s) ? sourceNames[s] : "?", s))), (e, m) => new ImplementationEvent(Name, e, m));
 
 			// if the application is partial, keep the rest as variables.
 			foreach(var v in _variables.Skip(states.Count())) {
