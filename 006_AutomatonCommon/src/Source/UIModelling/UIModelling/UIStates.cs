@@ -448,7 +448,7 @@ namespace Quaneren.UI.State {
 			InitialState = states.First();
 			_states = new Dictionary<string, State>();
 			foreach(var s in states) {
-				if(s.Name == "_")
+				if(s.Name == "_" && events.ContainsKey(s))
 					_globalEvents.AddRange(events[s]);
 				_states[s.Name] = s;
 			}
