@@ -488,7 +488,10 @@ namespace Quaneren.UI.State {
 		/// </summary>
 		/// <param name="eventName"></param>
 		public void ActOnEvent(string eventName) {
-			SetState(GetState(CurrentEvents.First((e) => e.Name == eventName).Destination.Name));
+			var destination = CurrentEvents.First((e) => e.Name == eventName).Destination;
+			// a global event to "_" stays in the current state
+			if(destination.Name != "_")
+				SetState(GetState(destination.Name));
 		}
 		private void SetState(State state) {
 			Current = state;
