@@ -95,7 +95,8 @@ namespace Quaneren.UI.State
                             state = TokenState.InEscape;
                         else if (ch == '"')
                             state = TokenState.FinishQuote;
-                        t.Append(ch);
+                        if (state != TokenState.InEscape)
+                            t.Append(ch);
                         break;
                     case TokenState.FinishQuote:
                         return new Token(t.ToString(), indent);
