@@ -282,7 +282,8 @@ namespace Quaneren.UI.State {
 		public void AddAutomaton(Automaton graph) {
 			foreach(var s in graph.States) {
 				AddState(s);
-				foreach(var e in graph.GetEvents(s)) {
+				// each state's own events; the global ones once, in "_" alone
+				foreach(var e in graph.GetEvents(s).Except(s.Name == "_" ? new Event[0] : graph.GlobalEvents)) {
 					AddEvent(s, e);
 				}
 			}
@@ -556,9 +557,9 @@ namespace Quaneren.UI.State {
 		/// <param name="tw"></param>
 		public virtual void WriteAutomaton(TextWriter tw) {
 			tw.WriteLine("automaton " + Name);
-			foreach(var s in States) {
+			foreach(var s in States.Where((x) => x.Name != "_")) {
 				tw.WriteLine("    " + s.Name + " " + s.Annotation);
-				WriteAutomatonEvents(tw, GetEvents(s));
+				WriteAutomatonEvents(tw, GetEvents(s).Except(GlobalEvents));
 			}
 			Event[] gevents = GlobalEvents.ToArray();
 			if(gevents.Length > 0) {
@@ -744,9 +745,9 @@ namespace Quaneren.UI.State {
 
 		public override void WriteAutomaton(TextWriter tw) {
 			tw.WriteLine("class " + Name + "(" + string.Join(", ", VariableStates.Select((v) => v.Name).ToArray()) + ")");
-			foreach(var s in States) {
+			foreach(var s in States.Where((x) => x.Name != "_")) {
 				tw.WriteLine("    " + s.Name + " " + s.Annotation);
-				WriteAutomatonEvents(tw, GetEvents(s));
+				WriteAutomatonEvents(tw, GetEvents(s).Except(GlobalEvents));
 			}
 			Event[] gevents = GlobalEvents.ToArray();
 			if(gevents.Length > 0) {
