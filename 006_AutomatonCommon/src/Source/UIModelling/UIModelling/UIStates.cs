@@ -282,7 +282,8 @@ namespace Quaneren.UI.State {
 		public void AddAutomaton(Automaton graph) {
 			foreach(var s in graph.States) {
 				AddState(s);
-				foreach(var e in graph.GetEvents(s)) {
+				// each state's own events; the global ones once, in "_" alone
+				foreach(var e in graph.GetEvents(s).Except(s.Name == "_" ? new Event[0] : graph.GlobalEvents)) {
 					AddEvent(s, e);
 				}
 			}
@@ -448,7 +449,7 @@ namespace Quaneren.UI.State {
 			InitialState = states.First();
 			_states = new Dictionary<string, State>();
 			foreach(var s in states) {
-				if(s.Name == "_")
+				if(s.Name == "_" && events.ContainsKey(s))
 					_globalEvents.AddRange(events[s]);
 				_states[s.Name] = s;
 			}
@@ -488,7 +489,10 @@ namespace Quaneren.UI.State {
 		/// </summary>
 		/// <param name="eventName"></param>
 		public void ActOnEvent(string eventName) {
-			SetState(GetState(CurrentEvents.First((e) => e.Name == eventName).Destination.Name));
+			var destination = CurrentEvents.First((e) => e.Name == eventName).Destination;
+			// a global event to "_" stays in the current state
+			if(destination.Name != "_")
+				SetState(GetState(destination.Name));
 		}
 		private void SetState(State state) {
 			Current = state;
@@ -553,9 +557,9 @@ namespace Quaneren.UI.State {
 		/// <param name="tw"></param>
 		public virtual void WriteAutomaton(TextWriter tw) {
 			tw.WriteLine("automaton " + Name);
-			foreach(var s in States) {
+			foreach(var s in States.Where((x) => x.Name != "_")) {
 				tw.WriteLine("    " + s.Name + " " + s.Annotation);
-				WriteAutomatonEvents(tw, GetEvents(s));
+				WriteAutomatonEvents(tw, GetEvents(s).Except(GlobalEvents));
 			}
 			Event[] gevents = GlobalEvents.ToArray();
 			if(gevents.Length > 0) {
@@ -676,7 +680,7 @@ namespace Quaneren.UI.State {
 			foreach(var x in FindParents(s, (x) => !history.Contains(x))) {
 				history.Add(x);
 				if(VariableStates.Contains(x)) {
-					ls.Add(GetOriginalName(varMap[x]));
+					ls.Add(GetOriginalName(varMap.ContainsKey(x) ? varMap[x] : x));
 				}
 				else {
 					var ssa = GetNameTree(x, history, varMap);
@@ -724,7 +728,7 @@ namespace Quaneren.UI.State {
 			var abuilder = new AutomatonBuilder(owner);
 			abuilder.AddAutomaton(this, (s) =>
 				(varMap.ContainsKey(s) ? varMap[s] :
-					RememberFirst(s, new ImplementationState(Name, sourceNames[s], s))), (e, m) => new ImplementationEvent(Name, e, m));
+					RememberFirst(s, new ImplementationState(Name, sourceNames.ContainsKey(s) ? sourceNames[s] : "?", s))), (e, m) => new ImplementationEvent(Name, e, m));
 
 			// if the application is partial, keep the rest as variables.
 			foreach(var v in _variables.Skip(states.Count())) {
@@ -741,9 +745,9 @@ namespace Quaneren.UI.State {
 
 		public override void WriteAutomaton(TextWriter tw) {
 			tw.WriteLine("class " + Name + "(" + string.Join(", ", VariableStates.Select((v) => v.Name).ToArray()) + ")");
-			foreach(var s in States) {
+			foreach(var s in States.Where((x) => x.Name != "_")) {
 				tw.WriteLine("    " + s.Name + " " + s.Annotation);
-				WriteAutomatonEvents(tw, GetEvents(s));
+				WriteAutomatonEvents(tw, GetEvents(s).Except(GlobalEvents));
 			}
 			Event[] gevents = GlobalEvents.ToArray();
 			if(gevents.Length > 0) {
