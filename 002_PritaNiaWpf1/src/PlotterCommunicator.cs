@@ -59,10 +59,13 @@ namespace Quaneren.Plotting.Ethernet {
         Action _cleanup = null;
         public void Shutdown()
         {
+            Action cleanup;
             lock (_mapLock) {
-                if (_cleanup != null) {
-                    _cleanup();
-                }
+                cleanup = _cleanup;
+                _cleanup = null;
+            }
+            if (cleanup != null) {
+                cleanup();
             }
         }
         public event ProgressChangedEventHandler ConnectProgressChanged;
@@ -84,7 +87,7 @@ namespace Quaneren.Plotting.Ethernet {
             var handler = ConnectCompleted;
             if (handler != null) {
                 handler(this, new ConnectCompletedEventArgs(
-                    e.Error, e.Cancelled, (bool)e.Result));
+                    e.Error, e.Cancelled, e.Error == null && (bool)e.Result));
             }
         }
         private Func<bool, bool> Wrap(int p, Func<bool, bool> f)
@@ -290,11 +293,12 @@ namespace Quaneren.Plotting.Ethernet {
                 if (_map.TryGetValue(name, out info)) {
                     _map.Remove(name);
                     info.Cancel.Set();
-                    if (info.Thread.ManagedThreadId !=
-                        Thread.CurrentThread.ManagedThreadId) {
-                        info.Thread.Join();
-                    }
                 }
+            }
+            // joined outside the lock: the thread's message handler may be sending
+            if (info != null && info.Thread.ManagedThreadId !=
+                Thread.CurrentThread.ManagedThreadId) {
+                info.Thread.Join();
             }
             return true;
         }

@@ -109,6 +109,58 @@ namespace Quaneren.Tests.Ethernet
             }
         }
 
+        [Fact]
+        public void ShutdownEndsWhileAMessageHandlerSends()
+        {
+            TcpListener main = Listen("127.0.2.5", 23), alt = Listen("127.0.2.5", 29);
+            try
+            {
+                var com = new PlotterCommunicator();
+                var shuttingDown = new ManualResetEvent(false);
+                com.Message += (s, e) => { shuttingDown.WaitOne(); Thread.Sleep(300); com.SendMessage("ID\n"); };
+                Assert.True(Connect(com, "127.0.2.5", new List<int>()).Success);
+                using (var m = Accept(main))
+                {
+                    m.GetStream().Write(new byte[] { 79, 75, 10 }, 0, 3);   // O K LF
+                    Thread.Sleep(100);
+                    shuttingDown.Set();
+                    Assert.True(Task.Run(() => com.Shutdown()).Wait(Bound));
+                }
+            }
+            finally
+            {
+                main.Stop();
+                alt.Stop();
+            }
+        }
+
+        // runs what BackgroundWorker posts on the pool, keeping what a handler throws
+        sealed class Keeping : SynchronizationContext
+        {
+            public Exception Thrown;
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                base.Post(s => { try { d(s); } catch (Exception e) { Thrown = e; } }, state);
+            }
+        }
+
+        [Fact]
+        public void AConnectThatThrowsReportsItsErrorThroughCompleted()
+        {
+            var com = new PlotterCommunicator();
+            var context = new Keeping();
+            var done = new ManualResetEvent(false);
+            ConnectCompletedEventArgs result = null;
+            com.ConnectCompleted += (s, e) => { result = e; done.Set(); };
+            var t = new Thread(() => { SynchronizationContext.SetSynchronizationContext(context); com.ConnectAsync(null); });
+            t.Start();
+            t.Join();
+
+            Assert.True(done.WaitOne(Bound), "no completed event: " + context.Thrown);
+            Assert.IsType<NullReferenceException>(result.Error);
+            Assert.False(result.Success);
+        }
+
         // main refused, or main open and alt refused: the open main channel is closed again
         [Theory]
         [InlineData("127.0.2.3", false)]
