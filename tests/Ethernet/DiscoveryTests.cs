@@ -27,10 +27,11 @@ namespace Quaneren.Tests.Ethernet
             return BitConverter.GetBytes(local).Concat(BitConverter.GetBytes(remote)).Concat(IPAddress.Parse(ip).GetAddressBytes()).ToArray();
         }
 
+        // lo is 127.0.0.1/8: its broadcast address is 127.255.255.255
         [Fact]
         public void FindConnectionsFindsTheDeviceOnTheLoopbackBroadcast()
         {
-            using (var device = new Responder("127.0.1.5", "127.0.0.255"))
+            using (var device = new Responder("127.0.1.5", "127.255.255.255"))
             {
                 device.Connections = Connection(23, 40001, "127.0.0.1").Concat(Connection(29, 40002, "127.0.0.9")).ToArray();
                 var manager = new ConnectionManager(Loopback);

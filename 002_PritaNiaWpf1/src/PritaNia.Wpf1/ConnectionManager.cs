@@ -178,7 +178,8 @@ namespace Quaneren.Plotting.Ethernet
             let ip = iface.GetIPProperties()
             let ipv4info = ip.UnicastAddresses.First(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
             let ipv4bytes = ipv4info.Address.GetAddressBytes()
-            let broadcast = new IPAddress(new byte[] { ipv4bytes[0], ipv4bytes[1], ipv4bytes[2], 255 })
+            let maskbytes = ipv4info.IPv4Mask.GetAddressBytes()
+            let broadcast = new IPAddress(ipv4bytes.Select((b, i) => (byte)(b | ~maskbytes[i])).ToArray())
             select broadcast;
 
             // make an IPEndPoint out of each distinct address
