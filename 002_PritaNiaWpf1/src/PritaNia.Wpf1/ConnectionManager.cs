@@ -206,7 +206,7 @@ namespace Quaneren.Plotting.Ethernet
                 {
                     // check for possible incoming data
                     Thread.Sleep(sleepms);
-                    if (client.Available > 0)
+                    while (client.Available > 0)
                     {
                         var source = new IPEndPoint(IPAddress.Any, 0);
                         var data = client.Receive(ref source);
