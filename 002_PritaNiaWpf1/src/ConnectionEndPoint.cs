@@ -54,7 +54,9 @@ namespace Quaneren.Plotting.Ethernet {
 
         public void CancelAsync()
         {
-            _worker.CancelAsync();
+            if (_worker != null) {
+                _worker.CancelAsync();
+            }
         }
         public bool IsBusy {
             get { return (_worker != null && _worker.IsBusy); }
@@ -69,7 +71,7 @@ namespace Quaneren.Plotting.Ethernet {
                 using (UdpClient client = new UdpClient()) {
                     _worker.ReportProgress(10);
                     client.Connect(sendEndPoint);
-                    IPAddress mask =
+                    IPAddress mask = Mask ??
                         new IPAddress(new byte[]{ 255, 255, 255, 0 });
                     byte[] bytes = Encoding.ASCII.GetBytes("STNM").
                         Concat(mask.GetAddressBytes()).
@@ -98,7 +100,7 @@ namespace Quaneren.Plotting.Ethernet {
                         return;
                     }
                     double prog = (double)(30.0) * i /
-                        waitTime.TotalMilliseconds;
+                        (waitTime.TotalMilliseconds/iterationWait);
                     _worker.ReportProgress(20 + (int)prog);
                     if (listener.Available > 0) {
                         IPEndPoint froms = new IPEndPoint(IPAddress.Any, 0);
@@ -135,7 +137,7 @@ namespace Quaneren.Plotting.Ethernet {
                         return;
                     }
                     double prog = (double)(30.0) * i /
-                        waitTime.TotalMilliseconds;
+                        (waitTime.TotalMilliseconds/iterationWait);
                     _worker.ReportProgress(70 + (int)prog);
                 }
             }

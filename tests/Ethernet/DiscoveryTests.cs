@@ -97,7 +97,7 @@ namespace Quaneren.Tests.Ethernet
 
                 Assert.Null(result.Error);
                 Assert.False(result.Cancelled);
-                Assert.Equal(new[] { "STNM 255.255.255.0 Table7\0", "STIP 127.0.1.7 Table7\0", "ACKRONCE" }, device.Heard);
+                Assert.Equal(new[] { "STNM 255.255.0.0 Table7\0", "STIP 127.0.1.7 Table7\0", "ACKRONCE" }, device.Heard);
                 if (takesIt)
                 {
                     Assert.Equal("127.0.1.7", result.EndPoint.IPAddress.ToString());
