@@ -43,16 +43,20 @@ namespace Quaneren.Plotting.Ethernet
         public IEnumerable<ConnectionEndPoint> FindConnections(TimeSpan searchTime)
         {
             List<ConnectionEndPoint> results = null;
+            Exception error = null;
             EventWaitHandle handle = new EventWaitHandle(false, EventResetMode.ManualReset);
             EventHandler<FindConnectionsCompletedEventArgs> handler = (s, e) =>
             {
                 results = e.Result.ToList();
+                error = e.Error;
                 handle.Set();
             };
             FindConnectionsCompleted += handler;
             FindConnectionsAsync(searchTime);
             handle.WaitOne();
             FindConnectionsCompleted -= handler;
+            if (error != null)
+                throw new InvalidOperationException("Looking for connections failed.", error);
             return results.AsReadOnly();
         }
 
