@@ -28,7 +28,8 @@ namespace Quaneren.Tests.M8
 				"Key{0} = KEY $ \\s*([A-Z]+)\n" +
 				"Two{0}{1} = TWO $ (.)\n" +
 				"Ok = OK\n" +
-				"Late = OK then\n");
+				"Late = OK then\n" +
+				"Any{0} =$([0-9]+)\n");
 
 			Assert.Equal("XY(1.5,-2)", Match(h, "pos 1.5,-2"));
 			Assert.Null(Match(h, "POS 1.5"));
@@ -36,6 +37,7 @@ namespace Quaneren.Tests.M8
 			Assert.Null(Match(h, "TWO x"));
 			Assert.Equal("Ok()", Match(h, "OK then"));
 			Assert.Null(Match(h, "NOTHING"));
+			Assert.Equal("Any42(42)", Match(h, "42"));
 		}
 
 		[Fact]

@@ -60,7 +60,7 @@ namespace Quaneren.Plotting
             var iMoney = line.IndexOf("$");
             string prefix = "";
             string regex = "";
-            if (iMoney > 0)
+            if (iMoney >= 0)
             {
                 prefix = UnEscape(line.Substring(0, iMoney)).Trim();
                 regex = line.Substring(iMoney + 1).Trim();
