@@ -239,6 +239,7 @@ namespace Quaneren.Plotting
 			{
 				_plotter.UpdateUI -= _ui.UpdateData;
                 _plotter.Exit -= Plotter_Exit;
+				_ui.UserEvent -= _plotter.UIEvent;
 
 				_plotter.Shutdown();
 				_plotter = null;
