@@ -43,16 +43,20 @@ namespace Quaneren.Plotting.Ethernet
         public IEnumerable<ConnectionEndPoint> FindConnections(TimeSpan searchTime)
         {
             List<ConnectionEndPoint> results = null;
+            Exception error = null;
             EventWaitHandle handle = new EventWaitHandle(false, EventResetMode.ManualReset);
             EventHandler<FindConnectionsCompletedEventArgs> handler = (s, e) =>
             {
                 results = e.Result.ToList();
+                error = e.Error;
                 handle.Set();
             };
             FindConnectionsCompleted += handler;
             FindConnectionsAsync(searchTime);
             handle.WaitOne();
             FindConnectionsCompleted -= handler;
+            if (error != null)
+                throw new InvalidOperationException("Looking for connections failed.", error);
             return results.AsReadOnly();
         }
 
@@ -178,7 +182,8 @@ namespace Quaneren.Plotting.Ethernet
             let ip = iface.GetIPProperties()
             let ipv4info = ip.UnicastAddresses.First(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
             let ipv4bytes = ipv4info.Address.GetAddressBytes()
-            let broadcast = new IPAddress(new byte[] { ipv4bytes[0], ipv4bytes[1], ipv4bytes[2], 255 })
+            let maskbytes = ipv4info.IPv4Mask.GetAddressBytes()
+            let broadcast = new IPAddress(ipv4bytes.Select((b, i) => (byte)(b | ~maskbytes[i])).ToArray())
             select broadcast;
 
             // make an IPEndPoint out of each distinct address
@@ -205,7 +210,7 @@ namespace Quaneren.Plotting.Ethernet
                 {
                     // check for possible incoming data
                     Thread.Sleep(sleepms);
-                    if (client.Available > 0)
+                    while (client.Available > 0)
                     {
                         var source = new IPEndPoint(IPAddress.Any, 0);
                         var data = client.Receive(ref source);
