@@ -20,7 +20,7 @@ namespace Quaneren.PatternSmith2005v76
 		
 		public AsymKey()
 		{
-			rsaKey = RSA.Create();
+			rsaKey = new RSACryptoServiceProvider( 2048 );
 		}
 		[SuppressMessage("Microsoft.Performance", "CA1804:RemoveUnusedLocals", MessageId = "oskOneTimeKey")]
 		private SymKey OneTimeKey
@@ -43,7 +43,7 @@ namespace Quaneren.PatternSmith2005v76
 				{
 				byte[] daBytes;
 
-					daBytes = rsaKey.EncryptValue( Encoding.UTF8.GetBytes( OneTimeKey.InnerXmlWithHeader ) );
+					daBytes = rsaKey.Encrypt( Encoding.UTF8.GetBytes( OneTimeKey.InnerXmlWithHeader ), RSAEncryptionPadding.OaepSHA1 );
 					strHeader = Convert.ToBase64String( daBytes );
 				}
 				return strHeader;
@@ -55,12 +55,13 @@ namespace Quaneren.PatternSmith2005v76
 				byte[] daBytes2;
 
 				daBytes = Convert.FromBase64String( value );
-				daBytes2 = rsaKey.DecryptValue( daBytes );
+				daBytes2 = rsaKey.Decrypt( daBytes, RSAEncryptionPadding.OaepSHA1 );
 				if ( daBytes2 != null )
 				{
 				string strDecXml = Encoding.UTF8.GetString( daBytes2 );
 
 					skOneTimeKey = LoadWithHeader( strDecXml ) as SymKey;
+					strHeader = value;
 				}
 				else
 				{

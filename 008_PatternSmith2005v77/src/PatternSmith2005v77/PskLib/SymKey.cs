@@ -7,7 +7,7 @@ namespace Quaneren.PatternSmith2005v76
 	using System.Security.Cryptography;
 	using System.Globalization;
 
-	// One-time AES-128 key; its InnerXmlWithHeader must stay under the 128 bytes of a 1024-bit RSA modulus.
+	// One-time AES-128 key; its InnerXmlWithHeader must stay within the 214 bytes that OAEP (SHA-1) carries under AsymKey's 2048-bit RSA key.
 	public class SymKey : AbstKey
 	{
 		private const string Namespace = "http://quaneren.biz/symkey";
