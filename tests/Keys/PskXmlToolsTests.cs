@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using System.Xml;
 using Quaneren.Security.Unlock;
 using Xunit;
@@ -99,6 +100,13 @@ namespace Quaneren.Tests.Keys
                 var doc = new XmlDocument();
                 PskXmlTools.SafeLoad(doc, path);
                 Assert.Equal("<Targets n=\"3\" />", doc.OuterXml);
+
+                // held open elsewhere: waited for
+                var held = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+                var again = new XmlDocument();
+                using (new Timer(_ => held.Close(), null, 500, Timeout.Infinite))
+                    PskXmlTools.SafeLoad(again, path, 5);
+                Assert.Equal(doc.OuterXml, again.OuterXml);
                 File.Delete(path);
                 Assert.Throws<FileNotFoundException>(() => PskXmlTools.SafeLoad(new XmlDocument(), path, 1));
             }

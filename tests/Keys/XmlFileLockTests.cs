@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using System.Xml;
 using Quaneren.Security.Unlock;
 using Xunit;
@@ -25,6 +26,29 @@ namespace Quaneren.Tests.Keys
                 back.Load(path);
                 Assert.Equal(doc.DocumentElement.OuterXml, back.DocumentElement.OuterXml);
                 File.AppendAllText(path, "<!-- released -->");
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void LockWaitsForAFileHeldOpenElsewhere()
+        {
+            string path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(path, "<Targets/>");
+                var held = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+                using (new Timer(_ => held.Close(), null, 500, Timeout.Infinite))
+                {
+                    var fl = new XmlFileLock(path);
+                    var doc = new XmlDocument();
+                    fl.Lock(doc, 5);
+                    fl.Release();
+                    Assert.Equal("<Targets />", doc.OuterXml);
+                }
             }
             finally
             {

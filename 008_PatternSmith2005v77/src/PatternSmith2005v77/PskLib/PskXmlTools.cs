@@ -186,7 +186,8 @@ namespace Quaneren.Security.Unlock
 						dom.Load( fs );
 					}
 				}
-				catch( UnauthorizedAccessException )
+				// a file held open by another process (sharing violation) is waited for, as one it may not open is
+				catch( Exception e ) when ( e is UnauthorizedAccessException || ( e is IOException && e.HResult == unchecked( (int) 0x80070020 ) ) )
 				{
 					if ( i == secTimeOut - 1 )
 					{

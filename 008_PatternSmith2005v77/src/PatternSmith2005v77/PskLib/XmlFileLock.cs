@@ -51,7 +51,8 @@ namespace Quaneren.Security.Unlock
 					dom.Load( _fs );
 					_fs.Seek( 0, SeekOrigin.Begin );
 				}
-				catch( UnauthorizedAccessException )
+				// a file held open by another process (sharing violation) is waited for, as one it may not open is
+				catch( Exception e ) when ( e is UnauthorizedAccessException || ( e is IOException && e.HResult == unchecked( (int) 0x80070020 ) ) )
 				{
 					if ( i == secTimeOut - 1 )
 					{
@@ -59,6 +60,11 @@ namespace Quaneren.Security.Unlock
 					}
 					Thread.Sleep( 1000 );
 					continue;
+				}
+				catch( XmlException )
+				{
+					Release();
+					throw;
 				}
 				break;
 			}
