@@ -29,9 +29,11 @@ namespace WpfPlotUI.AdvantageUI
 		/// <summary>
 		/// Initializes a new instance of the KeypadControl class
 		/// </summary>
-		public KeypadControl()
+		/// <param name="enableTableControls">Make the two plot buttons repeat the last table and start the next one (captions and ids) instead of plotting the current table and the selection.</param>
+		public KeypadControl(bool enableTableControls)
 		{
 			InitializeComponent();
+			EnableTableMessages = enableTableControls;
 
 			var map = new Dictionary<string, UIElement>()
 			{
@@ -59,11 +61,9 @@ namespace WpfPlotUI.AdvantageUI
 		/// <summary>
 		/// Initializes a new instance of the KeypadControl class
 		/// </summary>
-		/// <param name="enableTableControls">Show the repeat and next table captions on the two plot buttons instead of the current table and selection captions.</param>
-		public KeypadControl(bool enableTableControls)
-			: this()
+		public KeypadControl()
+			: this(false)
 		{
-			EnableTableMessages = enableTableControls;
 		}
 
 		void SetPosition(string data)
