@@ -145,7 +145,7 @@ namespace WpfPlotUI
 				return;
 			// remove old plotter control
 			bool visible = _window != null && _window.IsVisible;
-			if (visible)
+			if (_window != null)
 			{
 				if (_window is PlotWindow)
 				{
