@@ -58,14 +58,17 @@ namespace Quaneren.Psxml.Interop
                         }
 
                     }
-                    catch (PsxmlException)
+                    catch (PsxmlException e)
                     {
+                        MessageBox.Show("The file could not be converted.\n" + e.Message, "PS import", MessageBoxButtons.OK, MessageBoxIcon.Stop);
                     }
-                    catch (IOException)
+                    catch (IOException e)
                     {
+                        MessageBox.Show("The file could not be read.\n" + e.Message, "PS import", MessageBoxButtons.OK, MessageBoxIcon.Stop);
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        MessageBox.Show("The file could not be imported.\n" + e.Message, "PS import", MessageBoxButtons.OK, MessageBoxIcon.Stop);
                     }
                 }
             }
