@@ -45,6 +45,7 @@ namespace Quaneren.IO.PostScript
     public class PSASCIIHexFilter : PSFilter
     {
         private PSFile _src;
+        private bool _bEOD;
 
         public PSASCIIHexFilter(PSFile source)
         {
@@ -59,12 +60,16 @@ namespace Quaneren.IO.PostScript
             char c;
             bool toggle = false;
             int nlo = 0;
-            while(true) {
+            while(!_bEOD) {
                 int nRead = _src.Read();
                 if(nRead < 0) {
                     return -1;
                 }
                 c = char.ToLower((char)nRead);
+                if(c == '>') {
+                    _bEOD = true;
+                    break;
+                }
                 int i = strHex.IndexOf(c);
                 if(i >= 0) {
                     if(toggle) {
@@ -76,6 +81,7 @@ namespace Quaneren.IO.PostScript
                     }
                 }
             }
+            return toggle ? nlo*16 : -1;
         }
     }
 
@@ -99,13 +105,16 @@ namespace Quaneren.IO.PostScript
         }
         
         public override int ReadCore() {
-            //EOD reached.  If there's an EOD, but no one's bothering to read the buffer, tough on them.
-            if(_bEOD) {
+            //EOD reached, and the last group handed out.
+            if(_bEOD && _i >= _buf.Length) {
                 return -1;
             }
 
             if(_buf == null || _i >= _buf.Length) {
                 int c = _src.Read();
+                while(c >= 0 && char.IsWhiteSpace((char)c)) {
+                    c = _src.Read();
+                }
                 if(c < 0) {             //EOF?  Yep, then that's pain.  But wait, ... this means no EOD.  Oh well.
                     return -1;
                 }
@@ -130,6 +139,9 @@ namespace Quaneren.IO.PostScript
                             b[i] = (uint)(c-33);
                             strRead += (char)c;
                         }
+                        else {
+                            i--;
+                        }
                     }
                     uint f = 0;
                     for(int i = 0; i < n; i++)
@@ -150,7 +162,7 @@ namespace Quaneren.IO.PostScript
                     _buf = new string(cArr);
                 }
             }
-            return _buf[_i++];
+            return _i < _buf.Length ? _buf[_i++] : -1;
         }
     }
 
@@ -235,12 +247,12 @@ namespace Quaneren.IO.PostScript
                 return -1;
             }
             if(_strEOD.Length == 0) {
-                if(_nEOD > 0) {
-                    _nEOD--;
-                } 
                 if(_nEOD == 0) {
                     return -1;
                 }
+                if(_nEOD > 0) {
+                    _nEOD--;
+                } 
                 return _buf[_i++];
             }
 
@@ -255,7 +267,7 @@ namespace Quaneren.IO.PostScript
                 if(_i > 0) { 
                     _buf = new PSString(_buf.StringValue.Substring(_i) + this.BufferedRead().StringValue);
                 } else {
-                    _buf = new PSString(this.BufferedRead().StringValue);
+                    _buf = new PSString(_buf.StringValue + this.BufferedRead().StringValue);
                 }
                 _i = 0;
             }
@@ -285,13 +297,15 @@ namespace Quaneren.IO.PostScript
 
         }
         public override PSString BufferedRead() {
-            string str;
-            while(!_file.ReadLine(out str)) {
-                if(str.Length > 0) {
+            System.Text.StringBuilder str = new System.Text.StringBuilder();
+            int c;
+            while((c = _file.Read()) >= 0) {
+                str.Append((char)c);
+                if(c == '\n' || c == '\r') {
                     break;
                 }
             }
-            return new PSString(str);
+            return new PSString(str.ToString());
         }
         public override void Dump() {
             ImportLog.WriteLine("PSFileFromFile");
