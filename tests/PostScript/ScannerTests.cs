@@ -1,3 +1,4 @@
+using System.IO;
 using Quaneren.IO.PostScript;
 using Xunit;
 
@@ -27,6 +28,22 @@ namespace Quaneren.Tests.PostScript
 		public void FiltersDeliverTheirDataAndStopAtItsEnd(string source, string data, string points)
 		{
 			Assert.Equal(points, Draw("{ " + source + " filter 8 string readstring pop draw } exec\n" + data));
+		}
+
+		[Fact]
+		public void OctalEscapesTakeOneToThreeDigits()
+		{
+			Assert.Equal("1,2 3,4 5,0", Draw("(\\1\\02\\003\\4x) draw\n"));
+		}
+
+		[Fact]
+		public void PdfFileIsClosedOnceDecoded()
+		{
+			PS2Psxml conv = new PS2Psxml(false, true, true, true, 1000, true);
+			using(FileStream fs = File.OpenRead(PSFiles.Data("shapes.pdf"))) {
+				Assert.True(conv.Load(fs));
+				Assert.False(fs.CanRead);
+			}
 		}
 	}
 }

@@ -113,13 +113,14 @@ namespace Quaneren.IO.PostScript {
 				return "\x0A";
 			}
 			if(Char.IsNumber(c)) {
-				str+=ReadChar();
-				str+=ReadChar();
+				while(str.Length<3 && _file.Peek()>='0' && _file.Peek()<='7') {
+					str+=ReadChar();
+				}
 				if(this.GetCharFromOctal(str, out c)) {
 					return c.ToString();
 				}
 			}
-			throw new PsxmlException("Unknown escape code: \\"+str);
+			return str;
 		}
 		
 		public int GetHexDigit(char c) {
@@ -146,7 +147,7 @@ namespace Quaneren.IO.PostScript {
 					
 				} else if(c=='>') {
 					if(nDigit>=0) 
-						sb.Append('\0');
+						sb.Append((char)(nDigit*16));
 					sb.Append(')');
 					
 					return sb.ToString();
@@ -361,7 +362,7 @@ namespace Quaneren.IO.PostScript {
 				return _bInAIFile;
 			}
 			set {
-				_bInAIFile = true;
+				_bInAIFile = value;
 			}
 		}
 
@@ -526,10 +527,10 @@ namespace Quaneren.IO.PostScript {
 		}
 		private void DoDecode() {
 			ImportLog.WriteLine("Decoding...");
-			string strDecodedPath = Path.GetTempFileName();
 			DecodeFirst = false;
 
 			if(_sr!=null) {
+				string strDecodedPath = Path.GetTempFileName();
 				_sr.BaseStream.Seek(0, SeekOrigin.Begin);
 
 				DecodePDF.DecodePDF objD = new DecodePDF.DecodePDF();
@@ -541,6 +542,7 @@ namespace Quaneren.IO.PostScript {
 
 				IsTempFile = true;
 				CleanUpTempFile();
+				_sr.Close();
 				_sr = new StreamReader(strDecodedPath);
 				_file = new PSTextFile(_sr);
 				IsTempFile = true;
@@ -651,6 +653,8 @@ namespace Quaneren.IO.PostScript {
 				ImportLog.WriteLine("");
 				
 				bResult = false;
+				_file.Close();
+				CleanUpTempFile();
 			} catch(Quaneren.IO.PostScript.PsxmlQuitException ex) {
 				ImportLog.WriteLine("HALT:"+ex.Message);
 				_file.Close();
