@@ -250,7 +250,7 @@ namespace Quaneren.IO.PostScript {
 		}
 
 		public override string ToString() {
-			return DoubleValue.ToString();
+			return DoubleValue.ToString(System.Globalization.CultureInfo.InvariantCulture);
 		}
 
 		public override void Dump() {
@@ -278,7 +278,9 @@ namespace Quaneren.IO.PostScript {
 				
 				string strValue = m.Groups["v"].Value;
 				int nValue = 0;
-				GetRadixNumber(nBase, strValue, out nValue);
+				if(!GetRadixNumber(nBase, strValue, out nValue)) {
+					return null;
+				}
 				
 				if(nValue > int.MaxValue) {
 					return new PSDouble(x);
@@ -288,15 +290,17 @@ namespace Quaneren.IO.PostScript {
 			objReg = new Regex("^(?<v>(\\+|-)?(\\d+))$", RegexOptions.None);
 			m = objReg.Match(str);
 			if(m.Success) {
-				int nValue = int.Parse(m.Groups["v"].Value);
-				return new PSInt(nValue);
+				int nValue;
+				if(int.TryParse(m.Groups["v"].Value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out nValue)) {
+					return new PSInt(nValue);
+				}
 			}
 
 			objReg = new Regex("^(\\+|\\-)?(\\d)*(\\.(\\d)*)?((e|E)(\\+|\\-)?(\\d)+)?$", RegexOptions.None);
 			Match m2 = objReg.Match(str);
 			if(m2.Success) {
 				try {
-					x = Double.Parse(str);
+					x = Double.Parse(str, System.Globalization.CultureInfo.InvariantCulture);
 					return new PSDouble(x);
 				} catch(FormatException) {
 				}
@@ -461,7 +465,7 @@ namespace Quaneren.IO.PostScript {
 
 		public override int GetHashCode()
 		{
-			return StringValue.GetHashCode();
+			return StringValue.TrimEnd('\0').GetHashCode();
 		}
 
 		public override bool Equals(object obj)
