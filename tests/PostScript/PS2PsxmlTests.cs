@@ -93,6 +93,23 @@ namespace Quaneren.Tests.PostScript
 			Assert.Equal("2,2 3,2", PSFiles.Points(PSFiles.Xml(conv)).Single());
 		}
 
+		// The one path drawn by a program that runs to its end.
+		static string OnlyPath(string ps)
+		{
+			bool ok;
+			PS2Psxml conv = PSFiles.Load(ps, out ok);
+			Assert.True(ok);
+			return PSFiles.Points(PSFiles.Xml(conv)).Single();
+		}
+
+		[Fact]
+		public void NumberOperatorsFollowPostScript()
+		{
+			// atan in degrees 0..360, idiv truncates, round takes the greater at .5, cvr takes a real, for may run zero times
+			Assert.Equal("270,-3 3,2.5", OnlyPath("%!PS\n72 72 scale\nnewpath -1 0 atan -7 2 idiv moveto 2.5 round 2.5 cvr lineto\n"
+				+ "1 1 0 { 0 lineto } for stroke\n"));
+		}
+
 		[Fact]
 		public void ErrorKeepsEarlierPathsAndLogsTheHalt()
 		{

@@ -27,7 +27,7 @@ namespace Quaneren.IO.PostScript
 				PSInt psInt = obj as PSInt;
 				obj = new PSDouble(psInt.Value);
 			}
-			else
+			else if (!(obj is PSDouble))
 			{
 				throw new PsxmlException("Expected string|int|real, Got \"" + obj.ToString() + "\"");
 			}

@@ -49,7 +49,7 @@ namespace Quaneren.IO.PostScript
 			double lim = context.PopD();
 			double incr = context.PopD();
 			double init = context.PopD(); 
-			if (lim != init && Math.Sign(lim - init) != Math.Sign(incr))
+			if (incr == 0 && lim >= init)
 			{
 				if (incr < 0)
 				{

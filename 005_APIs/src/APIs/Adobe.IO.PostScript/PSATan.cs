@@ -13,7 +13,7 @@ namespace Quaneren.IO.PostScript
             double A = context.PopD();
             double B = context.PopD();
 
-            context.Push(PSNumber.FromValue(Math.Atan2(B, A)));
+            context.Push(PSNumber.FromValue((Math.Atan2(B, A) * 180.0 / Math.PI + 360.0) % 360.0));
         }
     }
 }

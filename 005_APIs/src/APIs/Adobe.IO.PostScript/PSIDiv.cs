@@ -14,7 +14,7 @@ namespace Quaneren.IO.PostScript
             int a = context.PopI();
 
             // return int division
-            context.Push((int)Math.Floor(((double)a) / ((double)b)));
+            context.Push(a / b);
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Quaneren.IO.PostScript
         {
             double A = context.PopD();
 
-            context.Push(PSNumber.FromValue(Math.Round(A)));
+            context.Push(PSNumber.FromValue(Math.Floor(A + 0.5)));
         }
     }
 }
