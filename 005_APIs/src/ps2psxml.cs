@@ -50,7 +50,7 @@ namespace Quaneren.IO.PostScript
             ImportLog.Write(this.ToString());
         }
 
-        public override PSObject Copy() { return new PSName(String.Copy(_strValue)); }
+        public override PSObject Copy() { return new PSName(String.Copy(ToString())); }
 
         public override void Exec(PSContext context)
         {
@@ -313,8 +313,7 @@ namespace Quaneren.IO.PostScript
         public override void Exec(PSContext context)
         {
             PSMatrix psm = context.PopMatrix();
-            psm.Set(context.CurrentGraphics.DefaultMatrix);
-            context.CurrentGraphics.CurrentMatrix = psm;
+            context.CurrentGraphics.CurrentMatrix.Set(psm);
         }
     }
 
@@ -869,14 +868,17 @@ namespace Quaneren.IO.PostScript
 
         private System.Collections.SortedList _slDict;
 
+        // names (strings) and integers can key one dictionary: keys of different types are ordered by type
+        private static readonly IComparer KeyOrder = Comparer<object>.Create((a, b) => a.GetType() == b.GetType() ? Comparer.Default.Compare(a, b) : String.CompareOrdinal(a.GetType().FullName, b.GetType().FullName));
+
         public PSDictionary()
         {
-            _slDict = new System.Collections.SortedList();
+            _slDict = new System.Collections.SortedList(KeyOrder);
         }
 
         public PSDictionary(int n)
         {
-            _slDict = new System.Collections.SortedList(n);
+            _slDict = new System.Collections.SortedList(KeyOrder, n);
         }
 
         public override PSObject Copy() { return this; }
@@ -911,6 +913,7 @@ namespace Quaneren.IO.PostScript
             if (objKeyPS != null) return objKeyPS;
             String strName = objKey as String;
             if (strName != null) return new PSName("/" + strName);
+            if (objKey is int) return new PSInt((int)objKey);
             if (objKey == null) throw new PsxmlException("<null> as key in Dictionary!");
             throw new PsxmlException("Illegal key in Dictionary: " + objKey.ToString());
         }

@@ -111,6 +111,21 @@ namespace Quaneren.Tests.PostScript
 		}
 
 		[Fact]
+		public void SetmatrixSetsTheGivenMatrix()
+		{
+			Assert.Equal("1,1 2,1", OnlyPath("%!PS\n72 72 translate matrix currentmatrix 144 0 translate setmatrix\n"
+				+ "newpath 0 0 moveto 72 0 lineto stroke\n"));
+		}
+
+		[Fact]
+		public void DictionariesAndCopiesKeepTheirKeysAndKinds()
+		{
+			// a name and an integer key in one dictionary; copy into a new one; a copied literal name stays literal
+			Assert.Equal("1,3 5,0", OnlyPath("%!PS\n72 72 scale\n/d 2 dict def d /x 1 put d 2 3 put\n/e d 2 dict copy def d /x 7 put\n"
+				+ "newpath e /x get e 2 get moveto /y 0 index xcheck { 9 } { 5 } ifelse 0 lineto pop stroke\n"));
+		}
+
+		[Fact]
 		public void ErrorKeepsEarlierPathsAndLogsTheHalt()
 		{
 			string log = Path.GetTempFileName();

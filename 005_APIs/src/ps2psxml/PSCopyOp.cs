@@ -30,6 +30,16 @@ namespace Quaneren.IO.PostScript
 				PSObjectArray arrayB = context.PopA();
 				ExecCopySub(context, arrayB, arrayA);
 			}
+			PSDictionary dictA = objA as PSDictionary;
+			if (dictA != null)
+			{
+				PSDictionary dictB = context.PopDict();
+				ExecCopySub(context, dictB, dictA);
+			}
+			else if (strA == null && arrayA == null)
+			{
+				throw new PsxmlException("Expected int|string|array|dict, Got \"" + objA.ToString() + "\"");
+			}
 		}
 
 		void ExecCopySub(PSContext context, PSString strA, PSString strB)
@@ -60,6 +70,15 @@ namespace Quaneren.IO.PostScript
 			PSObjectArray tempArray = new PSObjectArray();
 			tempArray.Objects = tempObjs;
 			context.Push(tempArray);
+		}
+
+		void ExecCopySub(PSContext context, PSDictionary dictA, PSDictionary dictB)
+		{
+			foreach(System.Collections.DictionaryEntry de in dictA.List)
+			{
+				dictB.Push(de.Value as PSObject, PSDictionary.KeyObject(de.Key));
+			}
+			context.Push(dictB);
 		}
 
 		void ExecCopyN(PSContext context)
