@@ -126,6 +126,19 @@ namespace Quaneren.Tests.PostScript
 		}
 
 		[Fact]
+		public void FilesReadCrLfLinesHexStringsAndLzwData()
+		{
+			PSTextFile file = new PSTextFile(new StringReader("%!PS\r\nnext\r\n"));
+			Assert.Equal("%!PS", file.ReadLine());
+			Assert.Equal("next", file.ReadLine());
+
+			// readline, readhexstring and the LZWDecode filter (which drains its data) on the current file
+			Assert.Equal("0,0 4,0 3,4", OnlyPath("%!PS\r\n/buf 8 string def\r\n/rd { currentfile buf readline pop pop currentfile buf readline pop } def\r\n"
+				+ "72 72 scale newpath 0 0 moveto rd\r\nabcd\r\nlength 0 lineto currentfile 2 string readhexstring\r\n0304\r\n"
+				+ "pop dup 0 get exch 1 get lineto stroke currentfile /LZWDecode filter pop\r\nnot PostScript\r\n"));
+		}
+
+		[Fact]
 		public void ErrorKeepsEarlierPathsAndLogsTheHalt()
 		{
 			string log = Path.GetTempFileName();

@@ -46,7 +46,7 @@ namespace Quaneren.IO.PostScript
         /// /////////////////////////////////////////////////////////
         public virtual void flush() {
             do {
-            } while(ReadCore() > 0);
+            } while(Read() > 0);
         }
         
         /// <summary>
@@ -128,6 +128,9 @@ namespace Quaneren.IO.PostScript
                     break;
                 }
                 else if(b == '\n' || b == '\r') {
+                    if(b == '\r' && this.Peek() == '\n') {
+                        this.Read();
+                    }
                     break;
                 }
                 strBuilder.Append ((char)b);
@@ -161,6 +164,9 @@ namespace Quaneren.IO.PostScript
                 }
                 else if(b == '\n' || b == '\r')
                 {
+                    if(b == '\r' && this.Peek() == '\n') {
+                        this.Read();
+                    }
                     bEOL = true;
                     break;
                 }
@@ -214,7 +220,7 @@ namespace Quaneren.IO.PostScript
         public PSString ReadHexString(PSString str) {
             int i = 0;
             for(; i < str.Length; i++)  {
-                int b = this.Read();
+                int b = this.ReadHexPair();
                 if(b < 0 || b > 0xff) {
                         break;
                 }

@@ -37,7 +37,7 @@ namespace Quaneren.IO.PostScript
                 case "DCTDecode":
                     EmptyDecode(context);
                     break;
-                case "LWZDecode":
+                case "LZWDecode":
                     EmptyDecode(context);
                     break;
                 default:
