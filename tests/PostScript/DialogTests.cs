@@ -57,6 +57,17 @@ namespace Quaneren.Tests.PostScript
 				Assert.Equal(600, dlg.DeviceResolution);
 			}
 		}
+
+		[Fact]
+		public void ResolutionSetBeforeShowingIsKept()
+		{
+			using(PSOptionsDlg dlg = new PSOptionsDlg()) {
+				dlg.DeviceResolution = 600;
+				dlg.Show();
+				Assert.Equal(600, dlg.DeviceResolution);
+				Assert.Equal("600", Control<TextBox>(dlg, "textBox1").Text);
+			}
+		}
 	}
 
 	[Collection("PostScript")]

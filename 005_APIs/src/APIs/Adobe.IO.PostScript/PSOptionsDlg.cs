@@ -233,7 +233,10 @@ namespace Quaneren.IO.PostScript
 
 		private void PSOptionsDlg_Load(object sender, System.EventArgs e)
 		{
-			DeviceResolution = 1000;
+			if (_dpi < 0)
+			{
+				DeviceResolution = 1000;
+			}
 		}
 
         private void textBox1_TextChanged(object sender, System.EventArgs e)
