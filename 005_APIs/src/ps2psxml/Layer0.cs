@@ -158,6 +158,15 @@ namespace Quaneren.IO.PostScript
 					context.Push(true);
 				}
 			}
+			else if (obj is PSFile)
+			{
+				PSObject newObj = new PSScanner(context, obj as PSFile).GetNextObject();
+				if (newObj != null)
+				{
+					context.Push(newObj is PSPushProc ? (newObj as PSPushProc).Value : newObj);
+				}
+				context.Push(newObj != null);
+			}
 			else
 			{
 				context.Push(false);

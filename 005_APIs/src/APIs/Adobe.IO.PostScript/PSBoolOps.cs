@@ -67,11 +67,11 @@ namespace Quaneren.IO.PostScript
 
             if (bit > 0)
             {
-                context.Push(new PSInt(num << bit));
+                context.Push(new PSInt(bit < 32 ? num << bit : 0));
             }
             else if (bit < 0)
             {
-                context.Push(new PSInt(num >> Math.Abs(bit)));
+                context.Push(new PSInt(bit > -32 ? num >> Math.Abs(bit) : 0));
             }
             else
                 context.Push(new PSInt(num)); // if zero, simply push old value back on stack

@@ -59,9 +59,9 @@ namespace Quaneren.IO.PostScript
 						strLast = _strLogPath;
 					}
 
-					if ( x == 10 )
+					if ( x == 10 && new FileInfo( _strLogPath ).Length >= 100000 )
 					{
-						// wrap around, destroy the old.
+						// wrap around once the last is full, destroy the old.
 						for ( x = 0; x < 10 ; x++ )
 						{
 							_strLogPath = Path.Combine( strLogDir, String.Format ( "ImportLog{0:00}.txt", x ) );
