@@ -93,6 +93,51 @@ namespace Quaneren.Tests.PostScript
 			Assert.Equal("2,2 3,2", PSFiles.Points(PSFiles.Xml(conv)).Single());
 		}
 
+		// The one path drawn by a program that runs to its end.
+		static string OnlyPath(string ps)
+		{
+			bool ok;
+			PS2Psxml conv = PSFiles.Load(ps, out ok);
+			Assert.True(ok);
+			return PSFiles.Points(PSFiles.Xml(conv)).Single();
+		}
+
+		[Fact]
+		public void NumberOperatorsFollowPostScript()
+		{
+			// atan in degrees 0..360, idiv truncates, round takes the greater at .5, cvr takes a real, for may run zero times
+			Assert.Equal("270,-3 3,2.5", OnlyPath("%!PS\n72 72 scale\nnewpath -1 0 atan -7 2 idiv moveto 2.5 round 2.5 cvr lineto\n"
+				+ "1 1 0 { 0 lineto } for stroke\n"));
+		}
+
+		[Fact]
+		public void SetmatrixSetsTheGivenMatrix()
+		{
+			Assert.Equal("1,1 2,1", OnlyPath("%!PS\n72 72 translate matrix currentmatrix 144 0 translate setmatrix\n"
+				+ "newpath 0 0 moveto 72 0 lineto stroke\n"));
+		}
+
+		[Fact]
+		public void DictionariesAndCopiesKeepTheirKeysAndKinds()
+		{
+			// a name and an integer key in one dictionary; copy into a new one; a copied literal name stays literal
+			Assert.Equal("1,3 5,0", OnlyPath("%!PS\n72 72 scale\n/d 2 dict def d /x 1 put d 2 3 put\n/e d 2 dict copy def d /x 7 put\n"
+				+ "newpath e /x get e 2 get moveto /y 0 index xcheck { 9 } { 5 } ifelse 0 lineto pop stroke\n"));
+		}
+
+		[Fact]
+		public void FilesReadCrLfLinesHexStringsAndLzwData()
+		{
+			PSTextFile file = new PSTextFile(new StringReader("%!PS\r\nnext\r\n"));
+			Assert.Equal("%!PS", file.ReadLine());
+			Assert.Equal("next", file.ReadLine());
+
+			// readline, readhexstring and the LZWDecode filter (which drains its data) on the current file
+			Assert.Equal("0,0 4,0 3,4", OnlyPath("%!PS\r\n/buf 8 string def\r\n/rd { currentfile buf readline pop pop currentfile buf readline pop } def\r\n"
+				+ "72 72 scale newpath 0 0 moveto rd\r\nabcd\r\nlength 0 lineto currentfile 2 string readhexstring\r\n0304\r\n"
+				+ "pop dup 0 get exch 1 get lineto stroke currentfile /LZWDecode filter pop\r\nnot PostScript\r\n"));
+		}
+
 		[Fact]
 		public void ErrorKeepsEarlierPathsAndLogsTheHalt()
 		{
