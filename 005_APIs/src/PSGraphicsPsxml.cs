@@ -13,6 +13,8 @@ namespace Quaneren.IO.PostScript	{
 		private bool _bIncludeFill;
 		private double _dpi;
 		private bool _bCurrentPathAdded=false;
+		private int _nSubpath = 0;	// index in CurrentPath of the current subpath's first entity
+		private bool _bCurrentPoint = false;	// none after newpath: an arc then starts the path without a line to it
 		
 		ArrayList _alEnts = new ArrayList();
 		ArrayList _alPath = new ArrayList();
@@ -132,6 +134,7 @@ namespace Quaneren.IO.PostScript	{
 						Entities.Add(_pe);
 					CurrentPath.Add(_pe);
 					_bCurrentPathAdded = false;
+					_bCurrentPoint = true;
 				}
 			}
 		}
@@ -157,7 +160,11 @@ namespace Quaneren.IO.PostScript	{
 		}
 
 		public override void MoveToD(Point2d pt) {
-			CurrentPath = null;
+			// a moveto starts a subpath of the current path; only a painted path is over
+			if(CurrentPath.Count > 0 && ((PsxmlEntity)CurrentPath[0]).IsInGroup)
+				CurrentPath = null;
+			_nSubpath = CurrentPath.Count;
+			_bCurrentPoint = true;
 			CurrentEntity = null;
 			CurrentPoint= pt;
 		}
@@ -188,21 +195,21 @@ namespace Quaneren.IO.PostScript	{
 		public override void ArcND(Point2d pt,double r,double ts,double te) {
 			PsxmlArc pc = new PsxmlArc(pt.X,pt.Y,r,ts*180.0/Math.PI,te*180.0/Math.PI);
 			Point2d pts = pc.StartPoint;
-			if(pts != CurrentPoint) {
+			if(_bCurrentPoint && pts != CurrentPoint) {
 				if(!(CurrentEntity is PsxmlPoly)) {
 					CurrentEntity = new PsxmlPoly();
 					CurrentEntity.Add(CurrentPoint);
 				}
 				CurrentEntity.Add(pts);
 			}
-			pc.IsCCW = true;
+			pc.IsCCW = false;
 			CurrentEntity = pc;
 			CurrentPoint = pc.EndPoint;
 		}
 		public override void ArcD(Point2d pt,double r,double ts,double te) {
 			PsxmlArc pc = new PsxmlArc(pt.X,pt.Y,r,ts*180.0/Math.PI,te*180.0/Math.PI);
 			Point2d pts = pc.StartPoint;
-			if(pts != CurrentPoint) {
+			if(_bCurrentPoint && pts != CurrentPoint) {
 				if(!(CurrentEntity is PsxmlPoly)) {
 					CurrentEntity = new PsxmlPoly();
 					CurrentEntity.Add(CurrentPoint);
@@ -214,7 +221,7 @@ namespace Quaneren.IO.PostScript	{
 		}
 		public override void EllipseArcND(Point2d pt,Point2d pts,Point2d pte) {
 
-            if (pts != CurrentPoint) {
+            if (_bCurrentPoint && pts != CurrentPoint) {
 				if(!(CurrentEntity is PsxmlPoly)) {
 					CurrentEntity = new PsxmlPoly();
 					CurrentEntity.Add(CurrentPoint);
@@ -226,7 +233,7 @@ namespace Quaneren.IO.PostScript	{
 			CurrentPoint = pte;
 		}
 		public override void EllipseArcD(Point2d pt,Point2d pts,Point2d pte) {
-			if(pts != CurrentPoint) {
+			if(_bCurrentPoint && pts != CurrentPoint) {
 				if(!(CurrentEntity is PsxmlPoly)) {
 					CurrentEntity = new PsxmlPoly();
 					CurrentEntity.Add(CurrentPoint);
@@ -238,16 +245,19 @@ namespace Quaneren.IO.PostScript	{
 			CurrentPoint = pte;
 		}
 		public override void ClosePath() {
-			if(CurrentPath.Count == 0)
+			if(CurrentPath.Count <= _nSubpath)
 				return;
-			PsxmlEntity pe = CurrentPath[0] as PsxmlEntity;
+			PsxmlEntity pe = CurrentPath[_nSubpath] as PsxmlEntity;
             
 			CurrentEntity = new PsxmlPoly();
 			CurrentEntity.Add(CurrentPoint);
 			CurrentEntity.Add(pe.StartPoint);
+			CurrentPoint = pe.StartPoint;
 		}
 		public override void NewPath() {
 			CurrentPath = null;
+			_nSubpath = 0;
+			_bCurrentPoint = false;
 		}
 		public override void Fill() {
 			GroupCurrentPath();

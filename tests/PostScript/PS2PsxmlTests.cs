@@ -116,6 +116,38 @@ namespace Quaneren.Tests.PostScript
 			Assert.Equal("0,0 1,0", PSFiles.Points(PSFiles.Xml(conv)).Single());
 		}
 
+		[Fact]
+		public void MovetoStartsASubpathAndClosepathClosesIt()
+		{
+			bool ok;
+			PS2Psxml conv = PSFiles.Load("%!PS\n72 72 scale\nnewpath 0 0 moveto 1 0 lineto 0 1 moveto 1 1 lineto 1 2 lineto closepath stroke\n"
+				+ "0 3 moveto 1 3 lineto stroke\n", out ok);
+			Assert.True(ok);
+			Assert.Equal(new[] { "0,0 1,0", "0,1 1,1 1,2", "1,2 0,1", "0,3 1,3" }, PSFiles.Points(PSFiles.Xml(conv)));
+		}
+
+		// after newpath there is no current point: an arc starts the path without a line to it
+		[Fact]
+		public void ArcnRunsClockwiseAndArcCounterClockwise()
+		{
+			bool ok;
+			string xml = PSFiles.Xml(PSFiles.Load("%!PS\nnewpath 72 72 72 0 90 arcn stroke\nnewpath 72 72 72 90 0 arc stroke\n", out ok));
+			Assert.True(ok);
+			Assert.Contains("<sa d=\"1 0 270\" />", xml);
+			Assert.Contains("<sa d=\"1 90 -270\" />", xml);
+			Assert.Empty(PSFiles.Points(xml));
+		}
+
+		[Fact]
+		public void ArcKeepsAFullTurnThroughATransform()
+		{
+			PsxmlArc arc = new PsxmlArc(0, 0, 1, 90, 450);
+			Transform2d half = new Transform2d();
+			half.Scale(0.5);
+			arc.XForm(half);
+			Assert.Equal(360, arc.ThetaEnd - arc.ThetaStart, 6);
+		}
+
 		// The scripts are found in Quaneren/PS2Psxml below the current directory (the common program files folder is "" under Mono).
 		[Theory]
 		[InlineData(true)]

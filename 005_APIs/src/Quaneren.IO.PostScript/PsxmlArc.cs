@@ -26,7 +26,11 @@ namespace Quaneren.IO.PostScript
 			xw.WriteStartElement("arc", PsxmlEntity.PsxmlNamespace);
 			WriteEnt(xw);
 			PsxmlEntity.WriteVector(xw, pt);
-			PsxmlEntity.WriteScalar(xw, new double[]{r, ts, -(te - ts)});
+			// te is reached counter-clockwise from ts, or clockwise for a negative arc
+			double sweep = te - ts;
+			while(_bNeg ? sweep > 0 : sweep < 0)
+				sweep += _bNeg ? -360 : 360;
+			PsxmlEntity.WriteScalar(xw, new double[]{r, ts, -sweep});
 			xw.WriteEndElement();
 		}
         /// <summary>
@@ -44,6 +48,7 @@ namespace Quaneren.IO.PostScript
 		public override Point2d StartPoint{get{return new Point2d(r*Math.Cos(ts*Math.PI/180)+pt.X, r*Math.Sin(ts*Math.PI/180)+pt.Y);}}
 		public override void XForm(Transform2d tm) {
 			// Transform sp, ep, cp, calc new r, new ts, new te
+			double sweep = te - ts; // kept, whole turns and all
 			Point2d e = EndPoint;   // local data
 			Point2d s = StartPoint; // local data
 			Point2d c = CenterPoint;// local data
@@ -60,6 +65,7 @@ namespace Quaneren.IO.PostScript
 			// calculate end angle
 			delta = e- c;
 			ThetaEnd = Math.Atan2(delta.Y, delta.X) * 180 / Math.PI;
+			ThetaEnd += 360 * Math.Round((ThetaStart + sweep - ThetaEnd) / 360);
 
 		}
 	}
