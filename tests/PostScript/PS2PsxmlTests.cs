@@ -148,6 +148,40 @@ namespace Quaneren.Tests.PostScript
 			Assert.Equal(360, arc.ThetaEnd - arc.ThetaStart, 6);
 		}
 
+		// each operator takes its own operands and data (image data from the file), so the line after it is drawn from the origin
+		[Theory]
+		[InlineData("16 1 1 [16 0 0 1 0 0] currentfile image\nAB\n")]
+		[InlineData("8 8 true [8 0 0 8 0 0] currentfile imagemask\nABCDEFGH\n")]
+		[InlineData("/uappend { exec } def\n{ 0 72 moveto 72 72 lineto } ustroke\n")]
+		[InlineData("[/DeviceRGB] setcolorspace 0 0 1 setcolor\n")]
+		[InlineData("[/ICCBased << /N 3 >>] setcolorspace 0 0 1 setcolor\n")]
+		public void OperatorsTakeTheirOwnOperandsAndData(string ps)
+		{
+			bool ok;
+			PS2Psxml conv = PSFiles.Load("%!PS\n" + ps + "newpath count 0 moveto 72 0 lineto stroke\n", out ok);
+			Assert.True(ok);
+			Assert.Equal("0,0 1,0", PSFiles.Points(PSFiles.Xml(conv)).Last());
+		}
+
+		class ColorGraphics : PSGraphicsPsxml
+		{
+			public string Rgb;
+			public ColorGraphics() : base(false, true, true, true, 1000) { }
+			public override void SetRGBColor(double r, double g, double b) { Rgb = r + " " + g + " " + b; }
+		}
+
+		[Theory]
+		[InlineData("1 0 0.5 setrgbcolor", "1 0 0.5")]
+		[InlineData("0.5 1 1 sethsbcolor", "0 1 1")]
+		public void ColorOperatorsGiveRedGreenBlue(string ps, string rgb)
+		{
+			PS2Psxml conv = new PS2Psxml(false, true, true, true, 1000, true);
+			ColorGraphics g = new ColorGraphics();
+			conv.ContextGraphics = g;
+			Assert.True(conv.Load(new MemoryStream(System.Text.Encoding.ASCII.GetBytes("%!PS\n" + ps + "\n"))));
+			Assert.Equal(rgb, g.Rgb);
+		}
+
 		// The scripts are found in Quaneren/PS2Psxml below the current directory (the common program files folder is "" under Mono).
 		[Theory]
 		[InlineData(true)]

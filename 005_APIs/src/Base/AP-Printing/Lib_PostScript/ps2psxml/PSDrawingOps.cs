@@ -148,7 +148,8 @@ namespace Quaneren.IO.PostScript
 	{
 		public override void Exec(PSContext context)
 		{
-			context.CurrentGraphics.SetRGBColor( context.PopD(), context.PopD(), context.PopD());
+			double b = context.PopD(), g = context.PopD();
+			context.CurrentGraphics.SetRGBColor( context.PopD(), g, b);
 		}
 	}
 
@@ -157,7 +158,15 @@ namespace Quaneren.IO.PostScript
 	{
 		public override void Exec(PSContext context)
 		{
-			context.CurrentGraphics.SetRGBColor( context.PopD(), context.PopD(), context.PopD());
+			double v = context.PopD(), s = context.PopD(), h = context.PopD() * 6;
+			double[] rgb = new double[3];
+			for( int i = 0; i < 3; i++)
+			{
+				// HSB to RGB: k is the place of red, green or blue on the hue circle, in sixths
+				double k = (5 - 2 * i + h) % 6;
+				rgb[i] = v - v * s * Math.Max( 0, Math.Min( Math.Min( k, 4 - k), 1));
+			}
+			context.CurrentGraphics.SetRGBColor( rgb[0], rgb[1], rgb[2]);
 		}
 	}
 
@@ -359,6 +368,9 @@ namespace Quaneren.IO.PostScript
 				case "DeviceCMYK":
 					context.CurrentGraphics.CurrentColor = context.PopD( 4);
 					break;
+				case "ICCBased":
+					context.CurrentGraphics.CurrentColor = context.PopD( context.CurrentGraphics.CurrentColor.Length);
+					break;
 				case "Pattern":
 					context.Pop(); // Pattern Name
 					break;				
@@ -391,6 +403,16 @@ namespace Quaneren.IO.PostScript
                         break;
                     case "Separation":
                         context.CurrentGraphics.SetColorSpace(name.Value, 1);
+                        break;
+                    case "DeviceGray":
+                    case "DeviceRGB":
+                    case "DeviceCMYK":
+                        context.Push(name);
+                        Exec(context);
+                        break;
+                    case "ICCBased":
+                        context.Push((arr[1] as PSDictionary).Lookup("N"));
+                        context.CurrentGraphics.SetColorSpace(name.Value, context.PopI());
                         break;
                 }
 			}
@@ -501,7 +523,7 @@ namespace Quaneren.IO.PostScript
 			int bits = (int)context.PopN().DoubleValue;
 			int h = (int)context.PopN().DoubleValue;
 			int w = (int)context.PopN().DoubleValue;
-			int toRead = (int)Math.Ceiling( ((double)bits * (double)h)/8.0)*w;
+			int toRead = (int)Math.Ceiling( ((double)bits * (double)w)/8.0)*h;
             try
             {
                 foreach (PSFile curFile in sources)
@@ -530,8 +552,13 @@ namespace Quaneren.IO.PostScript
 			PSObject src = context.Pop();
 			if( !(src is PSDictionary))
 			{
-				context.Pop(4);				
+				PSObject matrix = context.Pop();
+				context.Pop();	// polarity: the mask is read as a 1 bit image
+				context.Push( 1);
+				context.Push( matrix);
 			}
+			context.Push( src);
+			new PSImageOp().Exec( context);
 		}
 	}
 
@@ -673,6 +700,7 @@ namespace Quaneren.IO.PostScript
 			// when we're done
 			PSGState state = context.CurrentGraphics.CurrentState;
 			context.CurrentGraphics.NewPath();
+			context.Push( path);
 			context.Exec( new PSName("uappend"));
 			if( matrix != null)
 			{
