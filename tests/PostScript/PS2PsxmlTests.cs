@@ -148,6 +148,17 @@ namespace Quaneren.Tests.PostScript
 			Assert.Equal(360, arc.ThetaEnd - arc.ThetaStart, 6);
 		}
 
+		[Fact]
+		public void InverseOfACopyLeavesTheOriginal()
+		{
+			Transform2d tm = new Transform2d();
+			tm.Scale(2);
+			tm.Inverse();
+			new Transform2d(tm).Inverse();
+			tm.Inverse();
+			Assert.Equal(new Point2d(2, 0), tm.Transform(new Point2d(1, 0)));
+		}
+
 		// each operator takes its own operands and data (image data from the file), so the line after it is drawn from the origin
 		[Theory]
 		[InlineData("16 1 1 [16 0 0 1 0 0] currentfile image\nAB\n")]

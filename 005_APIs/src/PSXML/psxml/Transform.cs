@@ -24,7 +24,7 @@ namespace Quaneren.IO.PostScript {
 		}
 
 		public void Set(Transform2d tm) {
-			_mInvCache = tm._mInvCache;
+			_mInvCache = null;	// not shared: Inverse swaps the matrices inside the cache
 			m = CopyOf(tm.m);
 		}
 
@@ -167,7 +167,7 @@ namespace Quaneren.IO.PostScript {
 				(m[0,0] * x +m[0,1] * y + m[0,2])/w,
 				(m[1,0] * x +m[1,1] * y + m[1,2])/w
 				);
-			return pt/w;
+			return pt;
 		}
 		public Point2d Transform(Point2d pt) {
 			double w = m[2,0] * pt.X + m[2,1] *pt.Y + m[2,2];
@@ -175,7 +175,7 @@ namespace Quaneren.IO.PostScript {
 				(m[0,0] * pt.X +m[0,1] * pt.Y + m[0,2])/w,
 				(m[1,0] * pt.X +m[1,1] * pt.Y + m[1,2])/w
 				);
-			return ptNew/w;
+			return ptNew;
 		}
         /// <summary>
         /// Transforms each point of the sequence as it is enumerated; a null sequence yields no points
