@@ -57,5 +57,36 @@ namespace Quaneren.Tests.PostScript
 			Assert.Equal(new[] { "1,1 2,1 2,2 1,1", "3,1 4,1 4,2 3,2" }, PSFiles.Points(xml));
 			Assert.Contains("<bez><e layer=\"1\" />", xml);
 		}
+
+		[Fact]
+		public void AI2PsxmlClosesACurveAndLetsGoOfTheFile()
+		{
+			string path = PSFiles.TempFile("%!PS-Adobe-3.0\n76.2 25.4 m\n101.6 25.4 101.6 50.8 76.2 50.8 c\ns\n");
+			AI2Psxml ai = new AI2Psxml();
+			ai.LoadFile(path);
+			using(new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+			ai.WriteXmlToFile(path);
+			string xml = File.ReadAllText(path);
+			File.Delete(path);
+			Assert.Equal(new[] { "3,1 4,1 4,2 3,2", "3,2 3,1" }, PSFiles.Points(xml));
+		}
+
+		[Fact]
+		public void AI2PsxmlReadsDecimalPointsWhateverTheCulture()
+		{
+			AI2Psxml ai = new AI2Psxml();
+			System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+			System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+			try {
+				ai.Load(new MemoryStream(System.Text.Encoding.ASCII.GetBytes("%!PS-Adobe-3.0\n25.4 25.4 m\n38.1 25.4 l\nS\n")));
+			} finally {
+				System.Globalization.CultureInfo.CurrentCulture = culture;
+			}
+			string path = Path.GetTempFileName();
+			ai.WriteXmlToFile(path);
+			string xml = File.ReadAllText(path);
+			File.Delete(path);
+			Assert.Equal(new[] { "1,1 1.5,1" }, PSFiles.Points(xml));
+		}
 	}
 }

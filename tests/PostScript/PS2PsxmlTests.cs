@@ -193,6 +193,23 @@ namespace Quaneren.Tests.PostScript
 			Assert.Equal(rgb, g.Rgb);
 		}
 
+		// coordinates are written with a decimal point whatever the culture
+		[Fact]
+		public void PsxmlNumbersDoNotFollowTheCulture()
+		{
+			System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+			System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+			string xml;
+			try {
+				bool ok;
+				xml = PSFiles.Xml(PSFiles.Load("%!PS\nnewpath 0 0 moveto 36 0 lineto 36 36 18 0 90 arc stroke\n", out ok));
+			} finally {
+				System.Globalization.CultureInfo.CurrentCulture = culture;
+			}
+			Assert.Contains("<va d=\"0,0 0.5,0 0.75,0.5\" />", xml);
+			Assert.Contains("<sa d=\"0.25 0 -90\" />", xml);
+		}
+
 		// The scripts are found in Quaneren/PS2Psxml below the current directory (the common program files folder is "" under Mono).
 		[Theory]
 		[InlineData(true)]

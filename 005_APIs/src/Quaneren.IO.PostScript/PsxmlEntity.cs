@@ -1,6 +1,7 @@
 using System;
 using System.Xml;
 using System.Collections;
+using System.Globalization;
 namespace Quaneren.IO.PostScript
 {
 	public abstract class PsxmlEntity
@@ -45,10 +46,10 @@ namespace Quaneren.IO.PostScript
 			xw.WriteStartElement("va", PsxmlNamespace);
 		
 			Point2d pt = va[0];
-			string data = string.Format("{0},{1}", pt.X, pt.Y);
+			string data = string.Format(CultureInfo.InvariantCulture, "{0},{1}", pt.X, pt.Y);
 			for(int i=1;i<va.Length;++i) {
 				pt = va[i];
-				data += string.Format(" {0},{1}", pt.X, pt.Y);
+				data += string.Format(CultureInfo.InvariantCulture, " {0},{1}", pt.X, pt.Y);
 			}
 			xw.WriteAttributeString("d", data);
 
@@ -61,10 +62,10 @@ namespace Quaneren.IO.PostScript
 		public static void WriteVector(XmlWriter xw, Poly2d va) {
 			xw.WriteStartElement("va", PsxmlNamespace);
 			Point2d pt = va[0];
-			string data = string.Format("{0},{1}", pt.X, pt.Y);
+			string data = string.Format(CultureInfo.InvariantCulture, "{0},{1}", pt.X, pt.Y);
 			for(int i=1;i<va.Count;++i) {
 				pt = va[i];
-				data += string.Format(" {0},{1}", pt.X, pt.Y);
+				data += string.Format(CultureInfo.InvariantCulture, " {0},{1}", pt.X, pt.Y);
 			}
 			xw.WriteAttributeString("d", data);
 
@@ -76,7 +77,7 @@ namespace Quaneren.IO.PostScript
 		/// <param name="xw">The XmlWriter to use</param>
 		public static void WriteVector(XmlWriter xw, Point2d v) {
 			xw.WriteStartElement("v", PsxmlNamespace);
-			xw.WriteAttributeString("d", string.Format("{0},{1}", v.X, v.Y));
+			xw.WriteAttributeString("d", string.Format(CultureInfo.InvariantCulture, "{0},{1}", v.X, v.Y));
 			xw.WriteEndElement();
 		}
 		/// <summary>
@@ -87,7 +88,7 @@ namespace Quaneren.IO.PostScript
 		/// <param name="strName">The name of the element</param>
 		public static void WriteScalar(XmlWriter xw, double s, string strName) {
 			xw.WriteStartElement("s", PsxmlNamespace);
-			xw.WriteAttributeString("d", string.Format("{0}", s));
+			xw.WriteAttributeString("d", string.Format(CultureInfo.InvariantCulture, "{0}", s));
 			xw.WriteAttributeString("n", strName);
 			xw.WriteEndElement();
 		}
@@ -98,7 +99,7 @@ namespace Quaneren.IO.PostScript
 		/// <param name="s">The value to to write</param>
 		public static void WriteScalar(XmlWriter xw, double s) {
 			xw.WriteStartElement("s", PsxmlNamespace);
-			xw.WriteAttributeString("d", string.Format("{0}", s));
+			xw.WriteAttributeString("d", string.Format(CultureInfo.InvariantCulture, "{0}", s));
 			xw.WriteEndElement();
 		}
 		/// <summary>
@@ -109,10 +110,10 @@ namespace Quaneren.IO.PostScript
 			xw.WriteStartElement("sa", PsxmlNamespace);
 
 			double s = sa[0];
-			string data = string.Format("{0}", s);
+			string data = string.Format(CultureInfo.InvariantCulture, "{0}", s);
 			for(int i=1;i<sa.Length;++i) {
 				s = sa[i];
-				data += string.Format(" {0}", s);
+				data += string.Format(CultureInfo.InvariantCulture, " {0}", s);
 			}
 			xw.WriteAttributeString("d", data);
 

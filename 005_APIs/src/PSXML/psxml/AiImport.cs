@@ -28,8 +28,9 @@ namespace Quaneren.IO.PostScript {
             return sa;
         }
         public void LoadFile(string strFilePath) {
-            StreamReader sr = new StreamReader(strFilePath);
-            Load(sr);
+            using (StreamReader sr = new StreamReader(strFilePath)) {
+                Load(sr);
+            }
         }
         public void Load(Stream st) {
             StreamReader sr = new StreamReader(st);
@@ -142,7 +143,7 @@ namespace Quaneren.IO.PostScript {
         private double PopD() {
             string str = PopS();
             try {
-                return double.Parse(str);
+                return double.Parse(str, System.Globalization.CultureInfo.InvariantCulture);
             } catch (Exception ex) {
                 throw new PsxmlException(string.Format("found \"{0}\" when looking for an double.", str), ex);
             }
@@ -150,7 +151,7 @@ namespace Quaneren.IO.PostScript {
         private double PopX() {
             string str = PopS();
             try {
-                return double.Parse(str) / 25.4;
+                return double.Parse(str, System.Globalization.CultureInfo.InvariantCulture) / 25.4;
             } catch (Exception ex) {
                 throw new PsxmlException(string.Format("found \"{0}\" when looking for an X coord.", str), ex);
             }
@@ -158,7 +159,7 @@ namespace Quaneren.IO.PostScript {
         private double PopY() {
             string str = PopS();
             try {
-                return double.Parse(str) / 25.4;
+                return double.Parse(str, System.Globalization.CultureInfo.InvariantCulture) / 25.4;
             } catch (Exception ex) {
                 throw new PsxmlException(string.Format("found \"{0}\" when looking for a Y coord.", str), ex);
             }
@@ -231,6 +232,7 @@ namespace Quaneren.IO.PostScript {
             if (pp == null) {
                 pp = new PsxmlPoly();
                 CurrentEntity = pp;
+                pp.Add(CurrentPoint);
             }
             if (CurrentPoint != pe.StartPoint) {
                 CurrentPoint = pe.StartPoint;
