@@ -159,6 +159,22 @@ namespace Quaneren.Tests.PostScript
 			Assert.Equal(new Point2d(2, 0), tm.Transform(new Point2d(1, 0)));
 		}
 
+		[Fact]
+		public void SplineFollowsNewPoints()
+		{
+			PsxmlSpline spline = new PsxmlSpline(false);
+			spline.Vals = new Poly2d(new Point2d(0, 0), new Point2d(1, 1), new Point2d(2, 0), new Point2d(3, 1));
+			Assert.Equal(new Point2d(3, 1), spline.SplinePoints.End);
+			spline.Vals = new Poly2d(new Point2d(0, 0), new Point2d(1, 1), new Point2d(2, 0), new Point2d(3, 1), new Point2d(4, 0));
+			Assert.Equal(new Point2d(4, 0), spline.SplinePoints.End);
+		}
+
+		[Fact]
+		public void EmptyPolyPrintsAsNothing()
+		{
+			Assert.Equal("", new Poly2d().ToString());
+		}
+
 		// each operator takes its own operands and data (image data from the file), so the line after it is drawn from the origin
 		[Theory]
 		[InlineData("16 1 1 [16 0 0 1 0 0] currentfile image\nAB\n")]

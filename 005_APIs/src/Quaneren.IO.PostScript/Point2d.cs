@@ -54,7 +54,7 @@ namespace Quaneren.IO.PostScript
 				Point2d pt = (Point2d) obj;
 				return x == pt.x && y == pt.y;
 			}
-			throw new ArgumentException("point2d can only be compared with another point2d.");
+			return false;
 		}
 		public override int GetHashCode() {
 			return ((int) x) ^ ((int) y);

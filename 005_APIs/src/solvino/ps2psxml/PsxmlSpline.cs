@@ -221,6 +221,7 @@ namespace Quaneren.IO.PostScript
             }
             set {
                 Poly = value;
+                Invalidate();
             }
         }
 

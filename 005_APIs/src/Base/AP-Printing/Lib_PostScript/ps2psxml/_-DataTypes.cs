@@ -146,12 +146,15 @@ namespace Quaneren.IO.PostScript
 
         public override int GetHashCode()
         {
-            return _pts.GetHashCode();
+            int hash = 0;
+            foreach (Point2d pt in _pts)
+                hash = hash * 31 + pt.GetHashCode();
+            return hash;
         }
 
         public override string ToString()
         {
-            var sb = new StringBuilder(_pts[0].ToString());
+            var sb = new StringBuilder(IsEmpty ? "" : _pts[0].ToString());
             for (int i = 1; i < this.Count; i++)
             {
                 sb.AppendFormat(" {0}", _pts[i]);
