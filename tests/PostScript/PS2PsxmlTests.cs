@@ -161,6 +161,116 @@ namespace Quaneren.Tests.PostScript
 			Assert.Equal("0,0 1,0", PSFiles.Points(PSFiles.Xml(conv)).Single());
 		}
 
+		[Fact]
+		public void MovetoStartsASubpathAndClosepathClosesIt()
+		{
+			bool ok;
+			PS2Psxml conv = PSFiles.Load("%!PS\n72 72 scale\nnewpath 0 0 moveto 1 0 lineto 0 1 moveto 1 1 lineto 1 2 lineto closepath stroke\n"
+				+ "0 3 moveto 1 3 lineto stroke\n", out ok);
+			Assert.True(ok);
+			Assert.Equal(new[] { "0,0 1,0", "0,1 1,1 1,2", "1,2 0,1", "0,3 1,3" }, PSFiles.Points(PSFiles.Xml(conv)));
+		}
+
+		// after newpath there is no current point: an arc starts the path without a line to it
+		[Fact]
+		public void ArcnRunsClockwiseAndArcCounterClockwise()
+		{
+			bool ok;
+			string xml = PSFiles.Xml(PSFiles.Load("%!PS\nnewpath 72 72 72 0 90 arcn stroke\nnewpath 72 72 72 90 0 arc stroke\n", out ok));
+			Assert.True(ok);
+			Assert.Contains("<sa d=\"1 0 270\" />", xml);
+			Assert.Contains("<sa d=\"1 90 -270\" />", xml);
+			Assert.Empty(PSFiles.Points(xml));
+		}
+
+		[Fact]
+		public void ArcKeepsAFullTurnThroughATransform()
+		{
+			PsxmlArc arc = new PsxmlArc(0, 0, 1, 90, 450);
+			Transform2d half = new Transform2d();
+			half.Scale(0.5);
+			arc.XForm(half);
+			Assert.Equal(360, arc.ThetaEnd - arc.ThetaStart, 6);
+		}
+
+		[Fact]
+		public void InverseOfACopyLeavesTheOriginal()
+		{
+			Transform2d tm = new Transform2d();
+			tm.Scale(2);
+			tm.Inverse();
+			new Transform2d(tm).Inverse();
+			tm.Inverse();
+			Assert.Equal(new Point2d(2, 0), tm.Transform(new Point2d(1, 0)));
+		}
+
+		[Fact]
+		public void SplineFollowsNewPoints()
+		{
+			PsxmlSpline spline = new PsxmlSpline(false);
+			spline.Vals = new Poly2d(new Point2d(0, 0), new Point2d(1, 1), new Point2d(2, 0), new Point2d(3, 1));
+			Assert.Equal(new Point2d(3, 1), spline.SplinePoints.End);
+			spline.Vals = new Poly2d(new Point2d(0, 0), new Point2d(1, 1), new Point2d(2, 0), new Point2d(3, 1), new Point2d(4, 0));
+			Assert.Equal(new Point2d(4, 0), spline.SplinePoints.End);
+		}
+
+		[Fact]
+		public void EmptyPolyPrintsAsNothing()
+		{
+			Assert.Equal("", new Poly2d().ToString());
+		}
+
+		// each operator takes its own operands and data (image data from the file), so the line after it is drawn from the origin
+		[Theory]
+		[InlineData("16 1 1 [16 0 0 1 0 0] currentfile image\nAB\n")]
+		[InlineData("8 8 true [8 0 0 8 0 0] currentfile imagemask\nABCDEFGH\n")]
+		[InlineData("/uappend { exec } def\n{ 0 72 moveto 72 72 lineto } ustroke\n")]
+		[InlineData("[/DeviceRGB] setcolorspace 0 0 1 setcolor\n")]
+		[InlineData("[/ICCBased << /N 3 >>] setcolorspace 0 0 1 setcolor\n")]
+		public void OperatorsTakeTheirOwnOperandsAndData(string ps)
+		{
+			bool ok;
+			PS2Psxml conv = PSFiles.Load("%!PS\n" + ps + "newpath count 0 moveto 72 0 lineto stroke\n", out ok);
+			Assert.True(ok);
+			Assert.Equal("0,0 1,0", PSFiles.Points(PSFiles.Xml(conv)).Last());
+		}
+
+		class ColorGraphics : PSGraphicsPsxml
+		{
+			public string Rgb;
+			public ColorGraphics() : base(false, true, true, true, 1000) { }
+			public override void SetRGBColor(double r, double g, double b) { Rgb = r + " " + g + " " + b; }
+		}
+
+		[Theory]
+		[InlineData("1 0 0.5 setrgbcolor", "1 0 0.5")]
+		[InlineData("0.5 1 1 sethsbcolor", "0 1 1")]
+		public void ColorOperatorsGiveRedGreenBlue(string ps, string rgb)
+		{
+			PS2Psxml conv = new PS2Psxml(false, true, true, true, 1000, true);
+			ColorGraphics g = new ColorGraphics();
+			conv.ContextGraphics = g;
+			Assert.True(conv.Load(new MemoryStream(System.Text.Encoding.ASCII.GetBytes("%!PS\n" + ps + "\n"))));
+			Assert.Equal(rgb, g.Rgb);
+		}
+
+		// coordinates are written with a decimal point whatever the culture
+		[Fact]
+		public void PsxmlNumbersDoNotFollowTheCulture()
+		{
+			System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+			System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+			string xml;
+			try {
+				bool ok;
+				xml = PSFiles.Xml(PSFiles.Load("%!PS\nnewpath 0 0 moveto 36 0 lineto 36 36 18 0 90 arc stroke\n", out ok));
+			} finally {
+				System.Globalization.CultureInfo.CurrentCulture = culture;
+			}
+			Assert.Contains("<va d=\"0,0 0.5,0 0.75,0.5\" />", xml);
+			Assert.Contains("<sa d=\"0.25 0 -90\" />", xml);
+		}
+
 		// The scripts are found in Quaneren/PS2Psxml below the current directory (the common program files folder is "" under Mono).
 		[Theory]
 		[InlineData(true)]
