@@ -702,6 +702,7 @@ namespace Quaneren.IO.PostScript
 
         private void DoArc(Point2d pt, double r, double ts, double te, bool bNeg)
         {
+            double sweep = (te - ts) * Math.PI / 180.0; // kept, whole turns and all
             // convert angles to rads
             ts = (ts * Math.PI) / 180.0;
             te = (te * Math.PI) / 180.0;
@@ -727,6 +728,7 @@ namespace Quaneren.IO.PostScript
                 Point2d pt2 = ptE - ptC;
                 ts = Math.Atan2(pt1.Y, pt1.X);
                 te = Math.Atan2(pt2.Y, pt2.X);
+                te += 2 * Math.PI * Math.Round((ts + sweep - te) / (2 * Math.PI));
                 if (bNeg) ArcND(ptC, rs, ts, te);
                 else ArcD(ptC, rs, ts, te);
             }

@@ -191,6 +191,10 @@ namespace Quaneren.Tests.PostScript
 			half.Scale(0.5);
 			arc.XForm(half);
 			Assert.Equal(360, arc.ThetaEnd - arc.ThetaStart, 6);
+
+			// a circle off the origin, through the page's matrix
+			bool ok;
+			Assert.Contains("<sa d=\"0.138888888888889 0 -360\" />", PSFiles.Xml(PSFiles.Load("%!PS\nnewpath 100 100 10 0 360 arc stroke\n", out ok)));
 		}
 
 		[Fact]
