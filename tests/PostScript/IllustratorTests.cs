@@ -75,13 +75,7 @@ namespace Quaneren.Tests.PostScript
 		public void AI2PsxmlReadsDecimalPointsWhateverTheCulture()
 		{
 			AI2Psxml ai = new AI2Psxml();
-			System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
-			System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
-			try {
-				ai.Load(new MemoryStream(System.Text.Encoding.ASCII.GetBytes("%!PS-Adobe-3.0\n25.4 25.4 m\n38.1 25.4 l\nS\n")));
-			} finally {
-				System.Globalization.CultureInfo.CurrentCulture = culture;
-			}
+			PSFiles.InCommaCulture(() => ai.Load(new MemoryStream(System.Text.Encoding.ASCII.GetBytes("%!PS-Adobe-3.0\n25.4 25.4 m\n38.1 25.4 l\nS\n"))));
 			string path = Path.GetTempFileName();
 			ai.WriteXmlToFile(path);
 			string xml = File.ReadAllText(path);

@@ -262,15 +262,9 @@ namespace Quaneren.Tests.PostScript
 		[Fact]
 		public void PsxmlNumbersDoNotFollowTheCulture()
 		{
-			System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
-			System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
-			string xml;
-			try {
-				bool ok;
-				xml = PSFiles.Xml(PSFiles.Load("%!PS\nnewpath 0 0 moveto 36 0 lineto 36 36 18 0 90 arc stroke\n", out ok));
-			} finally {
-				System.Globalization.CultureInfo.CurrentCulture = culture;
-			}
+			bool ok;
+			string xml = null;
+			PSFiles.InCommaCulture(() => xml = PSFiles.Xml(PSFiles.Load("%!PS\nnewpath 0 0 moveto 36 0 lineto 36 36 18 0 90 arc stroke\n", out ok)));
 			Assert.Contains("<va d=\"0,0 0.5,0 0.75,0.5\" />", xml);
 			Assert.Contains("<sa d=\"0.25 0 -90\" />", xml);
 		}

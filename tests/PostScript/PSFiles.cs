@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -39,6 +40,18 @@ namespace Quaneren.Tests.PostScript
 			StringWriter sw = new StringWriter();
 			conv.WriteXml(new XmlTextWriter(sw));
 			return sw.ToString();
+		}
+
+		// Runs f under a culture whose decimal separator is a comma.
+		public static void InCommaCulture(Action f)
+		{
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			try {
+				f();
+			} finally {
+				CultureInfo.CurrentCulture = culture;
+			}
 		}
 
 		// The points of each entity ("x,y x,y ..."), rounded to 4 places.

@@ -1,6 +1,4 @@
-using System.Globalization;
 using System.IO;
-using System.Threading;
 using Quaneren.IO.PostScript;
 using Xunit;
 
@@ -41,16 +39,10 @@ namespace Quaneren.Tests.PostScript
 		[Fact]
 		public void NumbersAreReadInAnyCultureAndPastTheIntegerRange()
 		{
-			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
-			PS2Psxml conv;
-			bool ok;
-			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
-			try {
-				conv = PSFiles.Load("%!PS\n72 72 scale\nnewpath 0 0 moveto 1.5 2.25 lineto 0.5 5 string cvs cvr 0 lineto "
-					+ "3000000000 1000000000 div 0 lineto stroke\n", out ok);
-			} finally {
-				Thread.CurrentThread.CurrentCulture = culture;
-			}
+			bool ok = false;
+			PS2Psxml conv = null;
+			PSFiles.InCommaCulture(() => conv = PSFiles.Load("%!PS\n72 72 scale\nnewpath 0 0 moveto 1.5 2.25 lineto 0.5 5 string cvs cvr 0 lineto "
+				+ "3000000000 1000000000 div 0 lineto stroke\n", out ok));
 			Assert.True(ok);
 			Assert.Equal("0,0 1.5,2.25 0.5,0 3,0", PSFiles.Points(PSFiles.Xml(conv))[0]);
 		}
