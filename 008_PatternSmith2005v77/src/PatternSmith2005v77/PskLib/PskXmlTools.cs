@@ -168,6 +168,12 @@ namespace Quaneren.Security.Unlock
 			return def;
 		}
 		
+		// a file held open by another process (sharing violation) is waited for, as one it may not open is
+		internal static bool IsBusy( Exception e )
+		{
+			return e is UnauthorizedAccessException || ( e is IOException && e.HResult == unchecked( (int) 0x80070020 ) );
+		}
+
 		public static void SafeLoad( XmlDocument dom, string strFileName )
 		{
 			SafeLoad( dom, strFileName, 20 );
@@ -186,8 +192,7 @@ namespace Quaneren.Security.Unlock
 						dom.Load( fs );
 					}
 				}
-				// a file held open by another process (sharing violation) is waited for, as one it may not open is
-				catch( Exception e ) when ( e is UnauthorizedAccessException || ( e is IOException && e.HResult == unchecked( (int) 0x80070020 ) ) )
+				catch( Exception e ) when ( IsBusy( e ) )
 				{
 					if ( i == secTimeOut - 1 )
 					{

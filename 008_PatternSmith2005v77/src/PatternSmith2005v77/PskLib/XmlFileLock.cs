@@ -51,8 +51,7 @@ namespace Quaneren.Security.Unlock
 					dom.Load( _fs );
 					_fs.Seek( 0, SeekOrigin.Begin );
 				}
-				// a file held open by another process (sharing violation) is waited for, as one it may not open is
-				catch( Exception e ) when ( e is UnauthorizedAccessException || ( e is IOException && e.HResult == unchecked( (int) 0x80070020 ) ) )
+				catch( Exception e ) when ( PskXmlTools.IsBusy( e ) )
 				{
 					if ( i == secTimeOut - 1 )
 					{
