@@ -29,16 +29,16 @@ namespace Quaneren.Plotting
         /// </summary>
         public string Dequeue()
         {
-            string n = "";
+            string command = "";
 
             lock (_commandLock)
             {
-                n = _commands.Dequeue();
+                command = _commands.Dequeue();
                 if (_commands.Count == 0)
                     CommandReady.Reset();
             }
 
-            return n;
+            return command;
         }
 
         public void Enqueue(string command)

@@ -16,10 +16,10 @@ namespace Quaneren.Plotting
 
         #region Constructor
 
-        public StringTemplate(string format, int n)
+        public StringTemplate(string format, int parameterCount)
         {
             Format = format;
-            ParameterCount = n;
+            ParameterCount = parameterCount;
         }
 
         #endregion
@@ -87,10 +87,10 @@ namespace Quaneren.Plotting
             var data = ExtractData(rest);
             if (data == null)
                 return null;
-            var eve = Name.Build(data);
-            if (eve == null)
+            var eventName = Name.Build(data);
+            if (eventName == null)
                 return null;
-            return new KeyValuePair<string, IEnumerable<string>>(eve, data);
+            return new KeyValuePair<string, IEnumerable<string>>(eventName, data);
         }
 
         private IEnumerable<string> ExtractData(string s)

@@ -16,19 +16,19 @@ namespace Quaneren.Plotting
         public static MessageHandler Parse(System.IO.TextReader tr)
         {
             var ms = new List<MessageData>();
-            var num = 0;
+            var lineNumber = 0;
             while (true)
             {
-                num++;
+                lineNumber++;
                 var ln = tr.ReadLine();
                 if (ln == null)
                     break;
                 var line = LexLine(ln).Trim();
                 if (string.IsNullOrEmpty(line))
                     continue;
-                var res = ParseLine(line, "Line " + num.ToString());
+                var res = ParseLine(line, "Line " + lineNumber.ToString());
                 if (res == null)
-                    throw new InvalidOperationException(string.Format("Failed to parse message handler line {0}:\n{1}", num, line));
+                    throw new InvalidOperationException(string.Format("Failed to parse message handler line {0}:\n{1}", lineNumber, line));
                 ms.Add(res);
             }
             return new MessageHandler(ms.AsReadOnly());
@@ -36,10 +36,10 @@ namespace Quaneren.Plotting
 
         public static string LexLine(string line)
         {
-            var iC = line.LastIndexOf("--");
-            if (iC < 0)
+            var iComment = line.LastIndexOf("--");
+            if (iComment < 0)
                 return line;
-            return line.Substring(0, iC);
+            return line.Substring(0, iComment);
         }
 
         public static MessageData ParseLine(string line)
@@ -57,13 +57,13 @@ namespace Quaneren.Plotting
             var name = line.Substring(0, iEq).Trim();
 
             line = line.Substring(iEq + 1);
-            var iMoney = line.IndexOf("$");
+            var iDollar = line.IndexOf("$");
             string prefix = "";
             string regex = "";
-            if (iMoney >= 0)
+            if (iDollar >= 0)
             {
-                prefix = UnEscape(line.Substring(0, iMoney)).Trim();
-                regex = line.Substring(iMoney + 1).Trim();
+                prefix = UnEscape(line.Substring(0, iDollar)).Trim();
+                regex = line.Substring(iDollar + 1).Trim();
             }
             else
             {
@@ -76,18 +76,18 @@ namespace Quaneren.Plotting
         public static string UnEscape(string data)
         {
             var sb = new StringBuilder();
-            var ns = false;
+            var escaped = false;
             foreach (var c in data)
             {
-                if (ns)
+                if (escaped)
                 {
                     sb.Append(c);
-                    ns = false;
+                    escaped = false;
                 }
                 else
                 {
                     if (c == '\\')
-                        ns = true;
+                        escaped = true;
                     else
                         sb.Append(c);
                 }
