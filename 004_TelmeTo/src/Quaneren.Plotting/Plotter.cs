@@ -21,7 +21,7 @@ namespace Quaneren.Plotting
         // We can receieve commands in another thread so use a special member to lock the queues.
         private object _queueLock = new object();
         private StateMachine _state;
-        private RunAutomaton<string, string> _plotter;
+        private RunAutomaton<string, string> _automaton;
         private MessageHandler _messages;
         private MessageHandler _uiMessages;
         private PlotterCommunicator _com;
@@ -37,15 +37,15 @@ namespace Quaneren.Plotting
 
         #region Constructor
 
-        public Plotter(PlotterCommunicator com, RunAutomaton<string, string> plotter, MessageHandler messages, MessageHandler uiMessages)
+        public Plotter(PlotterCommunicator com, RunAutomaton<string, string> automaton, MessageHandler messages, MessageHandler uiMessages)
         {
             _com = com;
-            _plotter = plotter;
+            _automaton = automaton;
             _com.Message += new EventHandler<PlotterMessageEventArgs>(PlotterMessage);
             _messages = messages;
             _uiMessages = uiMessages;
-            _state = new StateMachine(_plotter, this);
-            _toggleEvents = new HashSet<string>(_plotter.NonGlobalEvents(s => s != "_").Where(IsFromUI));
+            _state = new StateMachine(_automaton, this);
+            _toggleEvents = new HashSet<string>(_automaton.NonGlobalEvents(s => s != "_").Where(IsFromUI));
         }
 
         #endregion
@@ -261,8 +261,8 @@ namespace Quaneren.Plotting
         {
             var messages = LoadMessages(name + "Messages");
             var uiMessages = LoadMessages(name + "UIMessages");
-            var plotter = LoadAutomaton(name + "PlotList");
-            return new Plotter(com, plotter, messages, uiMessages);
+            var automaton = LoadAutomaton(name + "PlotList");
+            return new Plotter(com, automaton, messages, uiMessages);
         }
 
         #endregion
