@@ -154,8 +154,8 @@ namespace WpfPlotUI
                 return;
             }
 
-            Shape outback = grid.FindName("LedColor") as Shape;
-            if (outback == null)
+            Shape led = grid.FindName("LedColor") as Shape;
+            if (led == null)
             {
                 return;
             }
@@ -173,11 +173,11 @@ namespace WpfPlotUI
                 Duration = _animationDuration
             };
 
-            outback.Fill = new SolidColorBrush();
-            outback.Fill.BeginAnimation(SolidColorBrush.ColorProperty, ledAnimation);
+            led.Fill = new SolidColorBrush();
+            led.Fill.BeginAnimation(SolidColorBrush.ColorProperty, ledAnimation);
 
-            Shape inback = grid.FindName("LedRingColor") as Shape;
-            if (inback == null)
+            Shape ring = grid.FindName("LedRingColor") as Shape;
+            if (ring == null)
             {
                 return;
             }
@@ -195,8 +195,8 @@ namespace WpfPlotUI
                 Duration = _animationDuration
             };
 
-            inback.Fill = new SolidColorBrush();
-            inback.Fill.BeginAnimation(SolidColorBrush.ColorProperty, ringAnimation);
+            ring.Fill = new SolidColorBrush();
+            ring.Fill.BeginAnimation(SolidColorBrush.ColorProperty, ringAnimation);
         }
 
         private void SetConnectionState(string data)
