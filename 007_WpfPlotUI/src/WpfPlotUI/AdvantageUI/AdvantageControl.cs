@@ -27,8 +27,8 @@ namespace WpfPlotUI.AdvantageUI
 		{
 			button.Click += (s, e) =>
 			{
-				bool temp = button.IsChecked ?? false;
-				button.IsChecked = !temp;
+				bool isChecked = button.IsChecked ?? false;
+				button.IsChecked = !isChecked;
 				OnButtonClick(name);
 			};
 		}
@@ -104,23 +104,23 @@ namespace WpfPlotUI.AdvantageUI
 		}
 		private void Assign<T>(string id, Action<T> assign) where T: class
 		{
-			UIElement x;
+			UIElement item;
 			if (ItemMap == null) return;
-			if (!ItemMap.TryGetValue(id, out x)) return;
-			if (x == null) return;
-			if (x is T)
-				assign(x as T);
+			if (!ItemMap.TryGetValue(id, out item)) return;
+			if (item == null) return;
+			if (item is T)
+				assign(item as T);
 		}
 		public virtual void SetData(string id, string data)
 		{
 			if (ItemMap == null) return;
-			UIElement x;
-			if (!ItemMap.TryGetValue(id, out x)) return;
-			if (x == null) return;
-			if (x is TextBlock)
-				(x as TextBlock).Text = data;
-			if (x is ToggleButton)
-				SetCheck(x as ToggleButton, data);
+			UIElement item;
+			if (!ItemMap.TryGetValue(id, out item)) return;
+			if (item == null) return;
+			if (item is TextBlock)
+				(item as TextBlock).Text = data;
+			if (item is ToggleButton)
+				SetCheck(item as ToggleButton, data);
 		}
 		private void SetCheck(ToggleButton button, string data)
 		{
@@ -131,12 +131,12 @@ namespace WpfPlotUI.AdvantageUI
 		public virtual void EnableItem(string id, string data)
 		{
 			if (ItemMap == null) return;
-			UIElement x;
-			if (!ItemMap.TryGetValue(id, out x)) return;
-			if (x == null) return;
-			bool data2;
-			if (!bool.TryParse(data, out data2)) return;
-			x.IsEnabled = data2;
+			UIElement item;
+			if (!ItemMap.TryGetValue(id, out item)) return;
+			if (item == null) return;
+			bool enable;
+			if (!bool.TryParse(data, out enable)) return;
+			item.IsEnabled = enable;
 		}
 		#endregion
 		#region visual effects
@@ -164,7 +164,7 @@ namespace WpfPlotUI.AdvantageUI
 		}
 		protected void AnimateFill(
 			bool? state,
-			Color color1, Color color2,
+			Color checkedColor, Color uncheckedColor,
 			string resource, string fillName,
 			Duration duration)
 		{
@@ -173,15 +173,15 @@ namespace WpfPlotUI.AdvantageUI
 				state ?? false
 				? new System.Windows.Media.Animation.ColorAnimation
 				{
-					From = color2,
-					To = color1,
+					From = uncheckedColor,
+					To = checkedColor,
 					Duration = duration,
 					DecelerationRatio = 1.0
 				}
 				: new System.Windows.Media.Animation.ColorAnimation
 				{
-					From = color1,
-					To = color2,
+					From = checkedColor,
+					To = uncheckedColor,
 					Duration = duration,
 					DecelerationRatio = 1.0
 				};
@@ -208,10 +208,10 @@ namespace WpfPlotUI.AdvantageUI
 		#region specific events
 		private void PenChecked(object sender, EventArgs e)
 		{
-			UIElement x;
-			if (!ItemMap.TryGetValue("pen", out x)) return;
-			if (!(x is ToggleButton)) return;
-			ToggleButton button = x as ToggleButton;
+			UIElement item;
+			if (!ItemMap.TryGetValue("pen", out item)) return;
+			if (!(item is ToggleButton)) return;
+			ToggleButton button = item as ToggleButton;
 			AnimateFill(
 				button.IsChecked,
 				Color.FromArgb(0xff, 0x00, 0x08, 0x4b),
@@ -221,10 +221,10 @@ namespace WpfPlotUI.AdvantageUI
 		}
 		private void Device1Checked(object sender, EventArgs e)
 		{
-			UIElement x;
-			if (!ItemMap.TryGetValue("device1", out x)) return;
-			if (!(x is ToggleButton)) return;
-			ToggleButton button = x as ToggleButton;
+			UIElement item;
+			if (!ItemMap.TryGetValue("device1", out item)) return;
+			if (!(item is ToggleButton)) return;
+			ToggleButton button = item as ToggleButton;
 			AnimateFill(
 				button.IsChecked,
 				Color.FromArgb(0xff, 0xaf, 0x87, 0x2c),
@@ -234,21 +234,21 @@ namespace WpfPlotUI.AdvantageUI
 		}
 		private void BladeChangeChecked(object sender, EventArgs e)
 		{
-			UIElement x;
-			if (!ItemMap.TryGetValue("bladechange", out x)) return;
-			if (!(x is ToggleButton)) return;
-			ToggleButton button = x as ToggleButton;
+			UIElement item;
+			if (!ItemMap.TryGetValue("bladechange", out item)) return;
+			if (!(item is ToggleButton)) return;
+			ToggleButton button = item as ToggleButton;
 			var duration = new Duration(TimeSpan.Parse("0:0:0.25"));
-			var color11 = Color.FromArgb(0xff, 0x09, 0x88, 0xff);
-			var color12 = Color.FromArgb(0xff, 0x00, 0xb7, 0xf3);
-			var color2 = Color.FromArgb(0xff, 0x80, 0x80, 0x80);
+			var checkedColor1 = Color.FromArgb(0xff, 0x09, 0x88, 0xff);
+			var checkedColor2 = Color.FromArgb(0xff, 0x00, 0xb7, 0xf3);
+			var uncheckedColor = Color.FromArgb(0xff, 0x80, 0x80, 0x80);
 			var resource = "WpfPlotUI.Resources.blade_change.xaml";
 			AnimateFill(
 				button.IsChecked,
-				color11, color2, resource, "FillShape1", duration);
+				checkedColor1, uncheckedColor, resource, "FillShape1", duration);
 			AnimateFill(
 				button.IsChecked,
-				color12, color2, resource, "FillShape2", duration);
+				checkedColor2, uncheckedColor, resource, "FillShape2", duration);
 		}
 		protected virtual void HomeButton_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
 		{
@@ -409,7 +409,7 @@ namespace WpfPlotUI.AdvantageUI
 		protected virtual void CancelButton_PreviewMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
 		{
 			// animate colors
-			var anim2 = new System.Windows.Media.Animation.ColorAnimation
+			var anim = new System.Windows.Media.Animation.ColorAnimation
 			{
 				From = Color.FromArgb(0xff, 0xc9, 0x00, 0x00),
 				To = Color.FromArgb(0xff, 0xff, 0x00, 0x00),
@@ -417,17 +417,17 @@ namespace WpfPlotUI.AdvantageUI
 				DecelerationRatio = 1.0
 			};
 			// get animated color brush
-			SolidColorBrush brush2 = new SolidColorBrush();
-			brush2.BeginAnimation(SolidColorBrush.ColorProperty, anim2);
+			SolidColorBrush brush = new SolidColorBrush();
+			brush.BeginAnimation(SolidColorBrush.ColorProperty, anim);
 			// assign back to resource
 			ResourceManager.SetShapeFill(
 				() => this.TryFindResource("WpfPlotUI.Resources.cancel_button.xaml"),
-				"FillShape", brush2);
+				"FillShape", brush);
 		}
 		protected virtual void CancelButton_PreviewMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
 		{
 			// animate colors
-			var anim2 = new System.Windows.Media.Animation.ColorAnimation
+			var anim = new System.Windows.Media.Animation.ColorAnimation
 			{
 				From = Color.FromArgb(0xff, 0xff, 0x00, 0x00),
 				To = Color.FromArgb(0xff, 0xc9, 0x00, 0x00),
@@ -435,12 +435,12 @@ namespace WpfPlotUI.AdvantageUI
 				DecelerationRatio = 1.0
 			};
 			// get animated color brush
-			SolidColorBrush brush2 = new SolidColorBrush();
-			brush2.BeginAnimation(SolidColorBrush.ColorProperty, anim2);
+			SolidColorBrush brush = new SolidColorBrush();
+			brush.BeginAnimation(SolidColorBrush.ColorProperty, anim);
 			// assign back to resource
 			ResourceManager.SetShapeFill(
 				() => this.TryFindResource("WpfPlotUI.Resources.cancel_button.xaml"),
-				"FillShape", brush2);
+				"FillShape", brush);
 		}
 		#endregion
 	}
