@@ -127,9 +127,9 @@ namespace WpfPlotUI
 
 		protected virtual void OnUserEvent(string id, string data)
 		{
-			var user = UserEvent;
-			if (user != null)
-				user(id, data);
+			var handler = UserEvent;
+			if (handler != null)
+				handler(id, data);
 		}
 
 		private void Window_UserEvent(object sender, WpfUserEventArgs e)

@@ -12,9 +12,9 @@ namespace WpfPlotUI.AdvantageUI
 		public event EventHandler<UserEventArgs> UserEvent;
 		protected void OnButtonClick(string name)
 		{
-			var user = UserEvent;
-			if (user != null)
-				user(this, new UserEventArgs("click-" + name, ""));
+			var handler = UserEvent;
+			if (handler != null)
+				handler(this, new UserEventArgs("click-" + name, ""));
 		}
 		protected void HandleClick(ButtonBase button, string name)
 		{
@@ -34,9 +34,9 @@ namespace WpfPlotUI.AdvantageUI
 		}
 		protected void OnButtonCheck(string name, bool data)
 		{
-			var user = UserEvent;
-			if (user != null)
-				user(this, new UserEventArgs("check-" + name, data.ToString()));
+			var handler = UserEvent;
+			if (handler != null)
+				handler(this, new UserEventArgs("check-" + name, data.ToString()));
 		}
 		protected void HandleToggle(ToggleButton button, string name)
 		{
