@@ -341,9 +341,9 @@ namespace WpfPlotUI
                 statusData.Control.UserEvent += AdvantageControl_UserEvent;
             }
 
-            double deltaY = ((_statusLabel.FontSize + 1));
+            double deltaY = _statusLabel.FontSize + 1;
 
-            DoubleAnimation finishAnimation = MakeDoubleAnimation(0, -(deltaY));
+            DoubleAnimation finishAnimation = MakeDoubleAnimation(0, -deltaY);
             finishAnimation.AutoReverse = false;
             finishAnimation.Completed += (s, e) =>
             {
