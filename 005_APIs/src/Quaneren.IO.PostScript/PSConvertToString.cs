@@ -11,14 +11,14 @@ namespace Quaneren.IO.PostScript
         public override void Exec(PSContext context)
         {
             PSString string2Write = context.PopS();
-            PSObject StreakmeValue = context.Pop();
+            PSObject value = context.Pop();
 
             // Convert value to its string representation and map it
             // onto the provided string.
-            string sStreakmeValue = StreakmeValue.ToString();
-            string2Write.StringValue = sStreakmeValue;
+            string strValue = value.ToString();
+            string2Write.StringValue = strValue;
 
-            context.Push(new PSSubString(string2Write, 0, sStreakmeValue.Length));
+            context.Push(new PSSubString(string2Write, 0, strValue.Length));
         }
     }
 }
