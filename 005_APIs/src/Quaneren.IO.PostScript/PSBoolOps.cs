@@ -62,16 +62,16 @@ namespace Quaneren.IO.PostScript
     {
         public override void Exec(PSContext context)
         {
-            int bit = context.PopI();
+            int shift = context.PopI();
             int num = context.PopI();
 
-            if (bit > 0)
+            if (shift > 0)
             {
-                context.Push(new PSInt(bit < 32 ? num << bit : 0));
+                context.Push(new PSInt(shift < 32 ? num << shift : 0));
             }
-            else if (bit < 0)
+            else if (shift < 0)
             {
-                context.Push(new PSInt(bit > -32 ? num >> Math.Abs(bit) : 0));
+                context.Push(new PSInt(shift > -32 ? num >> Math.Abs(shift) : 0));
             }
             else
                 context.Push(new PSInt(num)); // if zero, simply push old value back on stack
@@ -86,7 +86,7 @@ namespace Quaneren.IO.PostScript
         protected abstract string OpName { get; }
 
         protected abstract void ExecBool(PSContext context, PSBool bA, PSBool bB);
-        protected abstract void ExecInt(PSContext context, PSInt bA, PSInt bB);
+        protected abstract void ExecInt(PSContext context, PSInt intA, PSInt intB);
 
         public override void Exec(PSContext context)
         {
@@ -126,9 +126,9 @@ namespace Quaneren.IO.PostScript
             get { return "and"; }
         }
 
-        protected override void ExecInt(PSContext context, PSInt bA, PSInt bB)
+        protected override void ExecInt(PSContext context, PSInt intA, PSInt intB)
         {
-            context.Push(new PSInt(bA.Value & bB.Value));
+            context.Push(new PSInt(intA.Value & intB.Value));
         }
 
         protected override void ExecBool(PSContext context, PSBool bA, PSBool bB)
@@ -148,9 +148,9 @@ namespace Quaneren.IO.PostScript
             get { return "or"; }
         }
 
-        protected override void ExecInt(PSContext context, PSInt bA, PSInt bB)
+        protected override void ExecInt(PSContext context, PSInt intA, PSInt intB)
         {
-            context.Push(new PSInt(bA.Value | bB.Value));
+            context.Push(new PSInt(intA.Value | intB.Value));
         }
 
         protected override void ExecBool(PSContext context, PSBool bA, PSBool bB)
@@ -170,9 +170,9 @@ namespace Quaneren.IO.PostScript
             get { return "xor"; }
         }
 
-        protected override void ExecInt(PSContext context, PSInt bA, PSInt bB)
+        protected override void ExecInt(PSContext context, PSInt intA, PSInt intB)
         {
-            context.Push(new PSInt(bA.Value ^ bB.Value));
+            context.Push(new PSInt(intA.Value ^ intB.Value));
         }
 
         protected override void ExecBool(PSContext context, PSBool bA, PSBool bB)

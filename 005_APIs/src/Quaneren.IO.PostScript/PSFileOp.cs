@@ -27,12 +27,12 @@ namespace Quaneren.IO.PostScript
 		{
 			PSFile file = context.PopF();
 			
-			int iCount = file.Read();
+			int nByte = file.Read();
 			
-			bool b = ( iCount >= 0 ) && ( iCount <= 255 );
+			bool b = ( nByte >= 0 ) && ( nByte <= 255 );
 			if ( b )
 			{
-				context.Push( iCount );
+				context.Push( nByte );
 			}
 			context.Push( b );
 		}

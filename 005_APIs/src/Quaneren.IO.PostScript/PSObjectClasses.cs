@@ -217,12 +217,12 @@ namespace Quaneren.IO.PostScript
 		{
 			get 
 			{
-				PSObject[] j = new PSObject[Length];
+				PSObject[] objs = new PSObject[Length];
 				for (int i = 0; i < Length; i++)
 				{
-					j[i] = this[i];
+					objs[i] = this[i];
 				}
-				return j;
+				return objs;
 			}
 			set 
 			{

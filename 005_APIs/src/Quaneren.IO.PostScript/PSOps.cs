@@ -95,8 +95,8 @@ namespace Quaneren.IO.PostScript
 		public override void Exec(PSContext context)
 		{
 			PSProc proc = context.PopP();
-			bool flag = context.PopB();
-			if (flag)
+			bool condition = context.PopB();
+			if (condition)
 			{
 				context.PushExec(proc);
 			}
@@ -111,8 +111,8 @@ namespace Quaneren.IO.PostScript
 		{
 			PSProc procB = context.PopP();
 			PSProc procA = context.PopP();
-			bool flag = context.PopB();
-			if (flag)
+			bool condition = context.PopB();
+			if (condition)
 			{
 				context.PushExec(procA);
 			}

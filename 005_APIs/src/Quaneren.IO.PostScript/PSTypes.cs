@@ -265,8 +265,8 @@ namespace Quaneren.IO.PostScript {
 		}
 
 		static string strRadix = "0123456789abcdefghijklmnopqrstuvwxyz";
-		public static PSNumber FromValue(int d) {
-			return new PSInt(d);
+		public static PSNumber FromValue(int n) {
+			return new PSInt(n);
 		}
 		public static PSNumber Parse(string str) {
 			double x = 0.0;
