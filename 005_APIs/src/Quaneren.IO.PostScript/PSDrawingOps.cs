@@ -344,7 +344,6 @@ namespace Quaneren.IO.PostScript
 	{
 		public override void Exec( PSContext context)
 		{
-			double[] colors = context.CurrentGraphics.CurrentColor;
 			PSObjectArray arr = new PSObjectArray();
 			arr.Objects = 
 				new PSObject[]{ new PSName( '/'+context.CurrentGraphics.ColorSpaceName)};

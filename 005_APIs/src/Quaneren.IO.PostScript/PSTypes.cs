@@ -384,7 +384,7 @@ namespace Quaneren.IO.PostScript {
 		}
 
 		public override double DoubleValue {
-			get { return (double)Value; }
+			get { return Value; }
 		}
 	}
 
