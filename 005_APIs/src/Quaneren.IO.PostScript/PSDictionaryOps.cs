@@ -188,7 +188,7 @@ namespace Quaneren.IO.PostScript
 		}
 	}
 
-	// Erase the association key betas is associated
+	// Erase the value key is associated
 	// with from dict. This value disappears
 	// from the stack as well if it is found
 	// <dict> <key> undef <_>

@@ -23,7 +23,7 @@ namespace Quaneren.IO.PostScript
 
 		/// <summary>
 		/// An <see cref="ArrayList"/> object to save the dictionary stack
-		/// when the PacketPrinter machinery issues a PostScript 'save'
+		/// when the interpreter meets a PostScript 'save'
 		/// command.
 		/// </summary>
 		/// <value>
@@ -76,7 +76,7 @@ namespace Quaneren.IO.PostScript
 		/// <summary>
 		/// Construct a <b>Matrix</b> by specifying a <b>Microsoft matrix</b> transformation
 		/// matrix.</br>
-		/// <b>Warning: </b> note that the entries in the PacketPrinter matrixare directed to a 
+		/// <b>Warning: </b> note that the entries in the PostScript matrix are directed to a 
 		/// column and a row.
 		/// </summary>
 		/// <param name="d">
@@ -138,7 +138,7 @@ namespace Quaneren.IO.PostScript
 			set { _tfm = value; }
 		}
 		/// <summary>
-		/// Make a Puplicate of the passed in matrix.
+		/// Make a Duplicate of the passed in matrix.
 		/// </summary>
 		/// <param name="matrix">
 		/// A <see cref="PSMatrix"/> containing the matrix data to be duplicated.
