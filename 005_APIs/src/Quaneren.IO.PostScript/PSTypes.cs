@@ -491,15 +491,15 @@ namespace Quaneren.IO.PostScript {
 	}
 
 	public class PSSubString : PSString {
-		private int _i;
-		private int _n;	// length
+		private int _iStart;
+		private int _nLength;
 		private PSString _psStr;
 		private bool _bRecError = false;
 
-		public PSSubString(PSString psStr, int i, int n) {
+		public PSSubString(PSString psStr, int iStart, int nLength) {
 			_psStr = psStr;
-			_i = i;
-			_n = n;
+			_iStart = iStart;
+			_nLength = nLength;
 		}
 		public override String StringValue {
 			get {
@@ -510,24 +510,24 @@ namespace Quaneren.IO.PostScript {
 				String s = _psStr.StringValue;
 				_bRecError = false;
 				
-				if(_n==0) return "";
-				if(_i >= s.Length || _n > s.Length-_i) {
+				if(_nLength==0) return "";
+				if(_iStart >= s.Length || _nLength > s.Length-_iStart) {
 					throw new PsxmlException("Substring out of range");
 				}
-				return s.Substring(_i, _n);
+				return s.Substring(_iStart, _nLength);
 			}
 			set {
 				if(_bRecError) {
 					throw new PsxmlException("Recursive Substring!");
 				}
 				
-				if(value.Length != _n) {
+				if(value.Length != _nLength) {
 					throw new PsxmlException("Strings must be the same length");
 				}
 				_bRecError = true;
 
-				for(int i=0; i<_n; i++) {
-					_psStr[i+_i] = value[i];
+				for(int i=0; i<_nLength; i++) {
+					_psStr[i+_iStart] = value[i];
 				}
 				_bRecError = false;
 			}
@@ -544,7 +544,7 @@ namespace Quaneren.IO.PostScript {
 
 			set {
 				if(i < this.Length && i >= 0) {
-					_psStr[i + _i] = value;
+					_psStr[i + _iStart] = value;
 				} else {
 					throw new PsxmlException("Index out of range");
 				}
