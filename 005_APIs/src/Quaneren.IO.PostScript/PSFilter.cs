@@ -344,7 +344,7 @@ namespace Quaneren.IO.PostScript
 
         public PSFileFromString(PSString str, int nEOD, PSString strEndOfData) : base(nEOD, strEndOfData)
         {
-            _str = (PSString)str;
+            _str = str;
         }
 
         public override PSString BufferedRead() {

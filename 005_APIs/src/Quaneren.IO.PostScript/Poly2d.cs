@@ -76,7 +76,7 @@ namespace Quaneren.IO.PostScript
         }
         public IEnumerator<Point2d> GetEnumerator()
         {
-            return (IEnumerator<Point2d>)_pts.GetEnumerator();
+            return _pts.GetEnumerator();
         }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
