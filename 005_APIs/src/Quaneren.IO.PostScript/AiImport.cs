@@ -33,8 +33,7 @@ namespace Quaneren.IO.PostScript {
             }
         }
         public void Load(Stream st) {
-            StreamReader sr = new StreamReader(st);
-            Load(sr);
+            Load(new StreamReader(st));
         }
         public void Load(BinaryReader br) {
             Layer = 0;

@@ -119,8 +119,7 @@ namespace Quaneren.IO.PostScript
 			}
 			else
 			{
-				string st = String.Format( "{0:u}: {1}", System.DateTime.Now, str );
-				sw.Write( st );
+				sw.Write( String.Format( "{0:u}: {1}", System.DateTime.Now, str ) );
 			}
 			_bContinueLine = !bContinueNext;
 		}

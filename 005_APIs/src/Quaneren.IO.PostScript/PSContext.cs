@@ -803,8 +803,7 @@ namespace Quaneren.IO.PostScript
 
 		public double PopD()
 		{
-			PSNumber num = PopN();
-			return num.DoubleValue;
+			return PopN().DoubleValue;
 		}
 
 		public double[] PopD( int n )

@@ -306,9 +306,8 @@ namespace Quaneren.IO.PostScript {
 			}
 			if(strSkipEnd.Length==0) {
 				GetNextTokin();	//skip newline
-				string strRet = "%";
 				_bSkipping = false;
-				return strRet;
+				return "%";
 			}
 			int nStartLine = LineNum;
 

@@ -17,8 +17,7 @@ namespace Quaneren.IO.PostScript
             }
             set
             {
-                var l = new List<Point2d>(value);
-                _pts = l;
+                _pts = new List<Point2d>(value);
             }
         }
         public Point2d[] ToArray()
@@ -140,8 +139,7 @@ namespace Quaneren.IO.PostScript
         }
         public void Add(double x, double y)
         {
-            var pt = new Point2d(x, y);
-            _pts.Add(pt);
+            _pts.Add(new Point2d(x, y));
         }
 
         public override int GetHashCode()

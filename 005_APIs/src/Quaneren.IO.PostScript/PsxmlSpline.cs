@@ -296,8 +296,7 @@ namespace Quaneren.IO.PostScript
             Point2d ptStart = Splint(k, dtStart);
             Point2d ptMid = Splint(k, dtMid);
             Point2d ptEnd = Splint(k, dtEnd);
-            double dDev = Math.Abs(ptMid.DistanceToLine(ptStart, ptEnd));
-            return dDev;
+            return Math.Abs(ptMid.DistanceToLine(ptStart, ptEnd));
         }
 
         private Point2d Splint(double tval)

@@ -163,19 +163,17 @@ namespace Quaneren.IO.PostScript {
 
 		public Point2d Transform(double x,double y) {
 			double w = m[2,0] * x + m[2,1] *y + m[2,2];
-			Point2d pt = new Point2d(
+			return new Point2d(
 				(m[0,0] * x +m[0,1] * y + m[0,2])/w,
 				(m[1,0] * x +m[1,1] * y + m[1,2])/w
 				);
-			return pt;
 		}
 		public Point2d Transform(Point2d pt) {
 			double w = m[2,0] * pt.X + m[2,1] *pt.Y + m[2,2];
-			Point2d ptNew = new Point2d(
+			return new Point2d(
 				(m[0,0] * pt.X +m[0,1] * pt.Y + m[0,2])/w,
 				(m[1,0] * pt.X +m[1,1] * pt.Y + m[1,2])/w
 				);
-			return ptNew;
 		}
         /// <summary>
         /// Transforms each point of the sequence as it is enumerated; a null sequence yields no points
