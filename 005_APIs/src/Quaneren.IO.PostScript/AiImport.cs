@@ -264,9 +264,9 @@ namespace Quaneren.IO.PostScript {
             set {
                 if (CurrentEntity != null) {
                     if (!CurrentEntity.Add(value)) {
-                        Point2d	pe = CurrentEntity.EndPoint;
+                        Point2d	ptEnd = CurrentEntity.EndPoint;
                         CurrentEntity = new PsxmlPoly();
-                        CurrentEntity.Add(pe);
+                        CurrentEntity.Add(ptEnd);
                         CurrentEntity.Add(value);
                     }
                 }

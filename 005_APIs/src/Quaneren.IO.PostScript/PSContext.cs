@@ -632,12 +632,12 @@ namespace Quaneren.IO.PostScript
 			{
 				throw new PsxmlException( "Missing Name on Stack!" );
 			}
-			PSName p = obj as PSName;
-			if ( p == null )
+			PSName name = obj as PSName;
+			if ( name == null )
 			{
 				throw new PsxmlException(String.Format("Expected Name, Got: \"{0}\"!", obj.ToString()));
 			}
-			return p;
+			return name;
 		}
 
 		public PSNumber PopN()
@@ -713,12 +713,12 @@ namespace Quaneren.IO.PostScript
 			{
 				throw new PsxmlException( "Missing Graphics State on Stack!" );
 			}
-			PSGState h = obj as PSGState;
-			if ( h == null )
+			PSGState g = obj as PSGState;
+			if ( g == null )
 			{
 				throw new PsxmlException(String.Format("Expected Graphics State, Got: \"{0}\"!", obj.ToString()));
 			}
-			return h;
+			return g;
 		}
 
 		public PSDictionary PopDict()

@@ -532,8 +532,8 @@ namespace Quaneren.IO.PostScript {
 				string strDecodedPath = Path.GetTempFileName();
 				_sr.BaseStream.Seek(0, SeekOrigin.Begin);
 
-				DecodePDF.DecodePDF objD = new DecodePDF.DecodePDF();
-				objD.DecodeAllToFile(new BinaryReader(_sr.BaseStream), strDecodedPath);
+				DecodePDF.DecodePDF decoder = new DecodePDF.DecodePDF();
+				decoder.DecodeAllToFile(new BinaryReader(_sr.BaseStream), strDecodedPath);
 				
 				ImportLog.WriteLine("Decoded to: "+strDecodedPath);
 				_LastDecodedTempFile = strDecodedPath;

@@ -131,7 +131,7 @@ namespace Quaneren.IO.PostScript
         private void GenCoeffs(bool bX, bool bClosedPass, double[] fpp, double fp) {
             double[] u = new double[Vals.Count];
             double f;
-            int n = Vals.Count - 2, _n = Vals.Count - 1;
+            int n = Vals.Count - 2, nLast = Vals.Count - 1;
             if(bClosedPass) {
                 fpp[0] = -0.5;
                 if(bX) {
@@ -176,11 +176,11 @@ namespace Quaneren.IO.PostScript
             }
 
             if(bClosedPass) {
-                double qn = 0.5, un = 3/(TVals[_n]-TVals[n])*(fp-f/(TVals[_n]-TVals[n]));
-                fpp[_n] = (un - qn*u[n])/(qn*fpp[n]+1);
+                double qn = 0.5, un = 3/(TVals[nLast]-TVals[n])*(fp-f/(TVals[nLast]-TVals[n]));
+                fpp[nLast] = (un - qn*u[n])/(qn*fpp[n]+1);
             }
             else {
-                fpp[_n] = 0;
+                fpp[nLast] = 0;
             }
 
             for(int k = n; k >= 0; k--) {
@@ -248,16 +248,16 @@ namespace Quaneren.IO.PostScript
             return poly;
 
         }
-        private int PopulateRange(ref Poly2d Poly, int iPolyEnd, int k, double dtStart, double dtEnd, double DevSpec) 
+        private int PopulateRange(ref Poly2d poly, int iPolyEnd, int k, double dtStart, double dtEnd, double DevSpec) 
         {
-            double _dt, dev;
-            GetMaxDeviation(k, dtStart, dtEnd, out dev, out _dt);
+            double dtBest, dev;
+            GetMaxDeviation(k, dtStart, dtEnd, out dev, out dtBest);
             int nAdded = 0;
             if(dev > DevSpec) {
-                nAdded += PopulateRange(ref Poly, iPolyEnd, k, dtStart, _dt, DevSpec);
-                Poly.Insert(nAdded + iPolyEnd, Splint(k, _dt));
+                nAdded += PopulateRange(ref poly, iPolyEnd, k, dtStart, dtBest, DevSpec);
+                poly.Insert(nAdded + iPolyEnd, Splint(k, dtBest));
                 nAdded++;
-                nAdded += PopulateRange(ref Poly, iPolyEnd+nAdded, k, _dt, dtEnd, DevSpec);
+                nAdded += PopulateRange(ref poly, iPolyEnd+nAdded, k, dtBest, dtEnd, DevSpec);
             }
             return nAdded;
             
@@ -276,19 +276,19 @@ namespace Quaneren.IO.PostScript
                 0.8
             };
             double[] deviations = new double[7];
-            double _dev = 0;
+            double maxDev = 0;
             int iBest = 3;
 
             for(int i = 0; i < 7; i++) {
                 double dtMid = dtStart+range*fractions[i];
                 deviations[i] = Deviation(k, dtStart, dtMid, dtEnd);
-                if(deviations[i] > _dev) {
+                if(deviations[i] > maxDev) {
                     iBest = i;
-                    _dev = deviations[i];
+                    maxDev = deviations[i];
                 }
             }
 
-            CurvDev = _dev;
+            CurvDev = maxDev;
             dtBest = dtStart+range*fractions[iBest];
         }
         private double Deviation(int k, double dtStart, double dtMid, double dtEnd)
