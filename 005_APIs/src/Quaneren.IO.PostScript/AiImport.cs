@@ -33,8 +33,7 @@ namespace Quaneren.IO.PostScript {
             }
         }
         public void Load(Stream st) {
-            StreamReader sr = new StreamReader(st);
-            Load(sr);
+            Load(new StreamReader(st));
         }
         public void Load(BinaryReader br) {
             Layer = 0;
@@ -265,9 +264,9 @@ namespace Quaneren.IO.PostScript {
             set {
                 if (CurrentEntity != null) {
                     if (!CurrentEntity.Add(value)) {
-                        Point2d	pe = CurrentEntity.EndPoint;
+                        Point2d	ptEnd = CurrentEntity.EndPoint;
                         CurrentEntity = new PsxmlPoly();
-                        CurrentEntity.Add(pe);
+                        CurrentEntity.Add(ptEnd);
                         CurrentEntity.Add(value);
                     }
                 }
