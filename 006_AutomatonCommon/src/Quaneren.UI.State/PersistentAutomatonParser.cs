@@ -256,14 +256,14 @@ namespace Quaneren.UI.State
 
                 if (lockBackup)
                 {
-                    if ((object)tCurrent != (object)Token.NewLine)
+                    if (tCurrent != Token.NewLine)
                         ThrowExpectedException(tCurrent, "\\n");
 
                     lockBackup = false;
                     continue;
                 }
 
-                if ((object)tCurrent == (object)Token.NewLine)
+                if (tCurrent == Token.NewLine)
                     continue;
 
                 switch (s)

@@ -137,7 +137,7 @@ namespace Quaneren.UI.State {
     }
 
     IPersistentMap<E, string> ImplementationEvents(S s) {
-      return Implementations(s).Aggregate((IPersistentMap<E, string>)ListMap<E, string>.Empty,
+      return Implementations(s).Aggregate(ListMap<E, string>.Empty,
           (m, v) => m.Prepend(v.CurrentEvents));
     }
 
