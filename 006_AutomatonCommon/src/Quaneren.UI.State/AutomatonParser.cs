@@ -212,7 +212,7 @@ namespace Quaneren.UI.State
 			{
 				case 'n':
 					{
-						return "\n"; ;
+						return "\n";
 					}
 
 				case 'r':

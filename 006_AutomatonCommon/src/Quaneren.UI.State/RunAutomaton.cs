@@ -120,7 +120,7 @@ namespace Quaneren.UI.State {
 
     IEnumerable<RunAutomaton<S, E>> Implementations(S s) {
       var q1 = current.InstancesAt(s);
-      var rq = from n in q1
+      return from n in q1
 	       let mc = classes.Lookup(n.Annotation)
 	       where mc != null
 	       let c = mc.Value.Value
@@ -132,8 +132,6 @@ namespace Quaneren.UI.State {
 		 i => WithState(binding(i)), // i is the implementation state ultimately
 		 c.UnifyBindings(bindings),
 		 start);
-
-      return rq;
     }
 
     IPersistentMap<E, string> ImplementationEvents(S s) {
