@@ -233,15 +233,15 @@ namespace Quaneren.UI.State
             Token tCurrent = null;
             Token tBlank = new Token("", 0);
             Token tAnnotation = tBlank;
-            bool lockBackup = false;
+            bool expectNewLine = false;
             State s = State.None;
 
-            var ct = "";
+            var initialState = "";
             IPersistentMap<string, string> initialStates = ListMap<string, string>.Empty;
 
             int indent = -1;
 
-            var bvs = new HashSet<string>();
+            var variables = new HashSet<string>();
 
             bool backup = false;
             while (true)
@@ -254,12 +254,12 @@ namespace Quaneren.UI.State
                 if (tCurrent == null)
                     break;
 
-                if (lockBackup)
+                if (expectNewLine)
                 {
                     if (tCurrent != Token.NewLine)
                         ThrowExpectedException(tCurrent, "\\n");
 
-                    lockBackup = false;
+                    expectNewLine = false;
                     continue;
                 }
 
@@ -270,7 +270,7 @@ namespace Quaneren.UI.State
                 {
                     case State.None:
                     default:
-                        bvs.Clear();
+                        variables.Clear();
                         if (tCurrent.Name == "class")
                             s = State.InClassName;
                         else if (tCurrent.Name == "automaton")
@@ -287,7 +287,7 @@ namespace Quaneren.UI.State
                         if (!IsValidIdentifier(tCurrent.Name))
                             ThrowExpectedException(tCurrent, "Identifier");
                         ac = ac.WithName(tCurrent.Name);
-                        ct = "";
+                        initialState = "";
                         s = State.InClass;
                         Highlight(TokenType.Name);
                         break;
@@ -298,7 +298,7 @@ namespace Quaneren.UI.State
                         if (!IsValidIdentifier(tCurrent.Name))
                             ThrowExpectedException(tCurrent, "Identifier");
                         ac = ac.WithName(tCurrent.Name);
-                        ct = "";
+                        initialState = "";
                         s = State.InClassArgumentsOpen;
                         Highlight(TokenType.Name);
                         break;
@@ -312,7 +312,7 @@ namespace Quaneren.UI.State
                         if (!IsValidIdentifier(tCurrent.Name))
                             ThrowExpectedException(tCurrent, "Identifier");
                         ac = ac.WithVariable(tCurrent.Name);
-                        bvs.Add(tCurrent.Name);
+                        variables.Add(tCurrent.Name);
                         s = State.InClassArguments;
                         Highlight(TokenType.Variable);
                         break;
@@ -322,7 +322,7 @@ namespace Quaneren.UI.State
                         else if (tCurrent.Name == ")")
                         {
                             s = State.InClass;
-                            lockBackup = true;
+                            expectNewLine = true;
                         }
                         else
                             ThrowExpectedException(tCurrent, "\",\"", "\")\"");
@@ -369,7 +369,7 @@ namespace Quaneren.UI.State
                                 if (tCurrent.Name == "class" || tCurrent.Name == "automaton")
                                 {
                                     ac = ac.WithState(tLastToken.Name.WithAnnotation(tAnnotation.Unquoted));
-                                    if (ct == "")
+                                    if (initialState == "")
                                         initialStates = initialStates.Cons(ac.Name, tLastToken.Name);
                                     tAnnotation = tBlank;
                                     HighlightPop(TokenType.State);
@@ -380,13 +380,13 @@ namespace Quaneren.UI.State
 
                             if (tCurrent.Indent > tLastToken.Indent)
                             {
-                                if (ct == "")
+                                if (initialState == "")
                                 {
-                                    ct = tLastToken.Name;
+                                    initialState = tLastToken.Name;
                                     initialStates = initialStates.Cons(ac.Name, tLastToken.Name);
                                 }
                                 ac = ac.WithState(tLastToken.Name.WithAnnotation(tAnnotation.Unquoted));
-                                HighlightPop((bvs.Contains(tLastToken.Name) ? TokenType.Variable : TokenType.State));
+                                HighlightPop((variables.Contains(tLastToken.Name) ? TokenType.Variable : TokenType.State));
 
                                 clState = tLastToken.Name;
                                 clEvent = tCurrent.Name;
@@ -401,14 +401,14 @@ namespace Quaneren.UI.State
                             else if (tCurrent.Indent == tLastToken.Indent)
                             {
                                 ac = ac.WithState(tLastToken.Name.WithAnnotation(tAnnotation.Unquoted));
-                                if (ct == "")
+                                if (initialState == "")
                                 {
-                                    ct = tLastToken.Name;
+                                    initialState = tLastToken.Name;
                                     initialStates = initialStates.Cons(ac.Name, tLastToken.Name);
                                 }
                                 tAnnotation = tBlank;
 
-                                HighlightPop((bvs.Contains(tLastToken.Name) ? TokenType.Variable : TokenType.State));
+                                HighlightPop((variables.Contains(tLastToken.Name) ? TokenType.Variable : TokenType.State));
 
                                 if (!IsValidIdentifier(tCurrent.Name))
                                     ThrowExpectedException(tCurrent, "Identifier");
@@ -470,16 +470,16 @@ namespace Quaneren.UI.State
                             tCurrent.Name == "_" ? clState : tCurrent.Name,
                             tAnnotation.Unquoted);
                         tAnnotation = tBlank;
-                        Highlight(bvs.Contains(tCurrent.Name) ? TokenType.Variable : TokenType.State);
+                        Highlight(variables.Contains(tCurrent.Name) ? TokenType.Variable : TokenType.State);
                         s = State.InClassEventName;
-                        lockBackup = true;
+                        expectNewLine = true;
                         break;
 
                     case State.InClassImplementationArgument:
                         if (!IsValidIdentifier(tCurrent.Name))
                             ThrowExpectedException(tCurrent, "Identifier");
                         args = args.Cons(tCurrent.Name);
-                        Highlight(bvs.Contains(tCurrent.Name) ? TokenType.Variable : TokenType.State);
+                        Highlight(variables.Contains(tCurrent.Name) ? TokenType.Variable : TokenType.State);
                         s = State.InClassImplementationArguments;
                         break;
                     case State.InClassImplementationArguments:
@@ -490,7 +490,7 @@ namespace Quaneren.UI.State
                             ac = ac.WithInstance(args.AsEnumerable().WithAnnotation(iName));
                             args = PersistentList<string>.Empty;
                             s = State.InClass;
-                            lockBackup = true;
+                            expectNewLine = true;
                         }
                         else
                             ThrowExpectedException(tCurrent, "\",\"", "\")\"");
@@ -504,7 +504,7 @@ namespace Quaneren.UI.State
             if (s == State.InClassState)
             {
                 ac = ac.WithState(tLastToken.Name.WithAnnotation(tAnnotation.Unquoted));
-                if (ct == "")
+                if (initialState == "")
                     initialStates = initialStates.Cons(ac.Name, tLastToken.Name);
                 HighlightPop(TokenType.State);
             }
@@ -522,13 +522,13 @@ namespace Quaneren.UI.State
                 var first = varless.First().Value;
                 _run = _run.WithCurrent(first);
 
-                var bst = initialStates.Lookup(first.Name);
-                if (bst != null)
-                    _run = _run.WithState(bst.Value.Value);
+                var start = initialStates.Lookup(first.Name);
+                if (start != null)
+                    _run = _run.WithState(start.Value.Value);
 
-                var iets = first.States.Lookup("_");
-                if (iets != null)
-                    _run = _run.WithGlobalEvents(iets.Value.Value.Value, "_");
+                var globalState = first.States.Lookup("_");
+                if (globalState != null)
+                    _run = _run.WithGlobalEvents(globalState.Value.Value.Value, "_");
             }
         }
 
