@@ -89,9 +89,9 @@ namespace Quaneren.UI.State {
       else {
 	localEvent = state.Value.Value.Value.Lookup(e);
 	if (localEvent == null) {
-	  var locally = globalEvents.Lookup(e);
-	  if (locally != null)
-	    localEvent = locally.Value.Value.Map(nonVariable).Id();
+	  var globalEvent = globalEvents.Lookup(e);
+	  if (globalEvent != null)
+	    localEvent = globalEvent.Value.Value.Map(nonVariable).Id();
 	}
       }
       if (localEvent == null) {
@@ -119,8 +119,8 @@ namespace Quaneren.UI.State {
     }
 
     IEnumerable<RunAutomaton<S, E>> Implementations(S s) {
-      var q1 = current.InstancesAt(s);
-      return from n in q1
+      var instances = current.InstancesAt(s);
+      return from n in instances
 	       let mc = classes.Lookup(n.Annotation)
 	       where mc != null
 	       let c = mc.Value.Value
