@@ -201,7 +201,7 @@ namespace Quaneren.UI.State {
 		List<State> _variables = new List<State>();
 		List<State> _states = new List<State>();
 		Dictionary<State, List<Event>> _events = new Dictionary<State, List<Event>>();
-		List<KeyValuePair<string, List<string>>> _implemenations = new List<KeyValuePair<string, List<string>>>();
+		List<KeyValuePair<string, List<string>>> _implementations = new List<KeyValuePair<string, List<string>>>();
 
 		public AutomatonBuilder() {
 		}
@@ -382,13 +382,13 @@ namespace Quaneren.UI.State {
 		/// <param name="name"></param>
 		/// <param name="arguments"></param>
 		public void AddImplementation(string name, IEnumerable<string> arguments) {
-			_implemenations.Add(new KeyValuePair<string, List<string>>(name, new List<string>(arguments)));
+			_implementations.Add(new KeyValuePair<string, List<string>>(name, new List<string>(arguments)));
 		}
 		#endregion
 
 		#region Applying
 		private Automaton ApplyClasses(Automaton a, IEnumerable<AutomatonClass> classes) {
-			var tuples = from pair in _implemenations
+			var tuples = from pair in _implementations
 						 join cls in classes on pair.Key equals cls.Name
 						 select new {
 							 Class = cls,
