@@ -105,7 +105,7 @@ namespace Quaneren.Plotting.Ethernet {
                     if (listener.Available > 0) {
                         IPEndPoint froms = new IPEndPoint(IPAddress.Any, 0);
                         byte[] resp = listener.Receive(ref froms);
-                        var conn = DataHelpers.ParseAckrOnceResponse(resp);
+                        DataHelpers.ParseAckrOnceResponse(resp);
                     }
                 }
                 sendEndPoint = new IPEndPoint(address, 6201);

@@ -10,8 +10,7 @@ namespace Quaneren.Plotting.Ethernet {
         {
             byte[] bytes = Encoding.ASCII.GetBytes(str);
             byte[] nullByte = new byte[1];
-            byte[] results = Enumerable.Concat<byte>(bytes, nullByte).ToArray();
-            return results;
+            return Enumerable.Concat<byte>(bytes, nullByte).ToArray();
         }
         public static ConnectionEndPoint ParseAckrOnceResponse(byte[] data)
         {

@@ -283,8 +283,7 @@ namespace Quaneren.Plotting.Ethernet {
             AddThread(name, thread);
             thread.Start(e);
             e.StartHandle.WaitOne();
-            var result = e.Success;
-            return result;
+            return e.Success;
         }
         private bool CleanupThread(string name)
         {
