@@ -99,7 +99,7 @@ namespace Quaneren.Plotting.Ethernet {
                         e.Cancel = true;
                         return;
                     }
-                    double prog = (double)(30.0) * i /
+                    double prog = 30.0 * i /
                         (waitTime.TotalMilliseconds/iterationWait);
                     _worker.ReportProgress(20 + (int)prog);
                     if (listener.Available > 0) {
@@ -136,7 +136,7 @@ namespace Quaneren.Plotting.Ethernet {
                         e.Cancel = true;
                         return;
                     }
-                    double prog = (double)(30.0) * i /
+                    double prog = 30.0 * i /
                         (waitTime.TotalMilliseconds/iterationWait);
                     _worker.ReportProgress(70 + (int)prog);
                 }

@@ -216,7 +216,7 @@ namespace Quaneren.Plotting.Ethernet
                         var data = client.Receive(ref source);
 
                         long elapsedms = actionTimer.ElapsedMilliseconds;
-                        int percent = (int)(((double)elapsedms / maxSearchTime.TotalMilliseconds) * 100);
+                        int percent = (int)((elapsedms / maxSearchTime.TotalMilliseconds) * 100);
                         var endpoint = DataHelpers.ParseAckrOnceResponse(data);
                         if (endpoint != null)
                         {
@@ -232,7 +232,7 @@ namespace Quaneren.Plotting.Ethernet
                     }
 
                     // send progress event without any data
-                    int reportPercent = (int)(((double)actionTimer.ElapsedMilliseconds / maxSearchTime.TotalMilliseconds) * 100);
+                    int reportPercent = (int)((actionTimer.ElapsedMilliseconds / maxSearchTime.TotalMilliseconds) * 100);
                     OnUpdateProgress(reportPercent, null);
                 } while (true);
             }
@@ -244,7 +244,7 @@ namespace Quaneren.Plotting.Ethernet
             var results = ProcessQueue();
 
             // report progress changed calls
-            var delegates = (FindConnectionsProgressChanged);
+            var delegates = FindConnectionsProgressChanged;
             if (delegates == null) return;
 
             if (results.Count == 0) // report 0 objects
@@ -264,7 +264,7 @@ namespace Quaneren.Plotting.Ethernet
             var results = this.FinishQueue();
 
             // report search complete
-            var delegates = (FindConnectionsCompleted);
+            var delegates = FindConnectionsCompleted;
             if(delegates != null) delegates(this, new FindConnectionsCompletedEventArgs(e.Error, e.Cancelled, null, results));
         }
     }
