@@ -103,8 +103,8 @@ namespace Quaneren.Plotting.Ethernet {
                         (waitTime.TotalMilliseconds/iterationWait);
                     _worker.ReportProgress(20 + (int)prog);
                     if (listener.Available > 0) {
-                        IPEndPoint froms = new IPEndPoint(IPAddress.Any, 0);
-                        byte[] resp = listener.Receive(ref froms);
+                        IPEndPoint source = new IPEndPoint(IPAddress.Any, 0);
+                        byte[] resp = listener.Receive(ref source);
                         DataHelpers.ParseAckrOnceResponse(resp);
                     }
                 }
@@ -123,11 +123,11 @@ namespace Quaneren.Plotting.Ethernet {
                 for (int i = 0; i < waitTime.TotalMilliseconds/iterationWait; i++) {
                     Thread.Sleep(iterationWait);
                     if (listener.Available > 0) {
-                        IPEndPoint froms = new IPEndPoint(IPAddress.Any, 0);
-                        byte[] resp = listener.Receive(ref froms);
+                        IPEndPoint source = new IPEndPoint(IPAddress.Any, 0);
+                        byte[] resp = listener.Receive(ref source);
                         ConnectionEndPoint conn =
                             DataHelpers.ParseAckrOnceResponse(resp);
-                        if (conn != null && froms.Address.Equals(address) &&
+                        if (conn != null && source.Address.Equals(address) &&
                             conn.Name == Name) {
                             e.Result = WithIP(address);
                             break;
@@ -160,9 +160,9 @@ namespace Quaneren.Plotting.Ethernet {
             }
             _worker.ProgressChanged -= _worker_ProgressChanged;
             _worker.RunWorkerCompleted -= _worker_RunWorkerCompleted;
-            var temp = _worker;
+            var worker = _worker;
             _worker = null;
-            temp.Dispose();
+            worker.Dispose();
         }
     }
 }

@@ -138,14 +138,14 @@ namespace Quaneren.Plotting.Ethernet
                                   iface.SupportsMulticast && iface.GetIPProperties().UnicastAddresses.Count(a => a.Address.AddressFamily == AddressFamily.InterNetwork) > 0
                               select iface;
 
-            NetworkInterface[] _networks = networksQry.ToArray();
+            NetworkInterface[] networks = networksQry.ToArray();
 
-            if (_networks.Length == 0)
+            if (networks.Length == 0)
             {
                 throw new InvalidOperationException("Could not find a suitable network.");
             }
 
-            return _networks.ToArray();
+            return networks.ToArray();
         }
 
         // queues a found connection (or none) and reports the search progress

@@ -6,44 +6,44 @@ namespace Quaneren.Plotting.Ethernet
 {
 	class IndexedEnumerator<T> : IEnumerator<T>
 	{
-		public int Index { get { return i;} }
+		public int Index { get { return index;} }
 
-		int i;
+		int index;
 
-		IEnumerator<T> e;
+		IEnumerator<T> enumerator;
 
 		public IndexedEnumerator(IEnumerable<T> source)
 		{
-			e = source.GetEnumerator();
-            i = 0;
+			enumerator = source.GetEnumerator();
+            index = 0;
 		}
 
 		public T Current
 		{
-			get { return e.Current; }
+			get { return enumerator.Current; }
 		}
 
 		public void Dispose()
 		{
-			e.Dispose();
+			enumerator.Dispose();
 		}
 
         object IEnumerator.Current
         {
-            get { return e.Current; }
+            get { return enumerator.Current; }
         }
 
 		public bool MoveNext()
 		{
-			bool moveNext = e.MoveNext();
-			if (moveNext) i++;
+			bool moveNext = enumerator.MoveNext();
+			if (moveNext) index++;
 			return moveNext;
 		}
 
 		public void Reset()
 		{
-            i = 0;
-            e.Reset();
+            index = 0;
+            enumerator.Reset();
 		}
 	}
 }

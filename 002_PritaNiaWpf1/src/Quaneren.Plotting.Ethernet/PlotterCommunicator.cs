@@ -90,20 +90,20 @@ namespace Quaneren.Plotting.Ethernet {
                     e.Error, e.Cancelled, e.Error == null && (bool)e.Result));
             }
         }
-        private Func<bool, bool> Wrap(int p, Func<bool, bool> f)
+        private Func<bool, bool> Wrap(int percent, Func<bool, bool> f)
         {
             return Transactions.Guard(
                 b => !b || !_worker.CancellationPending,
                 Transactions.Wrap(f, _ => {
                     if (IsBusy) {
-                        _worker.ReportProgress(p);
+                        _worker.ReportProgress(percent);
                     }
                 }));
         }
-        private Func<bool, bool> Level<T>(int p, string name,
+        private Func<bool, bool> Level<T>(int percent, string name,
             ParameterizedThreadStart start, T parameter)
         {
-            return Wrap(p, Transactions.Wrap(() => StartThread<T>(
+            return Wrap(percent, Transactions.Wrap(() => StartThread<T>(
                 name, start, parameter), () => CleanupThread(name)));
         }
         private void _worker_DoWork(object sender, DoWorkEventArgs e)
@@ -161,9 +161,9 @@ namespace Quaneren.Plotting.Ethernet {
                 if (_sbMain.Length == 0) {
                     continue;
                 }
-                string temp = _sbMain.ToString();
+                string line = _sbMain.ToString();
                 _sbMain = new StringBuilder();
-                OnMessage(temp);
+                OnMessage(line);
             }
         }
         private void OnMessage(string message)
