@@ -47,14 +47,11 @@ namespace Quaneren.Psxml.Interop
                         }
                         if (echoData)
                         {
-                            string directory = System.IO.Path.GetDirectoryName(strFilePath);
-                            string outName = System.IO.Path.GetFileNameWithoutExtension(strFilePath);
                             StringWriter sw = new StringWriter();
                             XmlTextWriter xmlWriter = new XmlTextWriter(sw);
                             ps2PSXML.WriteXml(xmlWriter);
                             xmlWriter.Close();
-                            System.Text.StringBuilder strBldr = sw.GetStringBuilder();
-                            xmlDom = strBldr.ToString();
+                            xmlDom = sw.GetStringBuilder().ToString();
                         }
 
                     }
