@@ -296,10 +296,10 @@ namespace PlotterDigitizer
 			Vector v = ptMax - ptMin;
 			if (v.X == 0.0 || v.Y == 0.0 || rc.Width == 0.0 || rc.Height == 0.0)
 				return new Rect(ptMin, ptMax);
-			double cxRatio = rc.Width / rc.Height;
-			double cxRatio2 = v.X / v.Y;
+			double rectRatio = rc.Width / rc.Height;
+			double viewRatio = v.X / v.Y;
 			double dScale = 1.0;
-			if (cxRatio < cxRatio2) {
+			if (rectRatio < viewRatio) {
 				dScale = rc.Width / v.X;
 				double height = (rc.Height / dScale - v.Y) / 2.0;
 				ptMin = ptMin - new Vector(0, height);
