@@ -152,12 +152,12 @@ namespace Quaneren.Security.Unlock
 				XmlNode na = node.Attributes.GetNamedItem( strAttribName );
 				if ( na != null )
 				{
-				string strMaxThreads = na.Value;
-					if ( strMaxThreads != null && strMaxThreads.Length != 0 )
+				string strValue = na.Value;
+					if ( strValue != null && strValue.Length != 0 )
 					{
 						try
 						{
-							return Int32.Parse( strMaxThreads, CultureInfo.InvariantCulture );
+							return Int32.Parse( strValue, CultureInfo.InvariantCulture );
 						}
 						catch( OverflowException )
 						{
